@@ -1,0 +1,6 @@
+namespace ZenveVan.Desktop.Services;
+
+public interface IClientClipboard
+{
+    void SetText(string text);
+}

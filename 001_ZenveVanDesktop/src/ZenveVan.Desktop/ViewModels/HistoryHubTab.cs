@@ -1,0 +1,3 @@
+namespace ZenveVan.Desktop.ViewModels;
+
+public enum HistoryHubTab { Works, Assistant, Search }

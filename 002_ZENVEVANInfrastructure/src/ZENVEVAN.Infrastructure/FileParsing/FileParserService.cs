@@ -1,0 +1,130 @@
+using System.Threading.Tasks;
+using DocumentFormat.OpenXml.Packaging;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
+using ZENVEVAN.Core.Interfaces;
+
+namespace ZENVEVAN.Infrastructure.FileParsing
+{
+    public class FileParserService : IFileParser
+    {
+        private const int MaxCharactersPerFile = 100_000;
+
+        public string ParseFile(string filePath)
+        {
+            var extension = System.IO.Path.GetExtension(filePath).ToLowerInvariant();
+            return extension switch
+            {
+                ".txt" or ".md" => ReadTextFileWithLimit(filePath),
+                ".rtf" => ReadTextFileWithLimit(filePath),
+                ".docx" => ParseDocx(filePath),
+                ".pdf" => ParsePdf(filePath),
+                ".doc" => throw new NotSupportedException("Формат DOC не поддерживается. Откройте файл в Word и сохраните как DOCX."),
+                _ => throw new NotSupportedException($"Формат {extension} не поддерживается")
+            };
+        }
+
+        public async Task<string> ParseFileAsync(string filePath, CancellationToken cancellationToken = default)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+
+            var extension = System.IO.Path.GetExtension(filePath).ToLowerInvariant();
+            return extension switch
+            {
+                ".txt" or ".md" => await ReadTextFileWithLimitAsync(filePath, cancellationToken).ConfigureAwait(false),
+                ".rtf" => await ReadTextFileWithLimitAsync(filePath, cancellationToken).ConfigureAwait(false),
+                ".docx" => await Task.Run(() => ParseDocx(filePath), cancellationToken).ConfigureAwait(false),
+                ".pdf" => await Task.Run(() => ParsePdf(filePath), cancellationToken).ConfigureAwait(false),
+                ".doc" => throw new NotSupportedException("Формат DOC не поддерживается. Откройте файл в Word и сохраните как DOCX."),
+                _ => throw new NotSupportedException($"Формат {extension} не поддерживается")
+            };
+        }
+
+        private string ReadTextFileWithLimit(string filePath)
+        {
+            var sb = new System.Text.StringBuilder(MaxCharactersPerFile);
+            using var reader = new System.IO.StreamReader(filePath, System.Text.Encoding.UTF8);
+            var buffer = new char[4096];
+            var totalRead = 0;
+            int read;
+            while ((read = reader.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                if (totalRead + read > MaxCharactersPerFile)
+                {
+                    var allowed = MaxCharactersPerFile - totalRead;
+                    sb.Append(buffer, 0, allowed);
+                    sb.AppendLine("\n[Текст был обрезан из-за ограничения длины.]");
+                    break;
+                }
+                sb.Append(buffer, 0, read);
+                totalRead += read;
+            }
+
+            return sb.ToString();
+        }
+
+        private async Task<string> ReadTextFileWithLimitAsync(string filePath, CancellationToken cancellationToken)
+        {
+            await using var stream = new System.IO.FileStream(
+                filePath,
+                System.IO.FileMode.Open,
+                System.IO.FileAccess.Read,
+                System.IO.FileShare.ReadWrite);
+            using var reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8);
+            var content = await reader.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
+            if (content.Length <= MaxCharactersPerFile)
+                return content;
+
+            return content[..MaxCharactersPerFile] + "\n[Текст был обрезан из-за ограничения длины.]";
+        }
+
+        private string ParseDocx(string path)
+        {
+            using var stream = new System.IO.FileStream(
+                path,
+                System.IO.FileMode.Open,
+                System.IO.FileAccess.Read,
+                System.IO.FileShare.ReadWrite);
+            using var doc = WordprocessingDocument.Open(stream, false);
+            var text = doc.MainDocumentPart?.Document?.Body?.InnerText ?? string.Empty;
+            if (string.IsNullOrWhiteSpace(text))
+                throw new InvalidOperationException("DOCX не содержит извлекаемого текста.");
+            return TruncateIfNeeded(text);
+        }
+
+        private string ParsePdf(string path)
+        {
+            using var stream = new System.IO.FileStream(
+                path,
+                System.IO.FileMode.Open,
+                System.IO.FileAccess.Read,
+                System.IO.FileShare.ReadWrite);
+            var parsingOptions = new ParsingOptions { UseLenientParsing = true };
+            using var document = PdfDocument.Open(stream, parsingOptions);
+            var text = new System.Text.StringBuilder();
+            foreach (var page in document.GetPages())
+            {
+                var pageText = ContentOrderTextExtractor.GetText(page);
+                if (!string.IsNullOrWhiteSpace(pageText))
+                    text.AppendLine(pageText);
+            }
+
+            var result = text.ToString().Trim();
+            if (string.IsNullOrEmpty(result))
+                throw new InvalidOperationException("PDF не содержит извлекаемого текста. Возможно, это скан без текстового слоя или защищённый файл.");
+
+            return TruncateIfNeeded(result);
+        }
+
+        private static string TruncateIfNeeded(string text)
+        {
+            if (text.Length <= MaxCharactersPerFile)
+                return text;
+
+            return text[..MaxCharactersPerFile] + "\n[Текст был обрезан из-за ограничения длины.]";
+        }
+
+        public Task<string> ExtractTextAsync(string filePath, CancellationToken cancellationToken = default)
+            => ParseFileAsync(filePath, cancellationToken);
+    }
+}

@@ -1,0 +1,13 @@
+namespace ZENVEVAN.Infrastructure.Services;
+
+/// <summary>
+/// Terminal or in-progress status of one file-generation operation.
+/// </summary>
+public enum FileGenerationOutcome
+{
+    Running,
+    Succeeded,
+    Warning,
+    Failed,
+    Interrupted
+}

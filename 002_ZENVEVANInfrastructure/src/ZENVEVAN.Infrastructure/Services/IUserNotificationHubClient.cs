@@ -1,0 +1,10 @@
+namespace ZENVEVAN.Infrastructure.Services;
+
+public interface IUserNotificationHubClient
+{
+    Task StartAsync(CancellationToken cancellationToken = default);
+    Task StopAsync(CancellationToken cancellationToken = default);
+
+    event EventHandler? ModerationUpdated;
+    event EventHandler<int>? BallotGranted;
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace ZENVEVAN.Core.Interfaces;
+
+/// <summary>
+/// Product analytics events (страт-план, фаза 8, FT-ANALYTICS-001).
+/// Events are sent by name with optional string properties.
+/// </summary>
+public interface IProductAnalyticsService
+{
+    Task TrackAsync(string eventName, IDictionary<string, string>? properties = null, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,9 @@
+namespace ZENVEVAN.Core.Models.Moderation;
+
+public enum ModerationMessageStatus
+{
+    New = 0,
+    Resolved = 1,
+    Archived = 2,
+    Deferred = 3,
+}

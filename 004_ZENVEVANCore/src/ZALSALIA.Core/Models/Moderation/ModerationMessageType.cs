@@ -1,0 +1,10 @@
+namespace ZENVEVAN.Core.Models.Moderation;
+
+public enum ModerationMessageType
+{
+    Bug = 0,
+    Suggestion = 1,
+    Feedback = 2,
+    /// <summary>Запрос на удаление или исправление ошибочной записи.</summary>
+    ModerationRequest = 3,
+}

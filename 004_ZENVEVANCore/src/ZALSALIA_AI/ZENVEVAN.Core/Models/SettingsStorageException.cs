@@ -1,0 +1,4 @@
+namespace ZENVEVAN.Core.Models;
+
+public sealed class SettingsStorageException(string message, Exception innerException)
+    : Exception(message, innerException);

@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using ZENVEVAN.Core.DTO;
+
+namespace ZENVEVAN.Core.Interfaces;
+
+/// <summary>Сценарии аккаунта: сброс пароля, смена, email, сессии, удаление.</summary>
+public interface IAccountLifecycleClient
+{
+    Task<bool> ForgotPasswordAsync(string email, CancellationToken cancellationToken = default);
+
+    Task<bool> ChangePasswordAsync(string currentPassword, string newPassword, CancellationToken cancellationToken = default);
+
+    Task<bool> ResendEmailVerificationAsync(CancellationToken cancellationToken = default);
+
+    Task<IReadOnlyList<UserSessionInfo>> GetSessionsAsync(CancellationToken cancellationToken = default);
+
+    Task<bool> RevokeSessionAsync(System.Guid sessionId, CancellationToken cancellationToken = default);
+
+    Task<bool> LogoutEverywhereAsync(CancellationToken cancellationToken = default);
+
+    Task<bool> ServerLogoutAsync(CancellationToken cancellationToken = default);
+
+    Task<UserProfileDto?> GetProfileAsync(CancellationToken cancellationToken = default);
+
+    Task<string> ExportDataJsonAsync(CancellationToken cancellationToken = default);
+
+    Task<bool> RequestAccountDeletionAsync(string password, CancellationToken cancellationToken = default);
+}

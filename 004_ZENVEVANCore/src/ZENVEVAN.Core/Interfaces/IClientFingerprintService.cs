@@ -1,0 +1,7 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+public interface IClientFingerprintService
+{
+    string GetFingerprint();
+    string GetAppVersion();
+}

@@ -1,0 +1,7 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+public interface ICurrentUserAccessor
+{
+    string? TryGetUserId();
+    string GetRequiredUserId();
+}

@@ -1,0 +1,11 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+/// <summary>
+/// Фоновая очистка локального кэша истории (Resilience-013):
+/// удаляет связанные файлы у записей старше настроенного cutoff,
+/// оставляя метаданные записи.
+/// </summary>
+public interface IHistoryLocalCacheCleanup
+{
+    int CleanupExpiredFiles();
+}

@@ -1,0 +1,7 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+public interface ILegalDocumentBrowser
+{
+    void OpenOffer();
+    void OpenPrivacy();
+}

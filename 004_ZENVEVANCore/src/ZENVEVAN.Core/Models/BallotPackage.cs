@@ -1,0 +1,3 @@
+namespace ZENVEVAN.Core.Interfaces;
+
+public record BallotPackage(int Ballots, decimal PriceRub, string Description);

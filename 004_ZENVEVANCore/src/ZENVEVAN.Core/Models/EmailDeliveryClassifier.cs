@@ -1,0 +1,9 @@
+namespace ZENVEVAN.Core.Models;
+
+public enum EmailDeliveryPurpose
+{
+    Unknown,
+    EmailVerification,
+    PasswordReset,
+    SecurityNotification
+}

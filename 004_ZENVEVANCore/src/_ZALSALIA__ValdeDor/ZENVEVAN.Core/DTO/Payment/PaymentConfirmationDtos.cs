@@ -1,0 +1,9 @@
+namespace ZENVEVAN.Core.DTO;
+
+public enum PaymentPurchaseOutcome
+{
+    Succeeded,
+    Pending,
+    Cancelled,
+    Failed
+}
