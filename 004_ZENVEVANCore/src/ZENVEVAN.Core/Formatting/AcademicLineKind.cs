@@ -15,5 +15,25 @@ public enum AcademicLineKind
     FigureCaption,
     FigurePlaceholder,
     AppendixDesignation,
-    AppendixTitle
+    AppendixTitle,
+    TocEntry,
+    FormattingSample,
+    FormattingSampleHeading,
+    HeadingContinuation,
+    TableNote,
+
+    // Имена из других версий классификатора — те же виды строк.
+    Paragraph = Body,
+    Heading = StructuralHeading,
+    MainHeading = StructuralHeading,
+    SpecialHeading = StructuralHeading,
+    SourceHeading = StructuralHeading,
+    StructuralSection = StructuralHeading,
+    ChapterHeading = SectionHeading,
+    Chapter = SectionHeading,
+    OrderedSectionHeading = SectionHeading,
+    Subheading = SubsectionHeading,
+    SubHeading = SubsectionHeading,
+    Section = SubsectionHeading,
+    AppendixHeading = AppendixDesignation
 }

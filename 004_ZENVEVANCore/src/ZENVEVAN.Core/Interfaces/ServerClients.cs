@@ -120,6 +120,12 @@ public interface IAssistantApiClient
         Guid sessionId,
         Stream destination,
         CancellationToken cancellationToken = default);
+
+    /// <summary>DOCX с речью для защиты (Plus).</summary>
+    Task DownloadPresentationSpeechAsync(
+        Guid sessionId,
+        Stream destination,
+        CancellationToken cancellationToken = default);
 }
 
 /// <summary>Биллинг ассистента: провайдер-agnostic операции списания/возврата.</summary>

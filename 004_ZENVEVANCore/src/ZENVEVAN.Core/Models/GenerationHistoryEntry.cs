@@ -37,4 +37,15 @@ public class GenerationHistoryEntry
 
     /// <summary>Любое число; обычно 1…5.</summary>
     public int? Rating { get; set; }
+
+    /// <summary>Предупреждение о результате (например, неполный объём).</summary>
+    public string? WarningMessage { get; set; }
+
+    /// <summary>Оплата генерации подтверждена: только такую запись можно открыть.</summary>
+    public bool BillingSettled { get; set; }
+
+    public bool IncludeTopicOnTitlePage { get; set; } = true;
+
+    /// <summary>Уровень генерации; null у записей предыдущей версии.</summary>
+    public GenerationTier? GenerationTier { get; set; }
 }

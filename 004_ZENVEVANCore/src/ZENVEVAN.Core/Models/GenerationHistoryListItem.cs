@@ -13,6 +13,8 @@ public sealed class GenerationHistoryListItem
 
     public string ExpiresAtLabel { get; init; } = string.Empty;
 
+    public string TierLabel => GenerationTierChoice.Label(Entry.GenerationTier);
+
     public List<string> Tags { get; set; } = new();
 
     public string TagsDisplay =>

@@ -11,4 +11,7 @@ public sealed record GenerationTierChoice(GenerationTier Tier, string Title, str
 
     public static string Label(GenerationTier? tier) =>
         All.FirstOrDefault(x => x.Tier == tier)?.Title ?? "Предыдущая версия";
+
+    /// <summary>Код уровня, как он передаётся серверу.</summary>
+    public string Code => Tier.ToString();
 }

@@ -41,4 +41,10 @@ public class WorkRequest
     public string CustomFacultyName { get; set; } = string.Empty;
 
     public string CustomCity { get; set; } = string.Empty;
+
+    /// <summary>Вид практики (для отчёта по практике вместо темы).</summary>
+    public string PracticeKind { get; set; } = string.Empty;
+
+    /// <summary>База практики.</summary>
+    public string PracticeOrganization { get; set; } = string.Empty;
 }

@@ -109,6 +109,15 @@ public sealed class SubscriptionPlanOptions
 
     public Dictionary<string, int> Limits { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Модель ИИ, на которую маршрутизируются запросы плана.</summary>
+    public string ModelId { get; set; } = string.Empty;
+
+    /// <summary>Предельные расходы на ИИ за период, руб.</summary>
+    public decimal AiCostEnvelopeRub { get; set; }
+
+    /// <summary>Максимум обращений к ИИ на один экзаменационный пакет.</summary>
+    public int ExamMaxAiCalls { get; set; }
+
     public int GetLimit(string featureKey)
     {
         if (!Limits.TryGetValue(featureKey, out var limit))

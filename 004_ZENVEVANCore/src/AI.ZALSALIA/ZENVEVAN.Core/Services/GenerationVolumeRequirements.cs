@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using ZENVEVAN.Core.DTO;
+using ZENVEVAN.Core.Models;
 
 namespace ZENVEVAN.Core.Services;
 
@@ -25,13 +26,13 @@ public static class GenerationVolumeRequirements
             var contradiction = DocumentPageContract.For(request,
                 request.TargetCharacters ?? (request.TargetPages ?? 0) * 1800).Conflict;
             if (contradiction is not null) return contradiction;
-            if (request.Operation != UserOperation.СоздатьУчебнуюРаботу) return "Физические страницы задаются только для учебной работы.";
+            if (request.Operation != GenerationOperation.FullWork) return "Физические страницы задаются только для учебной работы.";
         }
         if (request.TargetPages is < 1 or > 100 ||
             request.TargetCharacters is < 1800 or > 180000)
             return "Укажите от 1 до 100 условных страниц или от 1 800 до 180 000 символов.";
         if (request.TargetCharacters is not null &&
-            (request.TargetPages is not null || request.Operation != UserOperation.СоздатьУчебнуюРаботу))
+            (request.TargetPages is not null || request.Operation != GenerationOperation.FullWork))
             return "Для учебной работы выберите один ориентир объёма: условные страницы или символы.";
         if (request.TargetPages is null && request.TargetCharacters is null) return null;
         foreach (Match match in ExplicitRequirement.Matches(request.RequestText ?? ""))

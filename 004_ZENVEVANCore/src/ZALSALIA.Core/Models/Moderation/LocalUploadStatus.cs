@@ -6,4 +6,5 @@ public enum LocalUploadStatus
     PendingUpload = 0,
     Uploaded = 1,
     Failed = 2,
+    Pending = PendingUpload,
 }

@@ -6,4 +6,5 @@ public enum ModerationMessageStatus
     Resolved = 1,
     Archived = 2,
     Deferred = 3,
+    Unread = New,
 }

@@ -14,6 +14,15 @@ public sealed class AssistantEstimateResponse
     public string TaskType { get; set; } = string.Empty;
     public int EstimatedBallots { get; set; }
     public int MaxBallots { get; set; }
+    public bool IncludedInSubscription { get; set; }
+}
+
+public sealed class AssistantRunRequest
+{
+    public AssistantTaskType TaskType { get; set; }
+    public int? InputCharCount { get; set; }
+    public string InputJson { get; set; } = "{}";
+    public Guid? RelatedSessionId { get; set; }
 }
 
 public sealed class AssistantRunResponse
@@ -67,6 +76,24 @@ public class AssistantSessionDto
     public string? ErrorMessage { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime? CompletedAt { get; set; }
+}
+
+public sealed class AssistantSessionsPageDto
+{
+    public IReadOnlyList<AssistantSessionDto> Items { get; set; } = Array.Empty<AssistantSessionDto>();
+    public int Page { get; set; }
+    public int PageSize { get; set; }
+    public int TotalCount { get; set; }
+}
+
+public sealed class AssistantArtifactDto
+{
+    public Guid Id { get; set; }
+    public string Kind { get; set; } = string.Empty;
+    public string FileName { get; set; } = string.Empty;
+    public string ContentType { get; set; } = string.Empty;
+    public long SizeBytes { get; set; }
+    public DateTime CreatedAt { get; set; }
 }
 
 public sealed class AssistantSessionDetailDto : AssistantSessionDto
@@ -144,6 +171,24 @@ public sealed class ExamTestItem
     public int CorrectIndex { get; set; }
 }
 
+public sealed class ExamTicketItem
+{
+    public string Question { get; set; } = string.Empty;
+    public string Answer { get; set; } = string.Empty;
+}
+
+public sealed class ExamFlashcardItem
+{
+    public string Front { get; set; } = string.Empty;
+    public string Back { get; set; } = string.Empty;
+}
+
+public sealed class ExamOpenQuestionItem
+{
+    public string Question { get; set; } = string.Empty;
+    public string Hint { get; set; } = string.Empty;
+}
+
 public sealed class ExamResult
 {
     public IReadOnlyList<ExamTicketItem> Tickets { get; set; } = Array.Empty<ExamTicketItem>();
@@ -160,6 +205,14 @@ public sealed class InterviewStartRequest
     public string? CustomTrack { get; set; }
     public string? TrackContext { get; set; }
     public int QuestionCount { get; set; } = 10;
+}
+
+public sealed class InterviewMessage
+{
+    /// <summary>"assistant" (вопрос/оценка) или "user" (ответ).</summary>
+    public string Role { get; set; } = "assistant";
+    public string Text { get; set; } = string.Empty;
+    public string? ReferenceAnswer { get; set; }
 }
 
 public sealed class InterviewSessionState
@@ -190,6 +243,25 @@ public sealed class InterviewSessionResponse
     public int EstimatedBallots { get; set; }
 }
 
+public sealed class PracticePackRequest
+{
+    public string StudentFullName { get; set; } = string.Empty;
+    public string StudentGroup { get; set; } = string.Empty;
+    public string Specialty { get; set; } = string.Empty;
+    public string Organization { get; set; } = string.Empty;
+    public string SupervisorName { get; set; } = string.Empty;
+    public string SupervisorTitle { get; set; } = string.Empty;
+    public string Period { get; set; } = string.Empty;
+    public string Theme { get; set; } = string.Empty;
+    public string Notes { get; set; } = string.Empty;
+    public PracticePackArtifacts Artifacts { get; set; } = PracticePackArtifacts.All;
+}
+
+public sealed class PracticeDiaryEntry
+{
+    public string Content { get; set; } = string.Empty;
+}
+
 public sealed class PracticePackResult
 {
     public IReadOnlyList<PracticeDiaryEntry> DiaryEntries { get; set; } = Array.Empty<PracticeDiaryEntry>();
@@ -205,6 +277,11 @@ public sealed class PresentationRequest
     public string FileName { get; set; } = "presentation-source.txt";
     public string Theme { get; set; } = string.Empty;
     public int SlideCount { get; set; } = 10;
+    /// <summary>Работа из истории как источник (вместо текста).</summary>
+    public int? HistoryId { get; set; }
+    /// <summary>Длительность речи защиты в минутах (Plus); 0 — без речи.</summary>
+    public int DefenceMinutes { get; set; }
+    public string? ClientRequestId { get; set; }
 }
 
 public sealed class PresentationSlide
@@ -219,4 +296,5 @@ public sealed class PresentationSlide
 public sealed class PresentationResult
 {
     public IReadOnlyList<PresentationSlide> Slides { get; set; } = Array.Empty<PresentationSlide>();
+    public string? Speech { get; set; }
 }

@@ -6,6 +6,19 @@ public sealed class CreateKnowledgeCollectionRequest
     public string? Description { get; set; }
 }
 
+public sealed class KnowledgeCollectionDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public int DocumentCount { get; set; }
+}
+
+public sealed class AddKnowledgeDocumentRequest
+{
+    public string Title { get; set; } = string.Empty;
+    public string PlainText { get; set; } = string.Empty;
+}
+
 public sealed class KnowledgeDocumentDto
 {
     public Guid Id { get; set; }
@@ -20,6 +33,11 @@ public sealed class KnowledgeSearchResultItem
     public string DocumentTitle { get; set; } = string.Empty;
     public string Snippet { get; set; } = string.Empty;
     public double Score { get; set; }
+    /// <summary>Фрагмент источника (библиотека источников); null — для базы знаний.</summary>
+    public Guid? FragmentId { get; set; }
+    public int? FragmentIndex { get; set; }
+    public int? PageNumber { get; set; }
+    public string? Section { get; set; }
 }
 
 public sealed class KnowledgeQueryRequest

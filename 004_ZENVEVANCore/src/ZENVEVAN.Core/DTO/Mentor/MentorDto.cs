@@ -30,3 +30,23 @@ public sealed class MentorPlanResponse
     public string PlanMarkdown { get; set; } = string.Empty;
     public int ChargedBallots { get; set; }
 }
+
+public sealed class MentorProfileDto
+{
+    public string University { get; set; } = string.Empty;
+    public string Specialty { get; set; } = string.Empty;
+    public string Disciplines { get; set; } = string.Empty;
+}
+
+public sealed class MentorThreadDto
+{
+    public Guid Id { get; set; }
+    public string Title { get; set; } = string.Empty;
+}
+
+public sealed class MentorMessageDto
+{
+    /// <summary>"user" или "assistant".</summary>
+    public string Role { get; set; } = "assistant";
+    public string Content { get; set; } = string.Empty;
+}

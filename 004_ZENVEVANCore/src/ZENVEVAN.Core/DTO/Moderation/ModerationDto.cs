@@ -58,3 +58,58 @@ public class UserFeedbackDto
     public IReadOnlyList<UserModerationMessageDto> Messages { get; set; } = Array.Empty<UserModerationMessageDto>();
     public IReadOnlyList<UserSuggestionStatusDto> Suggestions { get; set; } = Array.Empty<UserSuggestionStatusDto>();
 }
+
+public class SubmitTeacherSuggestionRequest
+{
+    public string FullName { get; set; } = string.Empty;
+    public string Position { get; set; } = string.Empty;
+    public string Faculty { get; set; } = string.Empty;
+    public string University { get; set; } = string.Empty;
+    public string? ClientVersion { get; set; }
+    public string? UserFingerprint { get; set; }
+    public string? Source { get; set; }
+}
+
+public class SubmitWorkTypeSuggestionRequest
+{
+    public string Name { get; set; } = string.Empty;
+    public string Structure { get; set; } = string.Empty;
+    public string? ModerationComment { get; set; }
+    public string? ClientVersion { get; set; }
+    public string? UserFingerprint { get; set; }
+}
+
+public class SimilarTeacherDto
+{
+    public int TeacherId { get; set; }
+    public string FullName { get; set; } = string.Empty;
+    public string Position { get; set; } = string.Empty;
+    public string Faculty { get; set; } = string.Empty;
+    public string University { get; set; } = string.Empty;
+    /// <summary>Сходство ФИО в процентах (сравнивается с ModerationOptions.SimilarityThreshold).</summary>
+    public int Similarity { get; set; }
+}
+
+/// <summary>Обращение пользователя и ответ модератора (GET /api/suggestions/feedback).</summary>
+public class UserModerationMessageDto
+{
+    public long Id { get; set; }
+    public string Type { get; set; } = "Feedback";
+    public string Message { get; set; } = string.Empty;
+    public string Status { get; set; } = "New";
+    public string? ModeratorReply { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime? RepliedAt { get; set; }
+}
+
+/// <summary>Состояние предложения пользователя; Kind — "Teacher" или "WorkType".</summary>
+public class UserSuggestionStatusDto
+{
+    public long Id { get; set; }
+    public string Kind { get; set; } = "Teacher";
+    public string Title { get; set; } = string.Empty;
+    public string Status { get; set; } = "Pending";
+    public string? ReviewerComment { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime? ReviewedAt { get; set; }
+}

@@ -104,3 +104,28 @@ public sealed class SubscriptionAccessCheckDto
     public int? Used { get; set; }
     public int? Limit { get; set; }
 }
+
+public sealed class SubscriptionUsageItemDto
+{
+    public string FeatureKey { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public int Used { get; set; }
+    public int Limit { get; set; }
+}
+
+public sealed class SubscriptionPlanFeatureDto
+{
+    public string DisplayName { get; set; } = string.Empty;
+    public int MonthlyLimit { get; set; }
+}
+
+/// <summary>Доступность и остаток квоты одной функции ассистента (feature key).</summary>
+public sealed class AssistantFeatureQuotaDto
+{
+    public string FeatureKey { get; set; } = string.Empty;
+    public bool Enabled { get; set; } = true;
+    public int Used { get; set; }
+    public int? Limit { get; set; }
+    public int? Remaining { get; set; }
+    public DateTime? RenewDate { get; set; }
+}

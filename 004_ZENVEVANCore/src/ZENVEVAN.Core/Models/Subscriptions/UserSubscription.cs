@@ -15,6 +15,10 @@ public class UserSubscription
     public Guid? LastPaymentId { get; set; }
     public DateTime? NextBillingAt { get; set; }
     /// <summary>
+    /// JSON snapshot of the purchased plan's terms (SubscriptionPeriodPolicy).
+    /// </summary>
+    public string? PeriodPolicyJson { get; set; }
+    /// <summary>
     /// UTC timestamp of the last ballot grant from the plan limit.
     /// </summary>
     public DateTime? LastBallotGrantAt { get; set; }

@@ -50,7 +50,7 @@ public sealed record PreSubmissionFormattingRules(
     private static decimal Number(string value) => decimal.Parse(value.Replace(',', '.'), CultureInfo.InvariantCulture);
 }
 
-public enum AuditSeverity { Correct, Attention, Error }
+public enum AuditSeverity { Correct, Attention, Error, Info = Correct, Warning = Attention }
 
 public sealed record DocumentAuditFinding(AuditSeverity Severity, string Code, string Location, string Message, bool CanFix = false)
 {

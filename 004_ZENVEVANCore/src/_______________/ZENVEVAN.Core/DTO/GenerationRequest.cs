@@ -4,6 +4,39 @@ namespace ZENVEVAN.Core.DTO;
 
 public class GenerationRequest
 {
+    public GenerationRequest() { }
+
+    /// <summary>Запрос на решение задачи (SolveViewModel).</summary>
+    public GenerationRequest(string problem, string discipline, string detailLevel, string tierCode)
+    {
+        Operation = GenerationOperation.Solve;
+        Problem = problem;
+        Discipline = discipline;
+        DetailLevel = detailLevel;
+        GenerationTier = Enum.TryParse<GenerationTier>(tierCode, true, out var tier) ? tier : null;
+    }
+
+    public GenerationOperation Operation { get; set; } = GenerationOperation.FullWork;
+    public GenerationTier? GenerationTier { get; set; }
+    public string Problem { get; set; } = string.Empty;
+    public string DetailLevel { get; set; } = "normal";
+    public string PracticeKind { get; set; } = string.Empty;
+    public string PracticeOrganization { get; set; } = string.Empty;
+
+    // Объём: условные страницы (1800 символов), точное число символов, физические страницы
+    public int? TargetPages { get; set; }
+    public int? TargetCharacters { get; set; }
+    public int? TargetPhysicalPages { get; set; }
+    public bool ContinueWithoutBibliography { get; set; }
+
+    // Перегенерация фрагмента
+    public int? ParentHistoryId { get; set; }
+    public int SelectionStart { get; set; }
+    public int SelectionLength { get; set; }
+    public string SelectedText { get; set; } = string.Empty;
+    public string OriginalText { get; set; } = string.Empty;
+    public string FragmentInstruction { get; set; } = string.Empty;
+
     // Основные параметры документа
     public string Theme { get; set; } = string.Empty;
     public string WorkType { get; set; } = string.Empty;

@@ -12,4 +12,7 @@ public class GenerationResult
     public string ErrorMessage { get; set; } = string.Empty;
     public bool WasTruncated { get; set; }
     public bool WasCostCapped { get; set; }
+    public IReadOnlyList<string> Warnings { get; set; } = Array.Empty<string>();
+    public string? WarningMessage { get; set; }
+    public GenerationReview? Review { get; set; }
 }

@@ -210,6 +210,17 @@ public static partial class GostDocumentFormatting
     private static bool IsFigureCaption(string text) =>
         FigureCaptionRegex().IsMatch(text.Trim());
 
+    /// <summary>
+    /// Нумерованная строка прозы («1. Полное предложение.»), которую нельзя принимать за заголовок раздела.
+    /// </summary>
+    public static bool IsNumberedProseLine(string[] lines, int index)
+    {
+        var text = lines[index].Trim();
+        if (!SectionHeadingRegex().IsMatch(text) && !SubsectionHeadingRegex().IsMatch(text))
+            return false;
+        return text.Length > 120 || text[^1] is '.' or ';' or ':' or ',' or '!' or '?';
+    }
+
     public static bool IsBibliographyHeading(string text)
     {
         var upper = text.Trim().ToUpperInvariant();

@@ -1,0 +1,4 @@
+// Пространство имён, которое импортирует IAutoUpdateService; параметры обновлений лежат в ZENVEVAN.Core.Options.UpdatesOptions.
+namespace ZENVEVAN.Core.Settings
+{
+}
