@@ -20,8 +20,8 @@ public static partial class InputSanitizer
         var normalized = input.Normalize(NormalizationForm.FormKC);
         normalized = ControlCharsPattern.Replace(normalized, string.Empty);
         normalized = normalized.Replace('\0', ' ');
-        normalized = HtmlTagPattern.Replace(normalized, string.Empty);
         normalized = ScriptPattern.Replace(normalized, string.Empty);
+        normalized = HtmlTagPattern.Replace(normalized, string.Empty);
         normalized = RepeatedCharsPattern.Replace(normalized, m => m.Value[..Math.Min(3, m.Value.Length)]);
         normalized = normalized.Trim();
 
