@@ -168,6 +168,19 @@ public static class DependencyInjection
         services.AddSingleton<ISuggestionSubmitClient, SuggestionSubmitClient>();
         services.AddSingleton<ISuggestionSyncService, SuggestionSyncService>();
         services.AddSingleton<SuggestionSyncBackgroundWorker>();
+        services.Configure<ModerationOptions>(configuration.GetSection("Moderation"));
+        services.AddSingleton<IModerationApiClient, ModerationApiClient>();
+
+        // Клиенты, которые конструкторы view model получают напрямую.
+        services.AddSingleton<SourceLibraryClient>();
+        services.AddSingleton<IPreSubmissionClient, PreSubmissionClient>();
+        services.AddSingleton<IGenerationReviewClient, GenerationReviewClient>();
+        services.AddSingleton<ZENVEVAN.Infrastructure.FileParsing.GenerationAttachmentReader>();
+
+        // Цены пакетов баллов.
+        services.Configure<ZENVEVAN.Core.Models.BallotSystemOptions>(configuration.GetSection("BallotSystem"));
+        services.AddSingleton<ZENVEVAN.Core.Security.IBallotPackagePricingService, ZENVEVAN.Core.Security.BallotPackagePricingService>();
+        services.AddSingleton(sp => (ZENVEVAN.Core.Security.BallotPackagePricingService)sp.GetRequiredService<ZENVEVAN.Core.Security.IBallotPackagePricingService>());
 
         return services;
     }

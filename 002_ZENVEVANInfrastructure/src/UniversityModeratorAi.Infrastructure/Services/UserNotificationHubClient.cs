@@ -30,6 +30,7 @@ public sealed class UserNotificationHubClient : IUserNotificationHubClient, IAsy
 
     public event EventHandler? ModerationUpdated;
     public event EventHandler<int>? BallotGranted;
+    public event EventHandler<ZENVEVAN.Core.DTO.Scientific.ScientificProcessingProgress>? ScientificProcessingUpdated;
 
     public async Task StartAsync(CancellationToken cancellationToken = default)
     {
@@ -49,6 +50,10 @@ public sealed class UserNotificationHubClient : IUserNotificationHubClient, IAsy
         _connection.On("moderationUpdated", () => ModerationUpdated?.Invoke(this, EventArgs.Empty));
         _connection.On<BallotGrantedPayload>("ballotGranted", payload =>
             BallotGranted?.Invoke(this, payload?.Amount ?? 0));
+        _connection.On<ZENVEVAN.Core.DTO.Scientific.ScientificProcessingProgress>("scientificProcessingUpdated", progress =>
+        {
+            if (progress is not null) ScientificProcessingUpdated?.Invoke(this, progress);
+        });
 
         await _connection.StartAsync(cancellationToken).ConfigureAwait(false);
         _logger.LogInformation("User notifications hub connected");

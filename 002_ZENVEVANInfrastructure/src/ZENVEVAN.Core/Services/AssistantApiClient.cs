@@ -302,5 +302,17 @@ namespace ZENVEVAN.Infrastructure.Services
             await response.EnsureSuccessOrThrowApiErrorAsync(cancellationToken).ConfigureAwait(false);
             await response.Content.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);
         }
+
+        public async Task DownloadPresentationSpeechAsync(
+            Guid sessionId,
+            Stream destination,
+            CancellationToken cancellationToken = default)
+        {
+            using var response = await _http
+                .GetAsync($"api/assistant/sessions/{sessionId}/artifact/speech", HttpCompletionOption.ResponseHeadersRead, cancellationToken)
+                .ConfigureAwait(false);
+            await response.EnsureSuccessOrThrowApiErrorAsync(cancellationToken).ConfigureAwait(false);
+            await response.Content.CopyToAsync(destination, cancellationToken).ConfigureAwait(false);
+        }
     }
 }

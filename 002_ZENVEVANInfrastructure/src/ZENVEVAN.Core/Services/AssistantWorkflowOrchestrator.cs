@@ -145,6 +145,12 @@ namespace ZENVEVAN.Infrastructure.Services
             return _client.DownloadPresentationPptxAsync(sessionId, destination, cancellationToken);
         }
 
+        public Task DownloadPresentationSpeechAsync(
+            Guid sessionId,
+            Stream destination,
+            CancellationToken cancellationToken = default) =>
+            _client.DownloadPresentationSpeechAsync(sessionId, destination, cancellationToken);
+
         public Task<AssistantSessionsPageDto> GetSessionsAsync(
             AssistantTaskType? taskType,
             int page,

@@ -96,14 +96,15 @@ internal static class AcademicDocumentStyles
                 new Indentation { FirstLine = "0" }),
             CreateRun(text, bold: isHeader));
 
-    public static Paragraph CreateCaptionParagraph(string text, bool centered) =>
+    // tableNote: примечание под таблицей — слева, с отступом после, отделяющим его от текста.
+    public static Paragraph CreateCaptionParagraph(string text, bool centered = false, bool tableNote = false) =>
         new(
             new ParagraphProperties(
                 new SpacingBetweenLines
                 {
                     Line = LineSpacing,
                     LineRule = LineSpacingRuleValues.Auto,
-                    After = "120"
+                    After = tableNote ? "240" : "120"
                 },
                 new Justification
                 {

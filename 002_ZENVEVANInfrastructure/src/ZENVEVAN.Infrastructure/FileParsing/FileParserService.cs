@@ -124,6 +124,51 @@ namespace ZENVEVAN.Infrastructure.FileParsing
             return text[..MaxCharactersPerFile] + "\n[Текст был обрезан из-за ограничения длины.]";
         }
 
+        /// <summary>
+        /// Проверяет, что поток — целый DOCX (ZIP с word/document.xml, без макросов и «zip-бомб»),
+        /// и возвращает позицию потока в начало, чтобы вызывающий мог открыть документ.
+        /// </summary>
+        public static void ValidateDocxStream(System.IO.Stream stream, CancellationToken cancellationToken = default)
+        {
+            ArgumentNullException.ThrowIfNull(stream);
+            if (!stream.CanRead || !stream.CanSeek)
+                throw new System.IO.InvalidDataException("docx_stream_not_seekable");
+            const int maxEntries = 10_000;
+            const long maxUncompressed = 512L * 1024 * 1024;
+            var start = stream.Position;
+            try
+            {
+                using var zip = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Read, leaveOpen: true);
+                if (zip.Entries.Count > maxEntries)
+                    throw new System.IO.InvalidDataException("docx_too_many_parts");
+                long total = 0;
+                var hasDocument = false;
+                var hasContentTypes = false;
+                foreach (var entry in zip.Entries)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    total += entry.Length;
+                    if (total > maxUncompressed || (entry.CompressedLength > 0 && entry.Length / entry.CompressedLength > 200 && entry.Length > 1024 * 1024))
+                        throw new System.IO.InvalidDataException("docx_too_large");
+                    hasDocument |= entry.FullName.Equals("word/document.xml", StringComparison.OrdinalIgnoreCase);
+                    hasContentTypes |= entry.FullName.Equals("[Content_Types].xml", StringComparison.OrdinalIgnoreCase);
+                    if (entry.FullName.EndsWith("vbaProject.bin", StringComparison.OrdinalIgnoreCase))
+                        throw new System.IO.InvalidDataException("macro_document_not_supported");
+                }
+                if (!hasDocument || !hasContentTypes)
+                    throw new System.IO.InvalidDataException("missing_document");
+            }
+            catch (System.IO.InvalidDataException) { throw; }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                throw new System.IO.InvalidDataException("docx_invalid", ex);
+            }
+            finally
+            {
+                stream.Position = start;
+            }
+        }
+
         public Task<string> ExtractTextAsync(string filePath, CancellationToken cancellationToken = default)
             => ParseFileAsync(filePath, cancellationToken);
     }

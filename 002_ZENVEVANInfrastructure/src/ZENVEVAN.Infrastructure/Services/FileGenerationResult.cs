@@ -9,5 +9,10 @@ public enum FileGenerationOutcome
     Succeeded,
     Warning,
     Failed,
-    Interrupted
+    Interrupted,
+    // Имена, под которыми читают статус вызывающие (FileGenerationStatus, GenerationStatusDialog)
+    InProgress = Running,
+    Completed = Succeeded,
+    Cancelled = Interrupted,
+    StoppedByUser = Interrupted
 }

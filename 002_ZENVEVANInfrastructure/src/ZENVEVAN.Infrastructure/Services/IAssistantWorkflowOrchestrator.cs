@@ -39,6 +39,7 @@ public interface IAssistantWorkflowOrchestrator
 
     // Presentation PPTX download
     Task DownloadPresentationPptxAsync(Guid sessionId, Stream destination, CancellationToken cancellationToken = default);
+    Task DownloadPresentationSpeechAsync(Guid sessionId, Stream destination, CancellationToken cancellationToken = default);
 
     // Sessions
     Task<AssistantSessionsPageDto> GetSessionsAsync(AssistantTaskType? taskType, int page, int pageSize, CancellationToken cancellationToken = default);

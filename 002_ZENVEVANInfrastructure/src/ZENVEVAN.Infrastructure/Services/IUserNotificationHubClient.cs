@@ -7,4 +7,5 @@ public interface IUserNotificationHubClient
 
     event EventHandler? ModerationUpdated;
     event EventHandler<int>? BallotGranted;
+    event EventHandler<ZENVEVAN.Core.DTO.Scientific.ScientificProcessingProgress>? ScientificProcessingUpdated;
 }

@@ -119,6 +119,7 @@ public class SettingsPersistence : ISettingsPersistence
             Set("Language", settings.Language);
             Set("UiTheme", settings.UiTheme);
             Set("AutoSaveInterval", settings.AutoSaveInterval);
+            if (settings.LegalConsent is null) Remove("LegalConsent"); else Set("LegalConsent", settings.LegalConsent);
             
             await SaveAsync();
             _logger.LogInformation("Настройки приложения сохранены");
@@ -145,7 +146,8 @@ public class SettingsPersistence : ISettingsPersistence
                 ShowNotifications = Get<bool>("ShowNotifications", defaultValue: true),
                 Language = Get<string>("Language", defaultValue: null) ?? "ru-RU",
                 UiTheme = Get<string>("UiTheme", defaultValue: null) ?? Get<string>("Theme", defaultValue: null) ?? "Light",
-                AutoSaveInterval = Get<int>("AutoSaveInterval", defaultValue: 5)
+                AutoSaveInterval = Get<int>("AutoSaveInterval", defaultValue: 5),
+                LegalConsent = Get<Core.Models.LegalConsentState>("LegalConsent")
             };
             
             return settings;

@@ -14,7 +14,7 @@ public sealed class TitlePageTemplateResolver : ITitlePageTemplateResolver
         {
             return new TitlePageTemplateDefinition
             {
-                Kind = TitlePageKind.Custom,
+                Kind = TitlePageKind.CustomBase,
                 ResourceFileName = CustomBaseTemplateFileName
             };
         }

@@ -15,5 +15,8 @@ public interface IWorkflowOrchestrator
     Task<int> EstimateCostAsync(GenerationRequest request,
         CancellationToken cancellationToken = default);
     void CancelGeneration();
+    /// <summary>Решение задачи с оплатой по тарифу (баллы/подписка проверяет сервер).</summary>
+    Task<SolveGenerationResult> SolveWithBilingAsync(GenerationRequest request,
+        CancellationToken cancellationToken = default);
     #endregion
 }

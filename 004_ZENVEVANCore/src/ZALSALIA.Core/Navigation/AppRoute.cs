@@ -21,4 +21,18 @@ public enum AppRoute
     Account,
     Support,
     Dictionaries,
+    // Экраны, которые PageRegistry (003) знает под собственными маршрутами
+    Solve,
+    PreSubmission,
+    Plus,
+    Sources,
+    Settings,
+    // Другие имена уже существующих маршрутов (PageRegistry, HomePage)
+    Exam = Exams,
+    SolveAssistant = Practice,
+    Chat = Mentor,
+    Moderation = Dictionaries,
+    NewWork = Generation,
+    BalanceRequest = Ballot,
+    Subscription = Ballot,
 }

@@ -27,4 +27,10 @@ public interface IAccountLifecycleClient
     Task<string> ExportDataJsonAsync(CancellationToken cancellationToken = default);
 
     Task<bool> RequestAccountDeletionAsync(string password, CancellationToken cancellationToken = default);
+
+    /// <summary>Подтверждение email кодом без входа. Error — код сервера (CODE_EXPIRED, CODE_ATTEMPTS_EXHAUSTED, CODE_ALREADY_USED, CODE_INVALID).</summary>
+    Task<(bool Success, string? Error, AuthResponse? Session)> VerifyEmailCodeAsync(string email, string code, CancellationToken cancellationToken = default);
+
+    /// <summary>Повторная отправка кода без входа. Error — RESEND_COOLDOWN / RESEND_HOURLY_LIMIT.</summary>
+    Task<(bool Success, string? Error, bool EmailSent, int? CooldownSeconds)> ResendVerificationAnonymousAsync(string email, CancellationToken cancellationToken = default);
 }

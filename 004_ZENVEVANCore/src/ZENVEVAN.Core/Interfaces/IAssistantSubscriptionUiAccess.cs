@@ -8,7 +8,10 @@ public enum AssistantSubscriptionUiMode
     IncludedInPlan,
     NoSubscription,
     LimitExhausted,
-    LegacyBallotBilling
+    LegacyBallotBilling,
+    // Имена, под которыми режим читают вызывающие (001)
+    SubscriptionIncluded = IncludedInPlan,
+    LegacyBilling = LegacyBallotBilling
 }
 
 /// <summary>Доступ UI ассистента в режиме подписки (ADR-0027).</summary>

@@ -21,7 +21,7 @@ public interface IAuthenticationService
     /// <summary>
     /// Регистрация с email и паролем.
     /// </summary>
-    Task<bool> RegisterAsync(string email, string password, string? fullName = null, CancellationToken cancellationToken = default);
+    Task<RegistrationResult> RegisterAsync(string email, string password, string? fullName = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Вход через Яндекс: открытие браузера, сервер получает access_token и возвращает токены.

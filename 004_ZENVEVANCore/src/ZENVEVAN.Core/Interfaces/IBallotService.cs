@@ -26,4 +26,10 @@ public interface IBallotService
 
     /// <summary>История транзакций, новые первыми. Только последние <paramref name="limit"/>.</summary>
     Task<IReadOnlyList<BallotTransaction>> GetHistoryAsync(string userId, int limit, CancellationToken cancellationToken = default);
+
+    /// <summary>Пакеты билетов для покупки (единственный источник цен). null — каталог недоступен.</summary>
+    Task<IEnumerable<BallotPurchasePackage>?> GetPurchasePackagesAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>Примеры расхода билетов (только для показа).</summary>
+    Task<DTO.BalanceUsageSummary> GetUsageExamplesAsync(CancellationToken cancellationToken = default);
 }

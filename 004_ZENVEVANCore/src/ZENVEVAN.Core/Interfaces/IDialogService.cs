@@ -6,7 +6,7 @@ namespace ZENVEVAN.Core.Interfaces
     {
         string[] OpenFileDialog(string filter, bool multiselect);
         string SaveFileDialog(string filter, string defaultFileName);
-        Task<string[]> OpenFileDialogAsync(string filter, bool multiselect, CancellationToken cancellationToken = default);
+        Task<string[]> OpenFileDialogAsync(string filter, bool multiSelect = false, CancellationToken cancellationToken = default);
         Task<string> SaveFileDialogAsync(string filter, string defaultFileName, CancellationToken cancellationToken = default);
     }
 }

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Core.Models;
 using ZENVEVAN.Core.Security;

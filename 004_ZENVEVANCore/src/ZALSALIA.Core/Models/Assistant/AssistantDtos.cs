@@ -20,4 +20,10 @@ public enum AssistantTaskType
     Presentation = 7,
     KnowledgeBase = 8,
     Mentor = 9,
+    // Имена, под которыми тип задачи читают вызывающие (001)
+    None = 0,
+    Practice = PracticePack,
+    PlanAnalysis = DocumentAnalysis,
+    ResumeWriting = Resume,
+    InterviewPrep = Interview,
 }

@@ -7,4 +7,9 @@ public enum ModerationMessageType
     Feedback = 2,
     /// <summary>Запрос на удаление или исправление ошибочной записи.</summary>
     ModerationRequest = 3,
+    // Имена, под которыми тип читает SupportPage (003)
+    Complaint = Bug,
+    SystemFeedback = Suggestion,
+    Conversation = Feedback,
+    Question = ModerationRequest,
 }

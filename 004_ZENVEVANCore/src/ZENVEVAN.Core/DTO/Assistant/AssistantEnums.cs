@@ -23,7 +23,8 @@ public enum PracticePackArtifacts
     Diary = 1 << 1,
     Characteristic = 1 << 2,
     IndividualAssignment = 1 << 3,
-    All = Report | Diary | Characteristic | IndividualAssignment
+    All = Report | Diary | Characteristic | IndividualAssignment,
+    Assignment = IndividualAssignment
 }
 
 /// <summary>Шаблон резюме (задел под будущий выбор).</summary>
@@ -38,7 +39,11 @@ public enum InterviewLevel
 {
     Junior,
     Middle,
-    Senior
+    Senior,
+    // Имена, под которыми уровень читают экран и VM
+    Basic = Junior,
+    Standard = Middle,
+    Advanced = Senior
 }
 
 /// <summary>Режим собеседования.</summary>
@@ -46,7 +51,8 @@ public enum InterviewMode
 {
     Qa,
     Test,
-    Simulation
+    Simulation,
+    QuestionAndAnswer = Qa
 }
 
 /// <summary>Трек собеседования (специализация, ADR-0030).</summary>
@@ -71,5 +77,12 @@ public enum InterviewTrack
     Marketing,
 
     /// <summary>Кастомная вакансия / свободный текст роли.</summary>
-    Custom
+    Custom,
+
+    // Имена, под которыми трек читают экран и VM
+    SoftwareDevelopment = Programming,
+    SpecificIndustry = Management,
+    GeneralKnowledge = General,
+    FinanceEconomy = Economics,
+    LegalLaw = Law
 }

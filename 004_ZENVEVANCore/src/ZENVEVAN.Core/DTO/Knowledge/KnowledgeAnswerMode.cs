@@ -4,5 +4,6 @@ namespace ZENVEVAN.Core.DTO.Knowledge;
 public enum KnowledgeAnswerMode
 {
     Brief,
-    Detailed
+    Detailed,
+    Concise = Brief
 }

@@ -12,6 +12,7 @@ public class LocalWorkTypeEntry
 
     public string Name { get; set; } = string.Empty;
     public string Structure { get; set; } = string.Empty;
+    public string? ModerationComment { get; set; }
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
     public LocalUploadStatus UploadStatus { get; set; } = LocalUploadStatus.Pending;
 

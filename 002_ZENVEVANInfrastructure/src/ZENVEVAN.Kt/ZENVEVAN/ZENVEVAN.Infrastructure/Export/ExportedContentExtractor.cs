@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Infrastructure.FileParsing;
-using ZENVEVAN.Infrastructure.Text;
 
 namespace ZENVEVAN.Infrastructure.Export;
 

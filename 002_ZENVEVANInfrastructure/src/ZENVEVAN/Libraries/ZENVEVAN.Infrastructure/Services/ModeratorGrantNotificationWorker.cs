@@ -113,7 +113,7 @@ public sealed class ModeratorGrantNotificationWorker : IDisposable
         }
         await _settingsPersistence.LoadAsync(cancellationToken).ConfigureAwait(false);
 
-        var transactions = await _ballotService.GetHistoryAsync(userId, pageSize: 25, cancellationToken).ConfigureAwait(false);
+        var transactions = await _ballotService.GetHistoryAsync(userId, limit: 25, cancellationToken).ConfigureAwait(false);
         var grants = transactions
             .Where(IsModeratorGrant)
             .OrderBy(t => t.Id)
