@@ -138,7 +138,7 @@ namespace ZENVEVAN.Infrastructure.FileParsing
             var start = stream.Position;
             try
             {
-                using var zip = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Read, leaveOpen: true);
+                using var zip = OpenZip(stream);
                 if (zip.Entries.Count > maxEntries)
                     throw new System.IO.InvalidDataException("docx_too_many_parts");
                 long total = 0;
@@ -167,6 +167,12 @@ namespace ZENVEVAN.Infrastructure.FileParsing
             {
                 stream.Position = start;
             }
+        }
+
+        private static System.IO.Compression.ZipArchive OpenZip(System.IO.Stream stream)
+        {
+            try { return new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Read, leaveOpen: true); }
+            catch (System.IO.InvalidDataException ex) { throw new System.IO.InvalidDataException("docx_invalid", ex); }
         }
 
         public Task<string> ExtractTextAsync(string filePath, CancellationToken cancellationToken = default)
