@@ -244,7 +244,7 @@ namespace ZenveVan.Desktop.ViewModels
                 {
                     var subscriptionUiService = _serviceProvider.GetRequiredService<ISubscriptionUiService>();
                     var subscriptionOutcome = await subscriptionUiService.PurchasePlanAsync(selectedPlan, CancellationToken.None);
-                    if (subscriptionOutcome is ZENVEVAN.Core.DTO.PaymentPurchaseOutcome.Succeeded or ZENVEVAN.Core.DTO.PaymentPurchaseOutcome.StatusUnavailable)
+                    if (subscriptionOutcome)
                     {
                         await RefreshBalanceAsync();
                     }
@@ -262,7 +262,7 @@ namespace ZenveVan.Desktop.ViewModels
                     $"{title}: {selectedPackage.Ballots} баллов за {selectedPackage.PriceRub:0} ₽");
 
                 var purchaseOutcome = await _ballotUiService.PurchasePackageAsync(package, CancellationToken.None);
-                if (purchaseOutcome is ZENVEVAN.Core.DTO.PaymentPurchaseOutcome.Succeeded or ZENVEVAN.Core.DTO.PaymentPurchaseOutcome.StatusUnavailable)
+                if (purchaseOutcome)
                 {
                     await RefreshBalanceAsync();
                 }
@@ -330,10 +330,10 @@ namespace ZenveVan.Desktop.ViewModels
         public ICommand SkipCommand { get; }
         public CampaignChoiceViewModel()
         {
-            ChooseGenerationCommand = new RelayCommand<object?>(_ => Complete(AppRoute.Works, "generation"));
-            ChooseDefenseCommand = new RelayCommand<object?>(_ => Complete(AppRoute.Feature, "defense"));
-            ChooseGostCommand = new RelayCommand<object?>(_ => Complete(AppRoute.Works, "gost"));
-            SkipCommand = new RelayCommand<object?>(_ => Complete(AppRoute.None, "skip"));
+            ChooseGenerationCommand = new RelayCommand<object?>(_ => Complete(AppRoute.Generation, "generation"));
+            ChooseDefenseCommand = new RelayCommand<object?>(_ => Complete(AppRoute.Defense, "defense"));
+            ChooseGostCommand = new RelayCommand<object?>(_ => Complete(AppRoute.Generation, "gost"));
+            SkipCommand = new RelayCommand<object?>(_ => Complete(AppRoute.Home, "skip"));
         }
 
         private void Complete(AppRoute route, string choiceKey) => ChoiceCompleted?.Invoke(route, choiceKey);

@@ -121,15 +121,15 @@ public sealed class HomeViewModel : ViewModelBase
                         Kind = "assistant",
                         NavigateRoute = s.TaskType switch
                         {
-                            AssistantTaskType.DocumentAnalysis => AppRoute.DefenseCoach,
-                            AssistantTaskType.DefenseQa => AppRoute.OralDefensePrep,
-                            AssistantTaskType.PaperGeneration => AppRoute.History,
-                            AssistantTaskType.CvCoverLetter => AppRoute.Resume,
-                            AssistantTaskType.InterviewTraining => AppRoute.Interview,
-                            AssistantTaskType.ExamPreparation => AppRoute.Exam,
-                            AssistantTaskType.PowerPointGeneration => AppRoute.Presentation,
-                            AssistantTaskType.Antiplagiarism => AppRoute.Antiplagiarism,
-                            AssistantTaskType.Formatting => AppRoute.Formatting,
+                            AssistantTaskType.DocumentAnalysis => AppRoute.Analysis,
+                            AssistantTaskType.DefensePrep => AppRoute.Defense,
+                            AssistantTaskType.PracticePack => AppRoute.SolveAssistant,
+                            AssistantTaskType.Resume => AppRoute.Resume,
+                            AssistantTaskType.Interview => AppRoute.Interview,
+                            AssistantTaskType.Exam => AppRoute.Exam,
+                            AssistantTaskType.Presentation => AppRoute.Presentation,
+                            AssistantTaskType.KnowledgeBase => AppRoute.Knowledge,
+                            AssistantTaskType.Mentor => AppRoute.Chat,
                             _ => AppRoute.History
                         }
                     });
@@ -156,12 +156,12 @@ public sealed class HomeViewModel : ViewModelBase
     private void BuildQuickActions()
     {
         QuickActions.Clear();
-        AddAction(AppRoute.PaperAssistant, "Генерация работы", "Создайте реферат, курсовую или отчёт.", "Icon.Sparkles", true);
-        AddAction(AppRoute.DefenseCoach, "Анализ документа", "Разбор сильных и слабых сторон работы.", "Icon.FileSearch", IsFeature(f => f.DocumentAnalysis));
-        AddAction(AppRoute.OralDefensePrep, "Подготовка к защите", "Вопросы, ответы и защитная речь.", "Icon.Shield", IsFeature(f => f.DefensePrep));
+        AddAction(AppRoute.Generation, "Генерация работы", "Создайте реферат, курсовую или отчёт.", "Icon.Sparkles", true);
+        AddAction(AppRoute.Analysis, "Анализ документа", "Разбор сильных и слабых сторон работы.", "Icon.FileSearch", IsFeature(f => f.DocumentAnalysis));
+        AddAction(AppRoute.Defense, "Подготовка к защите", "Вопросы, ответы и защитная речь.", "Icon.Shield", IsFeature(f => f.DefensePrep));
         AddAction(AppRoute.Solve, "Solve", "Ответ, решение и объяснение учебной задачи.", "Icon.Sparkles", true);
-        AddAction(AppRoute.PreSubmitCheck, "Проверка перед сдачей", "Проверить DOCX и безопасно исправить оформление.", "Icon.FileSearch", true);
-        AddAction(AppRoute.PlusPresentation, "PLUS", "Презентация и речь на 5, 7 или 10 минут.", "Icon.Presentation", true);
+        AddAction(AppRoute.PreSubmission, "Проверка перед сдачей", "Проверить DOCX и безопасно исправить оформление.", "Icon.FileSearch", true);
+        AddAction(AppRoute.Plus, "PLUS", "Презентация и речь на 5, 7 или 10 минут.", "Icon.Presentation", true);
         AddAction(AppRoute.Exam, "Экзамены", "Билеты и тесты для подготовки.", "Icon.ClipboardList", IsFeature(f => f.Exam));
         AddAction(AppRoute.Presentation, "Презентации", "Слайды для защиты и экспорт в PowerPoint.", "Icon.Presentation", IsFeature(f => f.Presentation));
         AddAction(AppRoute.Resume, "Резюме", "Конструктор резюме и письма.", "Icon.FileUser", IsFeature(f => f.Resume));

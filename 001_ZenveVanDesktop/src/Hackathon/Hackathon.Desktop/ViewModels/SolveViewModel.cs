@@ -160,6 +160,14 @@ public sealed partial class SolveViewModel : ViewModelBase, IDisposable
         }
     }
 
+    /// <summary>Убирает прежний ответ и его DOCX, чтобы неуспешный запуск не показывал старый результат.</summary>
+    public void ClearOutput()
+    {
+        Answer = Solution = Explanation = string.Empty;
+        _docx = null;
+        RefreshCommands();
+    }
+
     private void RefreshCommands()
     {
         (SolveCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();

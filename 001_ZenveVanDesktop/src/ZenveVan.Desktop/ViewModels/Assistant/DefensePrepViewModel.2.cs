@@ -5,6 +5,9 @@ public enum DefensePrepSourceMode
     File,
     FromAnalysis,
     FromHistory,
+    // Имена, под которыми режим показывает DefensePage (003 Tools.cs)
+    GenerationAnalysis = FromAnalysis,
+    History = FromHistory,
 }
 
 public enum DefensePrepResultTab
@@ -14,4 +17,7 @@ public enum DefensePrepResultTab
     Speech1Min,
     Speech3Min,
     DefenseSpeech,
+    DefenseSpeech1Min = Speech1Min,
+    DefenseSpeech3Min = Speech3Min,
+    DefenseSpeeches = DefenseSpeech,
 }

@@ -233,7 +233,7 @@ public class DictionariesManagementViewModel : ViewModelBase
                 Position = ValidationService.ValidateTeacherField(TeacherPosition, "Должность").SanitizedValue,
                 Faculty = ValidationService.ValidateTeacherField(TeacherFaculty, "Факультет").SanitizedValue,
                 University = TeacherUniversity,
-                UploadStatus = LocalUploadStatus.None
+                UploadStatus = LocalUploadStatus.PendingUpload
             });
             await RefreshAsync();
             _notificationService.ShowSuccess("Локальная запись обновлена.");
@@ -312,7 +312,7 @@ public class DictionariesManagementViewModel : ViewModelBase
                 LocalId = SelectedWorkType.Id,
                 Name = nameResult.SanitizedValue,
                 Structure = ValidationService.ValidateWorkTypeStructure(WorkTypeStructure).SanitizedValue,
-                UploadStatus = LocalUploadStatus.None
+                UploadStatus = LocalUploadStatus.PendingUpload
             });
             await RefreshAsync();
             _notificationService.ShowSuccess("Локальная запись обновлена.");

@@ -63,4 +63,12 @@ public class GenerationRequest
     
     // Файлы-источники
     public List<string> SourceFiles { get; set; } = new();
+
+    // Материалы окна генерации (GenerationViewModel): текст вложений, методички, профиль образца, источники библиотеки
+    public string MaterialText { get; set; } = string.Empty;
+    public string RequirementsText { get; set; } = string.Empty;
+    public string SampleProfile { get; set; } = string.Empty;
+    public List<Guid> SourceDocumentIds { get; set; } = new();
+    public Guid? ScientificWorkspaceId { get; set; }
+    public bool IncludeTopicOnTitlePage { get; set; } = true;
 }

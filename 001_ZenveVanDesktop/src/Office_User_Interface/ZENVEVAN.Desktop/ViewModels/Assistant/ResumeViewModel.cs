@@ -1,13 +1,11 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using ZenveVan.Desktop.Assistant;
 using ZenveVan.Desktop.Helpers;
 using ZENVEVAN.Core;
 using ZENVEVAN.Core.DTO.Assistant;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Core.Models.Assistant;
 using ZENVEVAN.Core.Services;
-using ZENVEVAN.Core.Services.Assistant;
 using ZENVEVAN.Infrastructure.Export;
 using ZENVEVAN.Infrastructure.Services;
 

@@ -201,7 +201,7 @@ public sealed class SubscriptionViewModel : ViewModelBase
 
     private async Task UpgradeAsync()
     {
-        await _subscriptionUi.ShowPurchaseDialogAsync(feature: null)
+        await _subscriptionUi.ShowPurchaseDialogAsync(preferredPlanId: null)
             .ConfigureAwait(true);
         ApplyState();
     }

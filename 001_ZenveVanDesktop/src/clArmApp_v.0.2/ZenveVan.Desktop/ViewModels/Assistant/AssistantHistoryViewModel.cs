@@ -124,15 +124,15 @@ public sealed class AssistantHistoryViewModel : ViewModelBase
 
         var route = SelectedSession.TaskType switch
         {
-            AssistantTaskType.DocumentAnalysis => AppRoute.DocAnalyzer,
-            AssistantTaskType.DefenseRun => AppRoute.DefenseSimulator,
-            AssistantTaskType.InternshipReport => AppRoute.InternshipHelper,
-            AssistantTaskType.ExamPreparation => AppRoute.ExamPlanner,
-            AssistantTaskType.Resume => AppRoute.ResumeOptimizer,
-            AssistantTaskType.Interview => AppRoute.MockInterview,
-            AssistantTaskType.Presentation => AppRoute.PresentationBuilder,
-            AssistantTaskType.KnowledgeBase => AppRoute.KnowledgeBase,
-            AssistantTaskType.AiMentorSpreadsheet => AppRoute.AiMentorSpreadsheet,
+            AssistantTaskType.DocumentAnalysis => AppRoute.Analysis,
+            AssistantTaskType.DefensePrep => AppRoute.Defense,
+            AssistantTaskType.PracticePack => AppRoute.SolveAssistant,
+            AssistantTaskType.Exam => AppRoute.Exam,
+            AssistantTaskType.Resume => AppRoute.Resume,
+            AssistantTaskType.Interview => AppRoute.Interview,
+            AssistantTaskType.Presentation => AppRoute.Presentation,
+            AssistantTaskType.KnowledgeBase => AppRoute.Knowledge,
+            AssistantTaskType.Mentor => AppRoute.Chat,
             _ => (AppRoute?)null
         };
 
@@ -169,14 +169,14 @@ public sealed class AssistantHistoryViewModel : ViewModelBase
         return taskType switch
         {
             AssistantTaskType.DocumentAnalysis => "Анализ документа",
-            AssistantTaskType.DefenseRun => "Подготовка к защите",
-            AssistantTaskType.InternshipReport => "Практика",
+            AssistantTaskType.DefensePrep => "Подготовка к защите",
+            AssistantTaskType.PracticePack => "Практика",
             AssistantTaskType.Resume => "Резюме",
             AssistantTaskType.Interview => "Собеседование",
-            AssistantTaskType.ExamPreparation => "Экзамены",
+            AssistantTaskType.Exam => "Экзамены",
             AssistantTaskType.Presentation => "Презентация",
             AssistantTaskType.KnowledgeBase => "База знаний",
-            AssistantTaskType.AiMentorSpreadsheet => "AI-наставник",
+            AssistantTaskType.Mentor => "AI-наставник",
             _ => taskType.ToString()
         };
     }
