@@ -15,20 +15,24 @@ namespace ZenveVan.Tests.Desktop;
 /// Контейнер view models, собранный как CompositionRoot (003): AddInfrastructure, опции, службы 001 и все *ViewModel;
 /// интерфейсы, которые реализует WinUI (диалоги, сообщения, оплата), заменены записывающими двойниками.
 /// </summary>
-internal sealed class DesktopHost : IDisposable
+public sealed class DesktopHost : IDisposable
 {
     public Fakes Fake { get; } = new();
     public ServiceProvider Services { get; }
 
-    public DesktopHost(Func<HttpRequestMessage, Task<HttpResponseMessage>> server)
+    public DesktopHost(Func<HttpRequestMessage, Task<HttpResponseMessage>> server) : this("http://127.0.0.1:9", server) { }
+
+    /// <summary>Контейнер, направленный на сервер по адресу <paramref name="baseUrl"/> (заместитель сервера на loopback).</summary>
+    public DesktopHost(string baseUrl, Func<HttpRequestMessage, Task<HttpResponseMessage>>? server = null)
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
-            ["ApiServer:BaseUrl"] = "http://127.0.0.1:9",
+            ["ApiServer:BaseUrl"] = baseUrl,
         }).Build();
         var services = new ServiceCollection();
         services.AddInfrastructure(configuration);
-        services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => new FakeServer(server)));
+        if (server is not null)
+            services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(() => new FakeServer(server)));
         services.AddSingleton(new BallotSystemOptions());
         services.AddSingleton(new TokenPricingOptions());
         services.AddSingleton(new FileLimits());
@@ -64,7 +68,7 @@ internal sealed class DesktopHost : IDisposable
 }
 
 /// <summary>Двойники интерфейсов WinUI: записывают вызовы, отвечают заданным значением или значением по умолчанию.</summary>
-internal sealed class Fakes
+public sealed class Fakes
 {
     public List<string> Calls { get; } = [];
     public Dictionary<string, Func<object?[], object?>> Answers { get; } = [];
