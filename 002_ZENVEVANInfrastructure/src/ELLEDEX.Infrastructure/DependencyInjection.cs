@@ -59,6 +59,7 @@ public static class DependencyInjection
 
         services.AddSingleton<IGenerationCoordinator, ApiGenerationService>();
         services.AddSingleton<IBallotService, ApiBallotService>();
+        services.AddSingleton<IPaymentService, ApiPaymentService>();
         services.AddSingleton<ISubscriptionClient, ApiSubscriptionService>();
         services.AddSingleton<ITeacherRepository, ApiTeacherService>();
         services.AddSingleton<IWorkTypeRepository, ApiWorkTypeService>();

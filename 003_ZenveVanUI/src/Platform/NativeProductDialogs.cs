@@ -56,7 +56,7 @@ public sealed class NativeProductDialogs : IDesktopDialogs
                 var body = FluentControls.Stack();
                 body.HorizontalAlignment = HorizontalAlignment.Stretch;
                 body.Background = new SolidColorBrush(Colors.Transparent);
-                var currentBalance = BalanceDisplay.Create("Balance", null, false);
+                var currentBalance = BalanceDisplay.Create("BallotsBalance", null, false);
                 currentBalance.DataContext = new { BallotsBalance = balance };
                 body.Children.Add(currentBalance);
                 body.Children.Add(ZalsaliaDesign.Text("Выберите пакет. Оплата откроется в защищённом окне платёжного сервиса.", 15, true));

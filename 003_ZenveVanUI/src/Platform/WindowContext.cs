@@ -18,7 +18,10 @@ public sealed class WindowContext
     {
         SessionGeneration++;
         CloseDialogs();
+        SessionEnded?.Invoke();
     }
+
+    public event Action? SessionEnded;
 
     public FrameworkElement? Root => Window?.Content as FrameworkElement;
 

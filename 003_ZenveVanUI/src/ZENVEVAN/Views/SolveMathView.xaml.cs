@@ -1,5 +1,5 @@
 using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Math;
+using OfficeMath = DocumentFormat.OpenXml.Math.OfficeMath;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Wordprocessing;

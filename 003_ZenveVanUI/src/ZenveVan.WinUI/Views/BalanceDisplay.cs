@@ -9,12 +9,13 @@ namespace ZenveVan.WinUI.Views;
 /// <summary>Виджет баланса: обычный размер — 32 px, компактный — 22 px.</summary>
 public static class BalanceDisplay
 {
-    public static FrameworkElement Create(string path, Action? topUp = null, bool compact = false)
+    public static FrameworkElement Create(string path, Action? topUp = null, bool compact = false, bool showUnit = true)
     {
         var amount = FluentControls.Read(path, compact ? 22 : 32);
         amount.FontWeight = FontWeights.SemiBold;
         var part = ZalsaliaDesign.Text("баллов", compact ? 13 : 14, secondary: true);
         part.VerticalAlignment = VerticalAlignment.Center;
+        if (!showUnit) part.Visibility = Visibility.Collapsed;
         var money = ZalsaliaDesign.Row(amount, part);
         var caption = FluentControls.Stack(ZalsaliaDesign.Text("Ваш баланс", 14, secondary: true), money);
         caption.Spacing = 4;

@@ -253,7 +253,7 @@ public sealed class GenerationPage : UserControl, IDisposable
         };
 
         FrameworkElement balanceDisplay = BalanceDisplay.Create(nameof(GenerationViewModel.BallotBalance), showUnit: true);
-        HyperlinkButton buyBallots = ZalsaliaDesign.Link("Пополнить баланс", buy);
+        Button buyBallots = ZalsaliaDesign.Link("Пополнить баланс", buy);
         Grid balanceLayout = ZalsaliaDesign.Columns(balanceDisplay, buyBallots, 520, 1, 1);
         balanceLayout.RowSpacing = 0;
         balanceLayout.SizeChanged += (_, e) => balanceLayout.RowSpacing = e.NewSize.Width < 520 ? 12 : 0;

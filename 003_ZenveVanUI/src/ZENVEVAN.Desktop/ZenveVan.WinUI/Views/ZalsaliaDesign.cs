@@ -28,8 +28,10 @@ public static class ZalsaliaDesign
         var theme = element.ActualTheme == ElementTheme.Dark ? "Dark" : "Light";
         return (SolidColorBrush)(Application.Current.Resources.ThemeDictionaries[theme] as ResourceDictionary)[name];
     }
-    public static TextBlock Text(string text, double size = 16, bool secondary = false, bool bold = false)
+    public static TextBlock Text(string text, double size = 16, bool secondary = false, bool bold = false,
+        bool semibold = false, bool muted = false, bool strong = false, bool heading = false)
     {
+        bold |= semibold || strong || heading; secondary |= muted;
         var block = new TextBlock
         {
             Text = text,
@@ -81,7 +83,7 @@ public static class ZalsaliaDesign
         button.Click += (_, _) => action();
         return button;
     }
-    public static Image ThemedImage(string asset, string accessibleName, Microsoft.UI.Xaml.Media.Stretch stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform)
+    public static Image ThemedImage(string asset, string accessibleName = "", Microsoft.UI.Xaml.Media.Stretch stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform)
     {
         var image = new Image { Stretch = stretch, HorizontalAlignment = HorizontalAlignment.Stretch };
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(image, accessibleName);
