@@ -38,7 +38,7 @@ internal static class AccountEndpoints
         app.MapPost("/api/auth/register", (Credentials r, HttpContext c) =>
         {
             var email = r.Email?.Trim() ?? "";
-            if (!email.Contains('@') || email.Length > 254 || (r.Password?.Length ?? 0) < 8) return Http.Error(400, "invalid_input");
+            if (!email.Contains('@') || email.Length > 254 || (r.Password?.Length ?? 0) < 6) return Http.Error(400, "invalid_input");
             lock (store.Gate)
             {
                 if (store.FindUser(email) is not null) return Http.Error(409, "email_taken");
@@ -174,7 +174,7 @@ internal static class AccountEndpoints
             lock (store.Gate)
             {
                 if (u.PasswordHash != Store.Hash(r.CurrentPassword ?? "")) return Http.Error(400, "invalid_password");
-                if ((r.NewPassword?.Length ?? 0) < 8) return Http.Error(400, "invalid_input");
+                if ((r.NewPassword?.Length ?? 0) < 6) return Http.Error(400, "invalid_input");
                 u.PasswordHash = Store.Hash(r.NewPassword!);
                 return Results.Ok(new { });
             }

@@ -163,7 +163,9 @@ internal static class AssistantEndpoints
             var run = Run(u, AssistantTaskType.Interview, r, "Собеседование: " + (r.CustomTrack ?? r.Track.ToString()), null, _ => new InterviewSessionState
             {
                 Track = r.Track, Level = r.Level, Mode = r.Mode, CustomTrack = r.CustomTrack, TrackContext = r.TrackContext, TotalQuestions = questions.Count,
-                Messages = [new InterviewMessage { Role = "assistant", Text = questions[0].Q, ReferenceAnswer = questions[0].A }],
+                // Simulation asks one question at a time (next); Q&A and test give the whole list with reference answers at once.
+                Messages = questions.Take(r.Mode == InterviewMode.Simulation ? 1 : questions.Count)
+                    .Select(q => new InterviewMessage { Role = "assistant", Text = q.Q, ReferenceAnswer = q.A }).ToList(),
             }, (rec, state) => { state.SessionId = rec.Detail.Id; rec.Interview = state; rec.Questions = questions.Select(q => q.Q + "\u0001" + q.A).ToList(); });
             return Results.Ok(new InterviewSessionResponse { Success = run.Success, ErrorMessage = run.ErrorMessage, Session = run.Result, EstimatedBallots = run.EstimatedBallots });
         });

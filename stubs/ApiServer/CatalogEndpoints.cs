@@ -274,6 +274,7 @@ internal static class CatalogEndpoints
             var u = c.Me();
             if (r.Operation == GenerationOperation.FullWork && string.IsNullOrWhiteSpace(r.Theme) && string.IsNullOrWhiteSpace(r.RequestText))
                 return Http.Error(400, "invalid_input");
+            if (r.Operation == GenerationOperation.FullWork && AttachedPlan(r) is { Count: 0 }) return Http.Error(400, "full_work_material_plan_missing");
             var cost = Cost(r);
             lock (store.Gate)
             {
@@ -284,23 +285,26 @@ internal static class CatalogEndpoints
                     if (parent is null) return Http.Error(404, "history_not_found");
                 }
                 if (!store.Spend(u, cost, "Генерация: " + (r.Theme.Length > 0 ? r.Theme : r.WorkType))) return Http.Error(402, "insufficient_balance");
-                var text = parent is null ? Compose(r, store) : Regenerate(r, parent.GeneratedText);
+                var text = parent is null ? Compose(r, store, u.Id) : Regenerate(r, parent.GeneratedText);
                 var entry = parent ?? new GenerationHistoryEntry
                 {
                     Id = store.NextHistoryId(), UserId = u.Id, WorkType = r.WorkType, Theme = r.Theme, Discipline = r.Discipline,
                     RequestDetails = r.RequestText, StudentName = r.StudentName, TeacherName = r.TeacherName, Timestamp = DateTime.UtcNow,
-                    BillingSettled = true, GenerationTier = r.GenerationTier,
+                    BillingSettled = true, GenerationTier = r.GenerationTier, IncludeTopicOnTitlePage = r.IncludeTopicOnTitlePage,
                 };
                 entry.GeneratedText = text;
+                // Volume notice of a new work (the page shows it when the entry is opened): the text against the requested volume.
+                if (parent is null) entry.WarningMessage = GenerationVolumeNotice.Create(r.TargetCharacters ?? (r.TargetPages ?? 0) * 1800, text.Length);
                 entry.Cost += cost;
                 if (parent is null) store.History.Add(entry);
                 var review = ReviewOf(store, entry);
                 if (review.Text != text) Bump(store, entry, review);
                 var now = DateTime.UtcNow;
-                store.Operations.Add((u.Id, new GenerationOperationStatus(Guid.NewGuid(), r.Operation.ToString(), "Completed", review.Version, now, now, entry.Id, [])));
+                store.Operations.Add((u.Id, new GenerationOperationStatus(Guid.NewGuid(), r.Operation.ToString(), "completed", review.Version, now, now, entry.Id, [])));
                 return Results.Ok(new GenerationResult
                 {
                     Success = true, GeneratedText = text, GenerationId = entry.Id.ToString(), EstimatedCost = cost, ReservedAmount = cost, Review = review,
+                    WarningMessage = entry.WarningMessage,
                 });
             }
         });
@@ -353,6 +357,13 @@ internal static class CatalogEndpoints
                         issue.State = "Resolved";
                         issue.Resolution = "Replaced";
                         break;
+                    case "insert" when !string.IsNullOrEmpty(m.Replacement):
+                        var at = string.IsNullOrEmpty(m.InsertionHeading) ? -1 : h.GeneratedText.IndexOf(m.InsertionHeading, StringComparison.Ordinal);
+                        at = at < 0 ? h.GeneratedText.Length : at + m.InsertionHeading!.Length;
+                        h.GeneratedText = h.GeneratedText.Insert(at, "\n\n" + m.Replacement.Trim());
+                        issue.State = "Resolved";
+                        issue.Resolution = "Inserted";
+                        break;
                     case "attach" or "material":
                         review.Materials.Add(new GenerationReviewMaterial
                         {
@@ -362,7 +373,7 @@ internal static class CatalogEndpoints
                         issue.State = "MaterialAdded";
                         break;
                     default:
-                        issue.State = m.Action.Equals("dismiss", StringComparison.OrdinalIgnoreCase) || m.Action.Equals("ignore", StringComparison.OrdinalIgnoreCase) ? "Dismissed" : "Resolved";
+                        issue.State = m.Action.ToLowerInvariant() switch { "dismiss" or "ignore" => "Dismissed", "defer" => "Deferred", "accept" => "Accepted", _ => "Resolved" };
                         issue.Resolution = m.Action;
                         break;
                 }
@@ -382,8 +393,7 @@ internal static class CatalogEndpoints
                 if (r.ExpectedVersion != review.Version) return Http.Error(409, "version_conflict");
                 var issues = review.Issues.Where(i => r.IssueIds.Contains(i.Id) && i.State == "Open").ToList();
                 if (issues.Count == 0) return Http.Error(400, "no_open_issues");
-                var points = Math.Max(1, issues.Count);
-                if (!store.Spend(u, points, "Исправление замечаний")) return Http.Error(402, "insufficient_balance");
+                if (review.Repair is not { Available: true }) return Http.Error(409, "repair_unavailable");
                 foreach (var issue in issues)
                 {
                     var addition = string.IsNullOrWhiteSpace(r.MaterialExcerpt)
@@ -396,7 +406,7 @@ internal static class CatalogEndpoints
                 review.Repair = new GenerationReviewRepair
                 {
                     State = "Completed", Available = false, RequestId = r.RequestId, IssueIds = issues.Select(i => i.Id).ToArray(),
-                    Price = new GenerationPriceQuote(points, points, "Fixed"), OriginalRequest = r, SourceVersion = review.Version,
+                    Price = new GenerationPriceQuote(0, 0, "Included"), OriginalRequest = r, SourceVersion = review.Version,
                 };
                 Bump(store, h, review);
                 return Results.Ok(review);
@@ -427,13 +437,13 @@ internal static class CatalogEndpoints
     };
 
     /// <summary>Builds a work from the request's own fields: the work type's sections, each about the theme.</summary>
-    private static string Compose(GenerationRequest r, Store store)
+    private static string Compose(GenerationRequest r, Store store, string userId)
     {
         var theme = string.IsNullOrWhiteSpace(r.Theme) ? TextTools.Short(r.RequestText, 120) : r.Theme.Trim();
         var structure = store.WorkTypes.FirstOrDefault(w => w.Name.Equals(r.WorkType, StringComparison.OrdinalIgnoreCase))?.Structure;
-        var sections = TextTools.Paragraphs(structure);
+        var sections = AttachedPlan(r) ?? TextTools.Paragraphs(structure);
         if (sections.Count == 0) sections = ["Введение", "Основная часть", "Заключение"];
-        var facts = TextTools.Sentences(r.RequestText + " " + r.AdditionalInfo);
+        var facts = TextTools.Sentences(r.RequestText + "\n" + r.AdditionalInfo + "\n" + r.MaterialText).Where(s => !IsPlanWish(s)).ToList();
         var sb = new StringBuilder();
         sb.AppendLine(theme).AppendLine();
         for (var i = 0; i < sections.Count; i++)
@@ -444,7 +454,23 @@ internal static class CatalogEndpoints
         }
         var target = Math.Min(200, r.TargetPages ?? 2) * 1800 / 4;
         while (sb.Length < target && facts.Count > 0) sb.AppendLine(string.Join(" ", facts)).AppendLine();
+        // Chosen library documents of the user become the literature list.
+        var sources = r.SourceDocumentIds.Select(id => store.Sources.GetValueOrDefault(id)).Where(d => d?.UserId == userId).Select(d => d!.Dto.Title).ToList();
+        if (sources.Count > 0) sb.AppendLine("Источники библиотеки").AppendLine().AppendLine(string.Join("\n", sources.Select((t, i) => $"{i + 1}. {t}")));
         return sb.ToString().TrimEnd();
+    }
+
+    private static bool IsPlanWish(string line) =>
+        ZENVEVAN.Core.Documents.AttachmentPlanWishes.Matches(line, ZENVEVAN.Core.Documents.AttachmentPlanWishes.Use)
+        || ZENVEVAN.Core.Documents.AttachmentPlanWishes.Matches(line, ZENVEVAN.Core.Documents.AttachmentPlanWishes.Replace);
+
+    /// <summary>Headings under «План работы:» in the attached material when the wishes ask for it (empty: asked, but none); null when not asked.</summary>
+    private static List<string>? AttachedPlan(GenerationRequest r)
+    {
+        if (!TextTools.Paragraphs(r.RequestText).Any(IsPlanWish)) return null;
+        var lines = (r.MaterialText ?? "").Replace("\r", "").Split('\n');
+        var start = Array.FindIndex(lines, l => l.Trim().StartsWith("План работы:", StringComparison.OrdinalIgnoreCase));
+        return start < 0 ? [] : lines.Skip(start + 1).Select(l => l.Trim()).TakeWhile(l => l.Length > 0 && !l.StartsWith("---")).ToList();
     }
 
     private static string Regenerate(GenerationRequest r, string original)
@@ -511,8 +537,16 @@ internal static class CatalogEndpoints
                     Code = present ? "sources_unverified" : "missing_section", Requirement = section, RequirementId = reqId, Section = section,
                     Reason = present ? "Источники не проверены: добавьте материал" : $"В работе нет раздела «{section}»",
                     Quote = present ? section : "", AnchorHash = Hash(section),
+                    Start = present ? h.GeneratedText.IndexOf(section, StringComparison.OrdinalIgnoreCase) : null, Length = present ? section.Length : 0,
                 });
         }
+        // One included repair attempt for the issues anchored in the text (POST .../review/repair uses it up).
+        review.Repair = new GenerationReviewRepair
+        {
+            Reason = "Доступна одна включённая попытка доработки.", State = "Available", ModelId = "stand-in",
+            OriginalIssueIds = review.Issues.Where(i => i.Start is not null).Select(i => i.Id).ToArray(),
+        };
+        review.Repair.Available = review.Repair.OriginalIssueIds.Length > 0;
         store.Reviews[h.Id] = review;
         store.ReviewVersions[h.Id] = [h.GeneratedText];
         return review;

@@ -252,7 +252,7 @@ public sealed class Store
         if (plan.MonthlyBonusBallots > 0) Credit(user, plan.MonthlyBonusBallots, "Бонус подписки " + plan.DisplayName);
         user.SubscriptionLog.Add(new SubscriptionTransactionDto
         {
-            Id = ++_subscriptionLogId, Type = "Activated", PlanId = plan.PlanId, PreviousPlanId = previous,
+            Id = ++_subscriptionLogId, Type = "Started", PlanId = plan.PlanId, PreviousPlanId = previous,
             Details = "Подписка " + plan.DisplayName, AmountRub = plan.PriceRub, BallotsGranted = plan.MonthlyBonusBallots, CreatedAt = DateTime.UtcNow,
         });
     }

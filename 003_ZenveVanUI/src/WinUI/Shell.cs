@@ -27,7 +27,7 @@ internal sealed class Shell : UserControl, IDisposable
     private readonly InfoBar _toast;
     private readonly Dictionary<AppRoute, NavigationViewItem> _items = [];
     private readonly IInAppToastService _toasts;
-    private readonly IUserNotificationHubClient _hub;
+    private readonly ClientSessionNotifications _notifications;
     private readonly IModerationReplyNotificationTracker _replies;
     private readonly IAutoUpdateService _updates;
     private readonly AssistantNavigationState _assistant;
@@ -43,7 +43,7 @@ internal sealed class Shell : UserControl, IDisposable
     {
         _services = services;
         _toasts = services.GetRequiredService<IInAppToastService>();
-        _hub = services.GetRequiredService<IUserNotificationHubClient>();
+        _notifications = services.GetRequiredService<ClientSessionNotifications>();
         _replies = services.GetRequiredService<IModerationReplyNotificationTracker>();
         _updates = services.GetRequiredService<IAutoUpdateService>();
         _assistant = services.GetRequiredService<AssistantNavigationState>();
@@ -79,8 +79,6 @@ internal sealed class Shell : UserControl, IDisposable
         Content = new Grid { Children = { _menu, _toast } };
 
         _toasts.ToastRequested += OnToast;
-        _hub.BallotGranted += OnBallotGranted;
-        _hub.ModerationUpdated += OnModerationUpdated;
         _replies.UnreadCountChanged += OnUnreadCountChanged;
         _updates.StatusChanged += OnUpdateStatusChanged;
         _assistant.NavigateRequested += Navigate;
@@ -91,34 +89,17 @@ internal sealed class Shell : UserControl, IDisposable
     {
         Navigate(AppRoute.Home);
         _services.GetRequiredService<SuggestionSyncBackgroundWorker>().Start();
-        var grants = _services.GetRequiredService<ModeratorGrantNotificationWorker>();
-        var replies = _services.GetRequiredService<ModeratorReplyNotificationWorker>();
-        grants.Start();
-        replies.Start();
-        grants.TriggerCheck(notifyPending: true);
-        replies.TriggerCheck(notifyPending: true);
         _paymentReturn = DesktopPaymentReturnListener.TryStart(_logger, 7891);
-        try
-        {
-            await _hub.StartAsync();
-        }
-        catch (Exception exception)
-        {
-            _logger.LogWarning(exception, "Канал уведомлений не подключён");
-        }
+        // Проверки начислений и ответов модератора и хаб уведомлений на время сеанса.
+        await _notifications.StartAsync();
+        _services.GetRequiredService<ModeratorGrantNotificationWorker>().TriggerCheck(notifyPending: true);
+        _services.GetRequiredService<ModeratorReplyNotificationWorker>().TriggerCheck(notifyPending: true);
     }
 
     /// <summary>Остановка фоновой работы сеанса. Рабочие циклы без входа ничего не делают и закрываются вместе с контейнером.</summary>
     public async Task StopAsync()
     {
-        try
-        {
-            await _hub.StopAsync();
-        }
-        catch (Exception exception)
-        {
-            _logger.LogDebug(exception, "Остановка канала уведомлений");
-        }
+        await _notifications.StopAsync();
         if (Interlocked.Exchange(ref _paymentReturn, null) is { } listener)
         {
             await listener.DisposeAsync();
@@ -180,18 +161,6 @@ internal sealed class Shell : UserControl, IDisposable
         if (version == _toastVersion) _toast.IsOpen = false;
     });
 
-    private void OnBallotGranted(object? sender, int amount)
-    {
-        UiThread.BeginInvoke(_services.GetRequiredService<IBallotBalanceRefreshSignal>().RequestRefresh);
-        _toasts.Show("Баллы начислены", $"+{amount} баллов на балансе.", InAppToastKind.Success);
-    }
-
-    private void OnModerationUpdated(object? sender, EventArgs e)
-    {
-        _services.GetRequiredService<ModeratorGrantNotificationWorker>().TriggerCheck(notifyPending: true);
-        _services.GetRequiredService<ModeratorReplyNotificationWorker>().TriggerCheck(notifyPending: true);
-    }
-
     private void OnUnreadCountChanged(object? sender, EventArgs e) => UiThread.BeginInvoke(() =>
     {
         var count = _replies.UnreadCount;
@@ -211,8 +180,6 @@ internal sealed class Shell : UserControl, IDisposable
         if (_disposed) return;
         _disposed = true;
         _toasts.ToastRequested -= OnToast;
-        _hub.BallotGranted -= OnBallotGranted;
-        _hub.ModerationUpdated -= OnModerationUpdated;
         _replies.UnreadCountChanged -= OnUnreadCountChanged;
         _updates.StatusChanged -= OnUpdateStatusChanged;
         _assistant.NavigateRequested -= Navigate;

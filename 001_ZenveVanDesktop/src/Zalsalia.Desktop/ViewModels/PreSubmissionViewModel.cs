@@ -133,7 +133,10 @@ public sealed class PreSubmissionViewModel : ViewModelBase, IDisposable
             };
             var estimate = await _client.QuoteAsync(request, source.Token);
             if (!await _notifications.ShowConfirmationAsync($"Исправить всё автоматически исправляемое: {estimate.EstimatedBallots} баллов. Текст сохранится. Источники и недостающие разделы не будут выдуманы; ручные замечания останутся. Продолжить?", "Проверка перед сдачей"))
+            {
+                Status = "Исправление отменено. Документ не изменён.";
                 return;
+            }
             var response = await _client.FixAsync(request, source.Token);
             if (!response.Success || response.Result is null)
             {

@@ -19,6 +19,7 @@ public static class ApiErrorMessages
             "subscription_required" => ("Нужна подписка", "Эта функция доступна по подписке. Оформите тариф и повторите запрос."),
             "subscription_limit_reached" => ("Лимит подписки исчерпан", "Лимит по тарифу на этот период исчерпан. Смените тариф или пополните баллы."),
             null or "" => ("Ошибка", Unexpected),
+            _ when ZENVEVAN.Core.Documents.AttachmentPlanWishes.ValidationMessage(code) is { } plan => ("Проверьте план", plan),
             _ when UserFacingErrorMapper.LooksLikeSafeLocalizedRussian(code) => ("Проверьте данные", UserFacingErrorMapper.Sanitize(code, Unexpected)),
             _ => ("Ошибка", UserFacingErrorMapper.MapApiCode(code))
         };

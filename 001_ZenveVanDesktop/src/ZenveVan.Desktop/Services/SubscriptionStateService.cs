@@ -13,7 +13,7 @@ public sealed class SubscriptionStateService : ISubscriptionStateService
     private readonly IErrorHandler _errorHandler;
     private readonly ILogger<SubscriptionStateService> _logger;
 
-    private CurrentSubscriptionDto _current = new();
+    private CurrentSubscriptionDto _current = Unknown();
     private SubscriptionUsageResponseDto? _usage;
     private IReadOnlyList<SubscriptionPlanDto> _plans = Array.Empty<SubscriptionPlanDto>();
     private IReadOnlyList<SubscriptionTransactionDto> _transactions = Array.Empty<SubscriptionTransactionDto>();
@@ -54,7 +54,7 @@ public sealed class SubscriptionStateService : ISubscriptionStateService
         try
         {
             var refreshed = await _client.RefreshAsync(cancellationToken).ConfigureAwait(false);
-            _current = refreshed.Current ?? new CurrentSubscriptionDto();
+            _current = refreshed.Current ?? Unknown();
             _usage = refreshed.Usage;
             var transactions = await _client.GetTransactionsAsync(1, 50, cancellationToken).ConfigureAwait(false);
             _transactions = transactions;
@@ -122,7 +122,7 @@ public sealed class SubscriptionStateService : ISubscriptionStateService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Subscription state load failed");
-            _current = new CurrentSubscriptionDto();
+            _current = Unknown();
             _usage = null;
             _transactions = Array.Empty<SubscriptionTransactionDto>();
         }
@@ -132,6 +132,9 @@ public sealed class SubscriptionStateService : ISubscriptionStateService
             NotifyStateChanged();
         }
     }
+
+    // Пока сервер не ответил (до входа, при ошибке): подписка обязательна и не оформлена — доступ закрыт.
+    private static CurrentSubscriptionDto Unknown() => new() { SubscriptionsEnabled = true, AssistantRequireSubscription = true };
 
     private void NotifyStateChanged()
     {

@@ -121,7 +121,8 @@ namespace ZenveVan.Desktop.ViewModels
                     var userId = _currentUserAccessor.GetRequiredUserId();
                     using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
                     var balance = await _ballotService.GetBalanceAsync(userId, deadline.Token);
-                    if (!_balanceRefreshPending && userId == _currentUserAccessor.GetRequiredUserId())
+                    // -1: сервер недоступен — остаётся последний известный баланс.
+                    if (balance >= 0 && !_balanceRefreshPending && userId == _currentUserAccessor.GetRequiredUserId())
                     {
                         BallotBalance = balance;
                     }

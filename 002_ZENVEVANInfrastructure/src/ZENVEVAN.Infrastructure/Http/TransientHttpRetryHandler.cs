@@ -104,15 +104,7 @@ public sealed class TransientHttpRetryHandler : DelegatingHandler
             foreach (var header in request.Content.Headers)
                 content.Headers.TryAddWithoutValidation(header.Key, header.Value);
 
-            var mediaType = request.Content.Headers.ContentType;
-            if (mediaType?.MediaType != null)
-            {
-                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(mediaType.MediaType)
-                {
-                    CharSet = mediaType.CharSet
-                };
-            }
-
+            // Content-Type скопирован целиком выше: с ним уходит boundary multipart-запросов.
             clone.Content = content;
         }
 

@@ -262,7 +262,8 @@ public sealed class PageRegistry
         {
             await Task.WhenAll(
                 home.RefreshAsync(),
-                _services.GetRequiredService<ZenveVan.Desktop.Services.SessionBallotBalance>().PollAsync());
+                _services.GetRequiredService<ZenveVan.Desktop.Services.SessionBallotBalance>().PollAsync(),
+                _services.GetRequiredService<BallotViewModel>().RefreshBalanceAsync());
         }
         else if (model is DefensePrepViewModel defense)
         {
@@ -298,7 +299,7 @@ public sealed class PageRegistry
         }
         else if (model is AccountViewModel account)
         {
-            await account.RefreshCommand.ExecuteAsync(null);
+            await Task.WhenAll(account.RefreshCommand.ExecuteAsync(null), _services.GetRequiredService<BallotViewModel>().RefreshBalanceAsync());
         }
         else if (model is ModerationContactViewModel support)
         {

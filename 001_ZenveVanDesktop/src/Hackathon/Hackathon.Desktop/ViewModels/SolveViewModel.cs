@@ -114,6 +114,11 @@ public sealed partial class SolveViewModel : ViewModelBase, IDisposable
             Status = "Готово: " + p.Verification.Status;
             _docx = result.ArtifactPath;
         }
+        catch (OperationCanceledException)
+        {
+            Status = "Решение отменено.";
+            ClearOutput();
+        }
         catch (Exception)
         {
             Status = ApiErrorMessages.Unexpected;

@@ -70,6 +70,7 @@ public sealed class DefensePrepViewModel : ViewModelBase, IDisposable
         BrowseFileCommand = new AsyncRelayCommand(BrowseFileAsync);
         LoadSourcesCommand = new AsyncRelayCommand(LoadSourcesAsync);
         PrepareCommand = new AsyncRelayCommand(PrepareAsync, () => CanPrepare);
+        Subscription.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SubscriptionGatePresenter.ShowRunButton)) RaiseCommandStates(); };
         _ = Subscription.RefreshAsync();
         RegenerateCommand = new AsyncRelayCommand(RegenerateAsync, () => CanPrepare && HasResult);
         ExportDocxCommand = new AsyncRelayCommand(ExportDocxAsync, () => HasResult);

@@ -302,6 +302,10 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
         {
             Status = "Не удалось обратиться к библиотеке. Проверьте подключение и повторите.";
         }
+        catch (InvalidDataException ex) when (ex.Message == "Введите год числом.")
+        {
+            Status = ex.Message;
+        }
         catch (Exception)
         {
             Status = "Не удалось обработать источник. Поддерживаются PDF с текстом, DOCX, TXT и Markdown до 10 МБ.";

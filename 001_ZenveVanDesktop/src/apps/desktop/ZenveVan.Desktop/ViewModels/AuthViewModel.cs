@@ -376,6 +376,8 @@ public class AuthViewModel : ValidatableViewModelBase, IDisposable
             case nameof(Password):
                 PasswordError = string.IsNullOrWhiteSpace(Password)
                     ? "Укажите пароль"
+                    : !IsRegisterTab
+                        ? string.Empty // правила состава пароля — только для регистрации; вход проверяет сервер
                     : Password.Length < 6
                         ? "Минимум 6 символов"
                         : !Password.Any(char.IsDigit)

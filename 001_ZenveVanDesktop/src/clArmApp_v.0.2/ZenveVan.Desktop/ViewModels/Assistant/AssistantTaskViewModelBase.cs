@@ -24,6 +24,8 @@ public abstract class AssistantTaskViewModelBase : ViewModelBase, IDisposable
         ClientId = clientId;
         FeatureKey = featureKey;
         Subscription = new SubscriptionGatePresenter(featureKey, subscriptionAccess, subscriptionUi);
+        // Ответ сервера о доступе меняет доступность команд запуска.
+        Subscription.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SubscriptionGatePresenter.ShowRunButton)) RaiseTaskCommandStates(); };
     }
 
     protected IUserNotificationService Notifications { get; }

@@ -124,6 +124,12 @@ public sealed class ModeratorGrantNotificationWorker : IDisposable
 
         if (grants.Count == 0)
         {
+            // Пустая история — тоже точка отсчёта (-1): иначе первое начисление ушло бы в контекст без тоста.
+            if (lastSeenId == 0)
+            {
+                _settingsPersistence.Set(lastSeenKey, -1L);
+                await _settingsPersistence.SaveAsync(cancellationToken).ConfigureAwait(false);
+            }
             return;
         }
 
