@@ -1,6 +1,5 @@
-using System.Net;
+using System.Text.RegularExpressions;
 using Xunit;
-using ZENVEVAN.Core.DTO;
 using ZenveVan.Desktop.Helpers;
 using ZenveVan.Desktop.ViewModels;
 using static ZenveVan.Tests.Desktop.DesktopHost;
@@ -9,33 +8,26 @@ namespace ZenveVan.Tests.Desktop;
 
 public class DesktopViewModelTests
 {
-    /// <summary>Поддельный API: вход. Запросы записываются.</summary>
-    private sealed class Server
-    {
-        public List<string> Log { get; } = [];
-
-        public async Task<HttpResponseMessage> Handle(HttpRequestMessage request)
-        {
-            var path = request.RequestUri!.AbsolutePath.TrimStart('/');
-            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync();
-            lock (Log) Log.Add($"{request.Method} {path} {System.Text.RegularExpressions.Regex.Unescape(body)}");
-            return path switch
-            {
-                "api/auth/login" => Json(new AuthResponse { Token = "acc", RefreshToken = "ref", UserId = "u1", Email = "s@uni.ru", Expires = DateTime.UtcNow.AddHours(1) }),
-                _ => Json(new { code = "not_found" }, HttpStatusCode.NotFound),
-            };
-        }
-    }
-
+    /// <summary>
+    /// Контейнер, собранный как CompositionRoot (ValidateOnBuild), отдаёт view model каждого маршрута PageRegistry.Routes.
+    /// PageRegistry живёт в WinUI-проекте, который здесь не загружается, поэтому таблица маршрутов читается из его исходника.
+    /// </summary>
     [Fact]
-    public void EveryViewModelResolvesAsCompositionRootRegistersIt()
+    public void EveryRouteViewModelResolvesAsCompositionRootRegistersIt() => RoutesResolve();
+
+    private static void RoutesResolve([System.Runtime.CompilerServices.CallerFilePath] string source = "")
     {
-        using var host = new DesktopHost(new Server().Handle);
-        var types = ViewModelTypes.ToList();
-        Assert.Contains(typeof(GenerationViewModel), types);
-        Assert.Contains(typeof(AccountViewModel), types);
-        foreach (var type in types)
-            Assert.NotNull(host.Services.GetService(type));
+        var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
+        var registry = File.ReadAllText(Path.Combine(root, "003_ZenveVanUI/src/ZENVEVAN.UI_NET/Views/PageRegistry.cs"));
+        var routes = Regex.Matches(registry, @"\[AppRoute\.(\w+)\] = \(typeof\((\w+)\)").ToList();
+        Assert.Equal(21, routes.Count);
+
+        using var host = new DesktopHost("http://127.0.0.1:9");
+        foreach (var route in routes)
+        {
+            var type = ViewModelTypes.Single(t => t.Name == route.Groups[2].Value);
+            Assert.IsAssignableFrom(type, host.Services.GetService(type));
+        }
     }
 
     [Fact]

@@ -183,16 +183,15 @@ public sealed class App : Application
         await ShowFirstRunAsync(shell);
     }
 
-    /// <summary>Обучение и выбор направления: у них нет своих экранов, показываем через окно сообщений.</summary>
+    /// <summary>Обучение и выбор направления первого запуска (NativeStartupDialogs).</summary>
     private async Task ShowFirstRunAsync(Shell shell)
     {
-        var messages = Get<IMessageBoxService>();
+        var dialogs = Get<NativeStartupDialogs>();
         var onboarding = Get<IOnboardingService>();
         await Step(async () =>
         {
             if (!await onboarding.ShouldShowAsync()) return;
-            var steps = Get<OnboardingViewModel>().Steps.Select(s => $"{s.Emoji} {s.Title}\n{s.Description}");
-            await messages.ShowInfoAsync(string.Join("\n\n", steps), "Добро пожаловать в Zalsalia");
+            await dialogs.ShowOnboardingAsync(Get<OnboardingViewModel>());
             await onboarding.MarkCompletedAsync();
         }, "onboarding");
 
@@ -211,8 +210,7 @@ public sealed class App : Application
             choice.ChoiceCompleted += Chosen;
             try
             {
-                var start = await messages.ShowConfirmationAsync("Начать с новой учебной работы? Остальные инструменты — в боковом меню.", "С чего начнём?");
-                (start ? choice.ChooseGenerationCommand : choice.SkipCommand).Execute(null);
+                await dialogs.ShowCampaignChoiceAsync(choice);
             }
             finally
             {
