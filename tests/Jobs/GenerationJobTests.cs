@@ -163,7 +163,8 @@ public class GenerationJobTests(StandInFixture server)
         await Run(vm.SaveCommand);
         Assert.Equal($"Работа сохранена: {path}", vm.GenerationStatus);
         var text = DocxText(path);
-        foreach (var expected in new[] { "Томский государственный университет", "Томск", "Сидоров Пётр Андреевич", "Кузнецов Олег Игоревич", "Характеристика организации" })
+        foreach (var expected in new[] { "Томский государственный университет", "Томск", "Сидоров Пётр Андреевич", "Кузнецов Олег Игоревич", "Характеристика организации",
+                     "Вид практики:\nПроизводственная\nБаза практики: ООО «Вектор»" })
             Assert.Contains(expected, text);
     }
 
@@ -175,6 +176,7 @@ public class GenerationJobTests(StandInFixture server)
         Fill(vm);
         var notes = File("notes.txt", "Малый бизнес региона вырос на двенадцать процентов за последние три года.");
         host.Get<FileManagementViewModel>().AddFiles([notes]);
+        vm.IncludeTopicOnTitlePage = false;
         await Run(vm.GenerateCommand);
         var folder = TestEnvironment.NewDirectory();
 
@@ -188,6 +190,7 @@ public class GenerationJobTests(StandInFixture server)
         var docx = DocxText(Path.Combine(folder, "work.docx"));
         Assert.Contains("Петрова Анна Сергеевна", docx); // титульный лист СПбГЭУ
         Assert.Contains("Сидоров Пётр Андреевич", docx);
+        Assert.DoesNotContain("на тему:", docx); // тема и её подпись сняты с титульного листа
         Assert.Contains("Глава 1", docx);
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(Path.Combine(folder, "work.pdf")), 0, 4));
         var markdown = System.IO.File.ReadAllText(Path.Combine(folder, "work.md"));

@@ -385,6 +385,7 @@ public sealed class GenerationViewModel : ViewModelBase, IDisposable
         {
             WorkType = SelectedWorkType, Discipline = Discipline.Trim(), Theme = EffectiveTheme, RequestText = RequestText.Trim(),
             PracticeKind = PracticeKind.Trim(), PracticeOrganization = PracticeOrganization.Trim(),
+            IncludeTopicOnTitlePage = IncludeTopicOnTitlePage,
         };
         _university.ApplyToWorkRequest(work);
         return work;

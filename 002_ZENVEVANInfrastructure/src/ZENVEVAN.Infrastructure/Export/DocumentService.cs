@@ -42,6 +42,10 @@ public class DocumentService : IDocumentGenerator
 
         using (var document = WordprocessingDocument.Open(path, true))
         {
+            if (request.IncludeTopicOnTitlePage)
+                DocxTitleTopicBlock.ApplyWorkInput(document, request);
+            else
+                DocxTitleTopicBlock.Remove(document);
             DocxPlaceholderReplacer.Apply(document, context.Placeholders);
             DocxSectionSetup.EnableUpdateFieldsOnOpen(document);
 

@@ -38,5 +38,5 @@ public sealed class HistoryExportService : IHistoryExportService
     internal static (Student Student, Teacher Teacher, WorkRequest Request) ToDocumentInput(GenerationHistoryEntry entry) =>
         (new Student { FullName = entry.StudentName },
          new Teacher { FullName = entry.TeacherName },
-         new WorkRequest { WorkType = entry.WorkType, Theme = entry.Theme, Discipline = entry.Discipline });
+         new WorkRequest { WorkType = entry.WorkType, Theme = entry.Theme, Discipline = entry.Discipline, IncludeTopicOnTitlePage = entry.IncludeTopicOnTitlePage });
 }

@@ -47,4 +47,7 @@ public class WorkRequest
 
     /// <summary>База практики.</summary>
     public string PracticeOrganization { get; set; } = string.Empty;
+
+    /// <summary>Указывать тему на титульном листе.</summary>
+    public bool IncludeTopicOnTitlePage { get; set; } = true;
 }
