@@ -84,6 +84,7 @@ public class GenerationJobTests(StandInFixture server)
         vm.SelectedWorkType = "Отчёт по практике";
         Assert.True(vm.ShowPracticeFields);
         vm.PracticeKind = "Производственная";
+        Assert.False(vm.GenerateCommand.CanExecute(null)); // WorkInputProfile: отчёту по практике нужна и база практики
         vm.PracticeOrganization = "ООО «Вектор»";
         vm.IncludeTopicOnTitlePage = false;
         vm.SelectedGenerationTier = vm.GenerationTiers.Single(t => t.Tier == GenerationTier.High);

@@ -140,7 +140,7 @@ public sealed class GenerationViewModel : ViewModelBase, IDisposable
     }
 
     public string WorkTypeLoadError { get => _workTypeLoadError; private set => Set(ref _workTypeLoadError, value); }
-    public bool ShowPracticeFields => _selectedWorkType.Contains("практик", StringComparison.OrdinalIgnoreCase);
+    public bool ShowPracticeFields => WorkInputProfile.For(_selectedWorkType).ShowPracticeFields;
     public bool ShowMainField => !ShowPracticeFields || !string.IsNullOrWhiteSpace(_theme);
     public string MainFieldLabel => string.IsNullOrWhiteSpace(_selectedWorkType) ? "Тема работы" : $"Тема · {_selectedWorkType}";
     public string Theme { get => _theme; set => SetForm(ref _theme, value ?? ""); }
@@ -279,7 +279,7 @@ public sealed class GenerationViewModel : ViewModelBase, IDisposable
     public bool NeedsBallotPurchase => !IsGenerating && !UseSavePrimaryAction &&
         (_insufficientBalance || (_estimatedCost is > 0 && !_balance.Failed && BallotBalance < _estimatedCost));
 
-    private bool HasTheme => !string.IsNullOrWhiteSpace(Theme) || (ShowPracticeFields && !string.IsNullOrWhiteSpace(PracticeKind));
+    private bool HasTheme => WorkInputProfile.For(_selectedWorkType).HasRequiredInput(Theme, PracticeKind, PracticeOrganization);
     private bool TeacherOk => IsOtherUniversity ? !string.IsNullOrWhiteSpace(ManualTeacherName) : SelectedTeacher is not null;
 
     private bool CanGenerate => GenerationCommandGates.CanGenerate(IsGenerating || ReviewBusy, !NeedsBallotPurchase, HasTheme,
