@@ -9,7 +9,7 @@ public sealed class AssistantSubscriptionUiAccessService : IAssistantSubscriptio
 {
     private readonly ISubscriptionClient _client;
     private readonly ISubscriptionStateService _state;
-    private readonly Dictionary<string, AssistantSubscriptionUiState> _featureCache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, AssistantSubscriptionUiState> _featureCache = new(StringComparer.OrdinalIgnoreCase);
 
     public AssistantSubscriptionUiAccessService(
         ISubscriptionClient client,
