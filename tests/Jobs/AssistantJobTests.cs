@@ -10,6 +10,8 @@ using ZenveVan.Desktop.ViewModels.Assistant;
 using ZenveVan.Tests.Desktop;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>Инструменты ассистента (JOBS §8) через view models программы, Infrastructure и заместителя сервера.</summary>
@@ -43,7 +45,6 @@ public class AssistantJobTests(StandInFixture server)
         return vm;
     }
 
-    private static Task Run(System.Windows.Input.ICommand command, object? parameter = null) => ((AsyncRelayCommand)command).ExecuteAsync(parameter);
 
     private static string Docx(string dir, IEnumerable<string> paragraphs)
     {

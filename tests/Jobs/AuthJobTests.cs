@@ -10,6 +10,8 @@ using ZenveVan.Desktop.Services;
 using ZenveVan.Desktop.ViewModels;
 using ZenveVan.Tests.Desktop;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>Вход и аккаунт (JOBS.md §3): страница входа, сессия, страница аккаунта, выход, юридическое согласие.</summary>
@@ -34,7 +36,6 @@ public class AuthJobTests(StandInFixture server)
 
     private static AuthViewModel SignInPage(DesktopHost host) => ActivatorUtilities.CreateInstance<AuthViewModel>(host.Services);
 
-    private static Task Run(System.Windows.Input.ICommand command) => ((AsyncRelayCommand)command).ExecuteAsync(null);
 
     private async Task<string> RegisteredAsync(string? password = null)
     {

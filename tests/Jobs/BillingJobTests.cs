@@ -12,19 +12,14 @@ using ZenveVan.Desktop.ViewModels;
 using ZenveVan.Desktop.ViewModels.Assistant;
 using ZenveVan.Tests.Desktop;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>Баллы, подписка, оплата и paywall (JOBS §4) через view models программы, Infrastructure и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class BillingJobTests(StandInFixture server)
 {
-    private static Task Run(ICommand command) => ((AsyncRelayCommand)command).ExecuteAsync(null);
-
-    private static async Task Until(Func<bool> condition, string what)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
-        Assert.True(condition(), what);
-    }
 
     private static List<string> Infos(DesktopHost host)
     {

@@ -11,6 +11,8 @@ using ZenveVan.Desktop.Services;
 using ZenveVan.Desktop.ViewModels;
 using ZenveVan.Tests.Desktop;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>Страница «Новая работа» (GenerationPage и её панели) через GenerationViewModel, службы программы и заместитель сервера.</summary>
@@ -40,7 +42,6 @@ public class GenerationJobTests(StandInFixture server)
         vm.SelectedTeacher = Assert.Single(vm.TeachersView);
     }
 
-    private static Task Run(System.Windows.Input.ICommand command) => ((AsyncRelayCommand)command).ExecuteAsync(null);
 
     private static async Task<int> BalanceAsync(DesktopHost host) =>
         await host.Get<IBallotService>().GetBalanceAsync(host.Get<IAuthenticationService>().UserId!);
@@ -119,7 +120,7 @@ public class GenerationJobTests(StandInFixture server)
         Assert.Contains("Глава 2", vm.GeneratedText);
         Assert.True(vm.ResultHistoryId > 0);
         Assert.Equal("Списано баллов: 10.", vm.ResultPaymentStatus);
-        Assert.Equal(490, vm.BallotBalance);
+        await Until(() => vm.BallotBalance == 490, "balance refreshed after generation");
         Assert.Equal(FileGenerationOutcome.Completed, vm.FileStatus!.Outcome); // диалог отслеживания (TrackingButton)
         Assert.Contains("Запрос отправлен на сервер.", vm.FileStatus.Events);
         Assert.True(vm.UseSavePrimaryAction);

@@ -9,6 +9,8 @@ using ZenveVan.Desktop.Helpers;
 using ZenveVan.Desktop.ViewModels;
 using ZenveVan.Tests.Desktop;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>История работ, учебные инструменты в истории и главная (JOBS §6) через view models программы и заместителя сервера.</summary>
@@ -39,12 +41,6 @@ public class HistoryHomeJobTests(StandInFixture server)
         return (host, email, vm);
     }
 
-    private static Task Run(System.Windows.Input.ICommand command, object? parameter = null) => command switch
-    {
-        AsyncRelayCommand plain => plain.ExecuteAsync(parameter),
-        AsyncRelayCommand<GenerationHistoryListItem?> typed => typed.ExecuteAsync(parameter),
-        _ => Task.Run(() => command.Execute(parameter)),
-    };
 
     private static async Task<HistoryHubViewModel> HistoryAsync(DesktopHost host)
     {
@@ -235,7 +231,7 @@ public class HistoryHomeJobTests(StandInFixture server)
         Assert.Contains(home.RecentItems, r => r.Kind == "assistant" && r.Title.Contains("Аналитик") && r.NavigateRoute == AppRoute.Resume);
         var balance = await host.Get<IBallotService>().GetBalanceAsync(host.Get<IAuthenticationService>().UserId!);
         Assert.True(balance > 0);
-        Assert.Equal(balance, ballots.BallotBalance);
+        await Until(() => ballots.BallotBalance == balance, "balance card");
         Assert.Equal(("Student", "Активна"), (plan.PlanLabel, plan.StatusLabel));
 
         foreach (var tile in home.QuickActions.Where(t => t.IsEnabled))

@@ -9,18 +9,14 @@ using ZenveVan.Desktop.Helpers;
 using ZenveVan.Desktop.ViewModels.Assistant;
 using ZenveVan.Tests.Desktop;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>База знаний, библиотека источников, научные источники и наставник (JOBS.md §9) через view model и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class LibraryMentorJobTests(StandInFixture server)
 {
-    private static Task Run(System.Windows.Input.ICommand command, object? parameter = null) => command switch
-    {
-        AsyncRelayCommand plain => plain.ExecuteAsync(parameter),
-        AsyncRelayCommand<string> typed => typed.ExecuteAsync(parameter),
-        _ => throw new InvalidOperationException(command.GetType().Name),
-    };
 
     private static async Task Until(Func<bool> condition, int seconds = 10)
     {

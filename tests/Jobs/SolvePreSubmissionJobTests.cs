@@ -8,6 +8,8 @@ using ZenveVan.Desktop.ViewModels;
 using ZenveVan.Tests.Desktop;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>Решение задач и проверка перед сдачей (JOBS §7) через view models программы, Infrastructure и заместителя сервера.</summary>
@@ -16,7 +18,6 @@ public class SolvePreSubmissionJobTests(StandInFixture server)
 {
     private const string Problem = "Найдите значение выражения (12+8)*3/4";
 
-    private static Task Run(System.Windows.Input.ICommand command) => ((AsyncRelayCommand)command).ExecuteAsync(null);
 
     private static string Docx(string path, string font, params string[] paragraphs)
     {

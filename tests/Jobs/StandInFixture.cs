@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Windows.Input;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 using ZENVEVAN.Core.Interfaces;
@@ -64,5 +65,21 @@ public sealed class StandInFixture : IAsyncLifetime
         Assert.True(verified, error);
         Assert.True(await auth.LoginAsync(email, Password));
         return (host, email);
+    }
+}
+
+/// <summary>Выполняет команду страницы так, как её запускает кнопка, и ждёт окончания асинхронной команды.</summary>
+public static class Commands
+{
+    public static Task Run(ICommand command, object? parameter = null) =>
+        command.GetType().GetMethod("ExecuteAsync", [typeof(object)]) is { } executeAsync
+            ? (Task)executeAsync.Invoke(command, [parameter])!
+            : Task.Run(() => command.Execute(parameter));
+
+    /// <summary>Ждёт (до 10 с) значения, которое view model обновляет в фоне, например баланса после сигнала обновления.</summary>
+    public static async Task Until(Func<bool> condition, string what)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(100);
+        Assert.True(condition(), what);
     }
 }

@@ -11,13 +11,14 @@ using ZenveVan.Desktop.Helpers;
 using ZenveVan.Desktop.ViewModels;
 using ZenveVan.Tests.Desktop;
 
+using static ZenveVan.Tests.Jobs.Commands;
+
 namespace ZenveVan.Tests.Jobs;
 
 /// <summary>Поддержка, справочники и уведомления (JOBS.md §10) через view model, фоновые службы и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class SupportDictionaryJobTests(StandInFixture server)
 {
-    private static Task Run(System.Windows.Input.ICommand command) => ((AsyncRelayCommand)command).ExecuteAsync(null);
 
     private static async Task Until(Func<bool> condition, int seconds = 10)
     {
