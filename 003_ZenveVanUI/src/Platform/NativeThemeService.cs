@@ -10,7 +10,7 @@ namespace ZenveVan.WinUI.Platform;
 /// Тема окна: "Light", "Dark", "System" или "Auto" (тёмная с DarkStartHour до DarkEndHour, проверка каждые CheckIntervalMinutes).
 /// Режим хранится в настройке "WinUIThemeMode" (прежнее имя "UiThemeMode"), по умолчанию "Light".
 /// </summary>
-public sealed class NativeThemeService
+public sealed class NativeThemeService : IDisposable
 {
     private const string SettingKey = "WinUIThemeMode";
     private readonly WindowContext _window;
@@ -68,6 +68,9 @@ public sealed class NativeThemeService
         _timer.Interval = TimeSpan.FromMinutes(Math.Max(1, _options.CheckIntervalMinutes));
         if (!_timer.IsRunning) _timer.Start();
     }
+
+    /// <summary>Контейнер сеанса освобождается при выходе: таймер режима "Auto" останавливается вместе с ним.</summary>
+    public void Dispose() => _timer?.Stop();
 
     private static string Normalize(string? mode) =>
         mode is "Dark" or "System" or "Auto" ? mode : "Light";

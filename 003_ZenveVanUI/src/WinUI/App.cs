@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.XamlTypeInfo;
 
 using ZENVEVAN.Core;
 using ZENVEVAN.Core.Interfaces;
@@ -23,8 +24,10 @@ namespace ZenveVan.WinUI;
 
 /// <summary>
 /// Приложение WinUI без XAML-файлов: ресурсы, конфигурация, окно, вход, оболочка и завершение работы.
+/// Без App.xaml генерируемого поставщика типов нет, поэтому App сам отдаёт WinUI метаданные элементов управления
+/// (XamlControlsResources, XamlReader, шаблоны с Expander).
 /// </summary>
-public sealed class App : Application
+public sealed class App : Application, IXamlMetadataProvider
 {
     private static readonly string[] BrushKeys =
     [
@@ -47,16 +50,30 @@ public sealed class App : Application
         + "<Style x:Key='ZalsaliaLinkStyle' TargetType='Button'><Setter Property='Background' Value='Transparent'/><Setter Property='BorderThickness' Value='0'/><Setter Property='Foreground' Value='{ThemeResource ZalsaliaAccentBrush}'/><Setter Property='Padding' Value='8,6'/><Setter Property='HorizontalContentAlignment' Value='Left'/></Style>";
 
     private readonly WindowContext _context = new();
+    private readonly XamlControlsXamlMetaDataProvider _metadata;
+    private IConfiguration _configuration = null!;
     private Window _window = null!;
     private Border _host = null!;
     private ServiceProvider _services = null!;
     private ILogger _logger = NullLogger.Instance;
     private Shell? _shell;
 
+    public App()
+    {
+        XamlControlsXamlMetaDataProvider.Initialize();
+        _metadata = new XamlControlsXamlMetaDataProvider();
+    }
+
+    public IXamlType GetXamlType(Type type) => _metadata.GetXamlType(type);
+
+    public IXamlType GetXamlType(string fullName) => _metadata.GetXamlType(fullName);
+
+    public XmlnsDefinition[] GetXmlnsDefinitions() => _metadata.GetXmlnsDefinitions();
+
     protected override void OnLaunched(LaunchActivatedEventArgs args)
     {
         Resources = CreateResources();
-        var configuration = new ConfigurationBuilder()
+        var configuration = _configuration = new ConfigurationBuilder()
             .SetBasePath(AppContext.BaseDirectory)
             .AddJsonFile("appsettings.json", optional: true)
             .AddEnvironmentVariables()
@@ -231,7 +248,15 @@ public sealed class App : Application
         await Step(() => Get<IAccountLifecycleClient>().ServerLogoutAsync(), "server logout");
         if (auth.IsAuthenticated) await Step(() => auth.LogoutAsync(), "logout");
         shell.Dispose();
-        if (!_context.IsClosing) ShowSignIn();
+        if (_context.IsClosing) return;
+        // Модели страниц — синглтоны контейнера: следующему пользователю — новый контейнер, без данных прошлого сеанса.
+        var previous = _services;
+        _services = CompositionRoot.Create(_context, _configuration);
+        _logger = Get<ILogger<App>>();
+        await Step(() => previous.DisposeAsync().AsTask(), "dispose session services");
+        await Step(() => Get<ISettingsPersistence>().LoadAsync(), "settings");
+        Get<NativeThemeService>().Apply();
+        ShowSignIn();
     }
 
     private void OnClosed(object sender, WindowEventArgs args)
