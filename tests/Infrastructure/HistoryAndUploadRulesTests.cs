@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using ZENVEVAN.Core.Interfaces;
@@ -63,5 +65,24 @@ public class HistoryAndUploadRulesTests
     {
         using var stream = new MemoryStream("{\\rtf1 Это не DOCX}"u8.ToArray());
         Assert.Equal("docx_invalid", Assert.Throws<InvalidDataException>(() => FileParserService.ValidateDocxStream(stream)).Message);
+    }
+
+    [Fact]
+    public async Task AttachedDocxKeepsItsParagraphBreaks()
+    {
+        var path = Path.Combine(TestEnvironment.NewDirectory(), "условие.docx");
+        using (var doc = WordprocessingDocument.Create(path, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("Логистика малого бизнеса"))), new Paragraph(new Run(new Text("Складская логистика")))));
+        using var provider = InfraHost.Build();
+        Assert.Equal(["Логистика малого бизнеса", "Складская логистика"], (await provider.GetRequiredService<IFileParser>().ParseFileAsync(path)).Split(Environment.NewLine));
+    }
+
+    [Fact]
+    public void NullableSettingReadsBackInTheSessionThatSetIt()
+    {
+        using var provider = InfraHost.Build();
+        var settings = provider.GetRequiredService<ISettingsPersistence>();
+        settings.Set("Shell.SidebarCollapsed", true); // SettingsPage, затем Shell после следующего входа
+        Assert.True(settings.Get<bool?>("Shell.SidebarCollapsed"));
     }
 }

@@ -86,7 +86,7 @@ namespace ZENVEVAN.Infrastructure.FileParsing
                 System.IO.FileAccess.Read,
                 System.IO.FileShare.ReadWrite);
             using var doc = WordprocessingDocument.Open(stream, false);
-            var text = doc.MainDocumentPart?.Document?.Body?.InnerText ?? string.Empty;
+            var text = string.Join(Environment.NewLine, doc.MainDocumentPart?.Document?.Body?.Descendants<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().Select(p => p.InnerText) ?? []);
             if (string.IsNullOrWhiteSpace(text))
                 throw new InvalidOperationException("DOCX не содержит извлекаемого текста.");
             return TruncateIfNeeded(text);

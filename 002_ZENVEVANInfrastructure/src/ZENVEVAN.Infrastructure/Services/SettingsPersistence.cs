@@ -79,7 +79,7 @@ public class SettingsPersistence : ISettingsPersistence
             // Если значение не JsonElement, используем Convert
             if (value is not JsonElement)
             {
-                return (T?)Convert.ChangeType(value, typeof(T));
+                return (T?)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
             }
             
             // Если это JsonElement, десериализуем
