@@ -140,8 +140,11 @@ public class SupportDictionaryJobTests(StandInFixture server)
             var suggestions = feedback.Suggestions.Where(s => s.Title == $"Смирнова Ольга {tag}").OrderBy(s => s.Id).ToList();
             Assert.Equal(2, suggestions.Count);
             await ModerateAsync(host, $"/api/moderation/teachers/{suggestions[^1].Id}/approve", new { reviewerComment = "Добавлено" });
+            // Синхронизация узнаёт, что запись на сервере, и убирает локальную копию: преподаватель в списке один раз.
+            var sync = host.Get<ISuggestionSyncService>();
+            await Until(() => { sync.SyncPendingAsync().Wait(); return store.GetLocalTeachersAsync().Result.All(t => t.LocalId != teacher.Id); });
             await vm.RefreshAsync();
-            Assert.Contains(vm.Teachers, t => t.Id > 0 && t.FullName == $"Смирнова Ольга {tag}" && t.Position == "Профессор");
+            Assert.True(Assert.Single(vm.Teachers, t => t.FullName == $"Смирнова Ольга {tag}") is { Id: > 0, Position: "Профессор" });
             var support = host.Get<ModerationContactViewModel>();
             await Until(() => !support.IsLoadingHistory);
             await Run(support.RefreshHistoryCommand);

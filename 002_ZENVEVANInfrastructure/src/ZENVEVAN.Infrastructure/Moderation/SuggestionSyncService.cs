@@ -50,6 +50,7 @@ public sealed class SuggestionSyncService : ISuggestionSyncService
             await SyncTeachersAsync(cancellationToken);
             await SyncWorkTypesAsync(cancellationToken);
             await SyncMessagesAsync(cancellationToken);
+            await RemoveHeldByServerAsync(cancellationToken);
         }
         catch (Exception ex)
         {
@@ -122,6 +123,20 @@ public sealed class SuggestionSyncService : ISuggestionSyncService
                 await _store.UpdateLocalWorkTypeAsync(entry, cancellationToken);
             }
         }
+    }
+
+    /// <summary>
+    /// Модератор принял предложение: запись есть на сервере, и серверная запись главнее локальной
+    /// (страт-план, NEXT-003, Sync model) — локальная копия удаляется.
+    /// </summary>
+    private async Task RemoveHeldByServerAsync(CancellationToken cancellationToken)
+    {
+        var feedback = await _submitClient.GetUserFeedbackAsync(_fingerprintService.GetFingerprint(), cancellationToken);
+        var held = feedback.Suggestions.Where(s => s.Status is "Approved" or "Merged").Select(s => (s.Kind, (long?)s.Id)).ToHashSet();
+        foreach (var entry in (await _store.GetLocalTeachersAsync(cancellationToken)).Where(e => held.Contains(("Teacher", e.ServerSuggestionId))))
+            await _store.RemoveLocalTeacherAsync(entry.LocalId, cancellationToken);
+        foreach (var entry in (await _store.GetLocalWorkTypesAsync(cancellationToken)).Where(e => held.Contains(("WorkType", e.ServerSuggestionId))))
+            await _store.RemoveLocalWorkTypeAsync(entry.LocalId, cancellationToken);
     }
 
     private async Task SyncMessagesAsync(CancellationToken cancellationToken)
