@@ -1,4 +1,5 @@
 using ZenveVan.Desktop.Services;
+using ZENVEVAN.Core.DTO;
 using ZENVEVAN.Core.DTO.Subscriptions;
 using ZENVEVAN.Core.Interfaces;
 using Microsoft.UI.Xaml.Controls;
@@ -7,21 +8,23 @@ namespace ZenveVan.WinUI.Platform;
 
 /// <summary>
 /// Оформление подписки: сервер создаёт платёж (POST /api/subscriptions/purchase), оплата идёт в браузере,
-/// а тариф считается оплаченным только когда сервер показывает его активным.
+/// а тариф считается оплаченным только когда платёж в статусе Succeeded и сервер показывает тариф активным.
 /// </summary>
 public sealed class SubscriptionUiService : ISubscriptionUiService
 {
     private readonly ISubscriptionClient _client;
+    private readonly IPaymentService _payments;
     private readonly ISubscriptionStateService _state;
     private readonly ILegalConsentService _legal;
     private readonly IDesktopDialogs _dialogs;
     private readonly IBallotUiService _ballots;
     private readonly WindowContext _context;
 
-    public SubscriptionUiService(ISubscriptionClient client, ISubscriptionStateService state, ILegalConsentService legal,
+    public SubscriptionUiService(ISubscriptionClient client, IPaymentService payments, ISubscriptionStateService state, ILegalConsentService legal,
         IDesktopDialogs dialogs, IBallotUiService ballots, WindowContext context)
     {
         _client = client;
+        _payments = payments;
         _state = state;
         _legal = legal;
         _dialogs = dialogs;
@@ -38,6 +41,7 @@ public sealed class SubscriptionUiService : ISubscriptionUiService
             return false;
         }
         var plans = _state.Plans.OrderBy(plan => plan.PlanId == preferredPlanId ? 0 : 1).ToList();
+        await _ballots.RefreshAsync(cancellationToken);
         var selection = await _dialogs.SelectPurchaseAsync([], plans, null, _ballots.Balance, subscriptionsOnly: true);
         return selection?.Plan is { } chosen && await PurchasePlanAsync(chosen, cancellationToken);
     }
@@ -66,7 +70,9 @@ public sealed class SubscriptionUiService : ISubscriptionUiService
         }
         var paid = string.IsNullOrWhiteSpace(purchase.PaymentUrl)
             ? await IsActive(cancellationToken) == true
-            : await PaymentWait.RunAsync(_context, purchase.PaymentUrl, IsActive, cancellationToken);
+            : await PaymentWait.RunAsync(_context, purchase.PaymentUrl, async token =>
+                (await _payments.FindPaymentByInternalIdAsync(purchase.InternalPaymentId!, token)).Status == PaymentStatus.Succeeded ? await IsActive(token) : null,
+                cancellationToken);
         if (!paid) return false;
         _context.Notify($"Подписка «{plan.DisplayName}» активна.", InfoBarSeverity.Success);
         await _ballots.RefreshAsync(cancellationToken); // ежемесячный бонус баллами
