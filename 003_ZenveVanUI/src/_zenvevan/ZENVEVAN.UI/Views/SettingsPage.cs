@@ -45,7 +45,12 @@ public sealed class SettingsPage : UserControl
         update.Click += async (_, _) =>
         {
             update.IsEnabled = false;
-            try { await updates.CheckAndApplyUpdatesAsync(); }
+            try
+            {
+                await updates.CheckAndApplyUpdatesAsync();
+                notice.Message = updates.StatusMessage; // «не установлено», «последняя версия», «перезапустите»
+                notice.IsOpen = true;
+            }
             catch (Exception)
             {
                 notice.Message = "Не удалось проверить обновления. Повторите позже.";
