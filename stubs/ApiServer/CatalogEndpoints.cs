@@ -1,6 +1,5 @@
 // Stands in for the product's API server (not in the repo): teachers and work types, suggestions and moderation,
 // works history, generation (works, solving, fragments) and the review of a generated work.
-using System.Security.Cryptography;
 using System.Text;
 using ZENVEVAN.Core.DTO;
 using ZENVEVAN.Core.DTO.Moderation;
@@ -357,23 +356,24 @@ internal static class CatalogEndpoints
                         issue.State = "Resolved";
                         issue.Resolution = "Replaced";
                         break;
-                    case "insert" when !string.IsNullOrEmpty(m.Replacement):
+                    case "insert" when !string.IsNullOrEmpty(m.Replacement) && issue.Code == "missing_required_content":
                         var at = string.IsNullOrEmpty(m.InsertionHeading) ? -1 : h.GeneratedText.IndexOf(m.InsertionHeading, StringComparison.Ordinal);
                         at = at < 0 ? h.GeneratedText.Length : at + m.InsertionHeading!.Length;
                         h.GeneratedText = h.GeneratedText.Insert(at, "\n\n" + m.Replacement.Trim());
                         issue.State = "Resolved";
                         issue.Resolution = "Inserted";
                         break;
+                    case "insert": // GenerationReviewRules.Insert: only missing content is inserted
+                        return Http.Error(400, "review_insertion_anchor_required");
                     case "attach" or "material":
                         review.Materials.Add(new GenerationReviewMaterial
                         {
                             IssueId = issue.Id, Section = m.InsertionHeading ?? issue.Section, FileName = m.FileName ?? "material.txt", Text = m.MaterialText ?? "",
                             Hash = Hash(m.MaterialText ?? ""),
                         });
-                        issue.State = "MaterialAdded";
-                        break;
+                        break; // the issue stays open, so the included attempt can use the material
                     default:
-                        issue.State = m.Action.ToLowerInvariant() switch { "dismiss" or "ignore" => "Dismissed", "defer" => "Deferred", "accept" => "Accepted", _ => "Resolved" };
+                        issue.State = m.Action.ToLowerInvariant() switch { "defer" => "Deferred", "accept" or "dismiss" or "ignore" => "Accepted", _ => "Resolved" };
                         issue.Resolution = m.Action;
                         break;
                 }
@@ -391,14 +391,16 @@ internal static class CatalogEndpoints
                 if (h is null) return Http.Error(404, "not_found");
                 var review = ReviewOf(store, h);
                 if (r.ExpectedVersion != review.Version) return Http.Error(409, "version_conflict");
-                var issues = review.Issues.Where(i => r.IssueIds.Contains(i.Id) && i.State == "Open").ToList();
+                var issues = review.Issues.Where(i => r.IssueIds.Contains(i.Id) && GenerationReviewRules.NeedsDecision(i)).ToList();
                 if (issues.Count == 0) return Http.Error(400, "no_open_issues");
                 if (review.Repair is not { Available: true }) return Http.Error(409, "repair_unavailable");
                 foreach (var issue in issues)
                 {
-                    var addition = string.IsNullOrWhiteSpace(r.MaterialExcerpt)
+                    // The excerpt the user gave, otherwise the material attached to the issue.
+                    var material = string.IsNullOrWhiteSpace(r.MaterialExcerpt) ? review.Materials.LastOrDefault(x => x.IssueId == issue.Id)?.Text : r.MaterialExcerpt;
+                    var addition = string.IsNullOrWhiteSpace(material)
                         ? $"Раздел «{issue.Section}» дополнен выводом по теме «{h.Theme}»."
-                        : $"Раздел «{issue.Section}» дополнен по материалу: {TextTools.Short(r.MaterialExcerpt.Trim(), 400)}";
+                        : $"Раздел «{issue.Section}» дополнен по материалу: {TextTools.Short(material.Trim(), 400)}";
                     h.GeneratedText += "\n\n" + addition;
                     issue.State = "Resolved";
                     issue.Resolution = "Repaired";
@@ -427,7 +429,8 @@ internal static class CatalogEndpoints
         });
     }
 
-    private static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)))[..16];
+    /// <summary>The client's hash (GenerationReviewRules.Hash): the preview compares anchors with it.</summary>
+    private static string Hash(string text) => GenerationReviewRules.Hash(text);
 
     private static int Cost(GenerationRequest r) => r.Operation switch
     {
@@ -532,13 +535,16 @@ internal static class CatalogEndpoints
             var reqId = "R" + ++n;
             review.Requirements.Add(new GenerationReviewRequirement(reqId, section, present ? "Met" : "Missing", present ? "Раздел есть в тексте" : "Раздел не найден"));
             if (!present || section.Contains("литератур", StringComparison.OrdinalIgnoreCase))
+            {
+                var start = h.GeneratedText.IndexOf(section, StringComparison.OrdinalIgnoreCase);
                 review.Issues.Add(new GenerationReviewIssue
                 {
-                    Code = present ? "sources_unverified" : "missing_section", Requirement = section, RequirementId = reqId, Section = section,
+                    Code = present ? "source_limitations" : "missing_required_content", Requirement = section, RequirementId = reqId, Section = section,
                     Reason = present ? "Источники не проверены: добавьте материал" : $"В работе нет раздела «{section}»",
-                    Quote = present ? section : "", AnchorHash = Hash(section),
-                    Start = present ? h.GeneratedText.IndexOf(section, StringComparison.OrdinalIgnoreCase) : null, Length = present ? section.Length : 0,
+                    Quote = present ? section : "", AnchorHash = present ? Hash(h.GeneratedText.Substring(start, section.Length)) : "",
+                    Start = present ? start : null, Length = present ? section.Length : 0,
                 });
+            }
         }
         // One included repair attempt for the issues anchored in the text (POST .../review/repair uses it up).
         review.Repair = new GenerationReviewRepair

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using DocumentFormat.OpenXml.Packaging;
 using Xunit;
+using ZENVEVAN.Core.DTO;
 using ZENVEVAN.Core.Documents;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Core.Models;
@@ -65,6 +66,16 @@ public class GenerationJobTests(StandInFixture server)
         var files = host.Get<FileManagementViewModel>();
         files.AddFiles([File("plan.txt", content)]);
         vm.RequestText = (vm.RequestText.TrimEnd() + "\n" + AttachmentPlanWishes.Replace + ".").TrimStart('\n');
+    }
+
+    /// <summary>Готовая работа с замечаниями проверки; Literature — единственное замечание с местом в тексте («Список литературы»).</summary>
+    private async Task<(DesktopHost Host, GenerationViewModel Vm, GenerationReviewIssue Literature)> ReviewedAsync(string? plan = null)
+    {
+        var (host, _, vm) = await FormAsync();
+        Fill(vm);
+        if (plan is not null) AttachPlan(host, vm, plan);
+        await Run(vm.GenerateCommand);
+        return (host, vm, vm.Review!.Issues.Single(i => i.Start is not null));
     }
 
     [Fact]
@@ -304,16 +315,11 @@ public class GenerationJobTests(StandInFixture server)
     [Fact]
     public async Task ReviewPanelRefreshesRepairsAttachesInsertsDefersAcceptsAndReplaces()
     {
-        var (host, _, vm) = await FormAsync();
+        var (host, vm, literature) = await ReviewedAsync("План работы:\nВведение\nСписок литературы");
         using var _h = host;
-        Fill(vm);
-        AttachPlan(host, vm, "План работы:\nВведение\nСписок литературы");
-        await Run(vm.GenerateCommand);
-        var review = vm.Review!;
-        var literature = review.Issues.Single(i => i.Start is not null);
-        var missing = review.Issues.Where(i => i.Start is null).ToList(); // Глава 1, Глава 2, Заключение
+        var missing = vm.Review!.Issues.Where(i => i.Start is null).ToList(); // Глава 1, Глава 2, Заключение
         Assert.Equal(3, missing.Count);
-        Assert.Contains(literature.Id, review.Repair!.OriginalIssueIds);
+        Assert.Contains(literature.Id, vm.Review.Repair!.OriginalIssueIds);
 
         await vm.RefreshReviewAsync();
         Assert.Equal("Замечания обновлены.", vm.ReviewStatus);
@@ -336,6 +342,43 @@ public class GenerationJobTests(StandInFixture server)
         var states = vm.Review!.Issues.ToDictionary(i => i.Id, i => i.State);
         Assert.Equal(("Resolved", "Deferred", "Accepted"), (states[missing[0].Id], states[missing[1].Id], states[missing[2].Id]));
         Assert.Equal("Замечание обновлено.", vm.ReviewStatus);
+    }
+
+    [Fact]
+    public async Task ReviewIssueIsHighlightedInThePreview()
+    {
+        var (host, vm, literature) = await ReviewedAsync();
+        using var _h = host;
+        // GenerationReviewPreview: блоки предпросмотра с замечанием (якорь сверяется по GenerationReviewRules.Hash).
+        var marked = Assert.Single(GenerationPreviewBlocks.Create(vm.GeneratedText, vm.Review), b => b.IssueIds.Count > 0);
+        Assert.Equal([literature.Id], marked.IssueIds);
+    }
+
+    [Fact]
+    public async Task ReviewIssueCodesAreThePageOnes_MissingSectionsOfferInsertion()
+    {
+        var (host, vm, literature) = await ReviewedAsync("План работы:\nВведение\nСписок литературы");
+        using var _h = host;
+        var missing = vm.Review!.Issues.Where(i => i.Start is null).ToList();
+        // «Заменить на» для замечания без места в тексте доступно только для missing_required_content (GenerationReviewRules.Insert).
+        Assert.Equal(["missing_required_content", "missing_required_content", "missing_required_content"], missing.Select(i => i.Code));
+        Assert.Equal("source_limitations", literature.Code); // подпись «Источники»
+        await vm.ReviewActionAsync(missing[1].Id, "Insert", "Глава 2. Практика малого бизнеса.", null, null, "Введение");
+        Assert.Contains("Глава 2. Практика малого бизнеса.", vm.GeneratedText);
+    }
+
+    [Fact]
+    public async Task MaterialAddedToAnIssueIsUsedByTheIncludedAttempt()
+    {
+        var (host, vm, literature) = await ReviewedAsync();
+        using var _h = host;
+        host.Fake.Answers["OpenFileDialogAsync"] = _ => new[] { File("sources.txt", "Петров П. П. Региональная экономика. 2021.") };
+        await vm.AttachReviewFileAsync(literature.Id); // «Добавить файл»
+        Assert.True(GenerationReviewRules.NeedsDecision(vm.Review!.Issues.Single(i => i.Id == literature.Id)));
+
+        await vm.RunIncludedReviewAttemptAsync(literature.Id, "", [literature.Id]); // «Одна включённая попытка AI-доработки»
+        Assert.Equal("Completed", vm.Review!.Repair!.State);
+        Assert.Contains("дополнен по материалу: Петров П. П. Региональная экономика", vm.GeneratedText);
     }
 
     [Fact]
