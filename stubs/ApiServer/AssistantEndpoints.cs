@@ -78,33 +78,42 @@ internal static class AssistantEndpoints
             }
         }
         // Runs one task: checks the input, takes a use of the plan, keeps the session. Business failures are 200 with success:false.
+        // A task with ballots=true that the plan doesn't include is paid with the estimate in ballots, charged only on success.
         AssistantTaskResult<T> Run<T>(User u, AssistantTaskType type, object request, string title, string? text, Func<string, T> build,
-            Action<AssistantRecord, T>? artifacts = null, bool plus = false, string? error = null) where T : class
+            Action<AssistantRecord, T>? artifacts = null, bool plus = false, string? error = null, bool ballots = false) where T : class
         {
             error ??= text is null ? null : CheckText(text);
             var estimate = 1 + (text?.Length ?? 0) / 5000;
+            var charge = 0;
             if (error is not null) return new() { Success = false, ErrorMessage = error, EstimatedBallots = estimate };
             lock (store.Gate)
             {
                 if (plus && store.Access(u, type).Allowed && u.PlanId != "student_plus") return new() { Success = false, ErrorMessage = "subscription_required", EstimatedBallots = estimate };
-                if (store.Consume(u, type) is { } refused) return new() { Success = false, ErrorMessage = refused, EstimatedBallots = estimate };
+                if (ballots && !plus && !store.Access(u, type).Allowed)
+                {
+                    if (u.Balance < estimate) return new() { Success = false, ErrorMessage = "insufficient_balance", EstimatedBallots = estimate };
+                    charge = estimate;
+                }
+                else if (store.Consume(u, type) is { } refused) return new() { Success = false, ErrorMessage = refused, EstimatedBallots = estimate };
             }
             T result;
             try { result = build(text ?? ""); }
             catch (InvalidDataException ex) { return new() { Success = false, ErrorMessage = ex.Message, EstimatedBallots = estimate }; }
+            lock (store.Gate)
+                if (!store.Spend(u, charge, title)) return new() { Success = false, ErrorMessage = "insufficient_balance", EstimatedBallots = estimate };
             var record = new AssistantRecord
             {
                 UserId = u.Id,
                 Detail = new AssistantSessionDetailDto
                 {
                     Id = Guid.NewGuid(), TaskType = type, Status = AssistantSessionStatus.Completed, Title = TextTools.Short(title, 120),
-                    EstimatedBallots = estimate, ActualBallots = 0, CreatedAt = DateTime.UtcNow, CompletedAt = DateTime.UtcNow,
+                    EstimatedBallots = estimate, ActualBallots = charge, CreatedAt = DateTime.UtcNow, CompletedAt = DateTime.UtcNow,
                     InputJson = JsonSerializer.Serialize(request, request.GetType(), Json), OutputJson = JsonSerializer.Serialize(result, Json),
                 },
             };
             artifacts?.Invoke(record, result);
             lock (store.Gate) store.Assistant[record.Detail.Id] = record;
-            return new() { Success = true, SessionId = record.Detail.Id, Result = result, EstimatedBallots = estimate, ChargedBallots = 0 };
+            return new() { Success = true, SessionId = record.Detail.Id, Result = result, EstimatedBallots = estimate, ChargedBallots = charge };
         }
 
         // ---- per-task endpoints ----
@@ -147,7 +156,7 @@ internal static class AssistantEndpoints
                     if (res.Speech is { } speech) rec.Docx = TextTools.Docx("Речь для защиты: " + r.Theme, TextTools.Paragraphs(speech));
                     rec.Detail.Artifacts = new List<AssistantArtifactDto> { Artifact("pptx", "presentation.pptx", Http.Pptx, rec.Pptx.Length) }
                         .Concat(rec.Docx is null ? [] : [Artifact("speech", "speech.docx", Http.Docx, rec.Docx.Length)]).ToList();
-                }, plus: r.DefenceMinutes > 0, error: r.SlideCount is < 3 or > 30 ? "invalid_input" : null);
+                }, plus: r.DefenceMinutes > 0, error: r.SlideCount is < 3 or > 30 ? "invalid_input" : null, ballots: true);
             lock (store.Gate)
                 if (key is not null && result.Success) store.Idempotent[key] = result;
             return Results.Ok(result);

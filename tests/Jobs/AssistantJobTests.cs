@@ -285,6 +285,28 @@ public class AssistantJobTests(StandInFixture server)
     }
 
     [Fact]
+    public async Task Presentation_WithoutPlanIsPaidInBallotsOnSuccess()
+    {
+        var (host, email) = await server.SignedInAsync();
+        using var _h = host;
+        var vm = (await ScreenAsync<PresentationWizardViewModel>(host, m => m.Subscription)).Composer;
+        host.Fake.Answers["ShowConfirmationAsync"] = _ => true;
+        Pick(host, Docx(TestEnvironment.NewDirectory(), Work));
+        await vm.BrowseAsync();
+
+        await vm.GenerateAsync(); // баланс 0
+        Assert.Equal("До 2 баллов; списание только за успешный результат", vm.PriceLabel);
+        Assert.Equal("Недостаточно баллов.", vm.Status);
+        Assert.Empty(vm.Slides);
+
+        await server.CreditAsync(email, 5);
+        await vm.GenerateAsync();
+        Assert.Equal("Готово. Списано 1 баллов.", vm.Status);
+        Assert.NotEmpty(vm.Slides);
+        Assert.Equal(4, await host.Get<IBallotService>().GetBalanceAsync(host.Get<IAuthenticationService>().UserId!));
+    }
+
+    [Fact]
     public async Task Resume_LivePreviewRowsCreateAndSaveDocx()
     {
         var (host, _) = await PaidAsync();
@@ -381,7 +403,7 @@ public class AssistantJobTests(StandInFixture server)
         resume.FullName = "Анна Смирнова";
         Assert.False(analysis.AnalyzeCommand.CanExecute(null) || exam.GenerateCommand.CanExecute(null) || defense.PrepareCommand.CanExecute(null)
                      || resume.GenerateCommand.CanExecute(null) || interview.StartCommand.CanExecute(null));
-        // Презентация проверяется сервером: без подписки слайдов нет.
+        // Презентация проверяется сервером: без подписки она платная, а баллов нет — слайдов нет.
         await wizard.Composer.BrowseAsync();
         await wizard.Composer.GenerateAsync();
         Assert.Empty(wizard.Composer.Slides);
