@@ -254,7 +254,7 @@ internal static class LibraryEndpoints
                 .Select(s => (s, score: q.Length == 0 ? 1 : TextTools.Score(q, s.Title + " " + s.Abstract + " " + string.Join(" ", s.Authors))))
                 .Where(x => x.score > 0).OrderByDescending(x => x.score)
                 .Skip((Math.Max(1, r.Page) - 1) * Math.Clamp(r.PageSize, 1, 50)).Take(Math.Clamp(r.PageSize, 1, 50)).Select(x => x.s).ToList();
-            return new ScientificSearchResult(found, found.Count == 0 ? ["no_results"] : [], false);
+            return new ScientificSearchResult(found, [], false); // warnings are provider outages only; no match is none
         }
         app.MapPost("/api/scientific/search", (ScientificSearchRequest r) => Results.Ok(Search(r, null)));
         app.MapPost("/api/scientific/library-search/{provider}", (string provider, ScientificSearchRequest r) =>

@@ -246,6 +246,25 @@ public class LibraryMentorJobTests(StandInFixture server)
     }
 
     [Fact]
+    public async Task ScientificSearchWithNoMatchReportsNoProviderOutage()
+    {
+        var (host, _) = await server.SignedInAsync();
+        using (host)
+        {
+            var vm = host.Get<SourceLibraryViewModel>();
+            await vm.InitializeAsync();
+            vm.WorkspaceQuery = "квантовая хромодинамика"; // поиск по каталогам (OpenAlex, Crossref, OpenLibrary)
+            await vm.WorkspaceSearchTask;
+            Assert.Empty(vm.WorkspaceBooks);
+            Assert.Equal("", vm.SearchError);
+
+            vm.ScientificQuery = "квантовая хромодинамика";
+            await vm.FindScientificAsync();
+            Assert.Equal("Найдено публикаций: 0. Страница 1. Метаданные и аннотация не означают чтение полной статьи.", vm.Status);
+        }
+    }
+
+    [Fact]
     public async Task SourceLibraryCancelsRunningProcessingAndExplainsUserMistakes()
     {
         var (host, _) = await server.SignedInAsync();
