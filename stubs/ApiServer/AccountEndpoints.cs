@@ -25,6 +25,8 @@ internal static class AccountEndpoints
         return at <= 0 ? "***" : email[..Math.Min(2, at)] + "***" + email[at..];
     }
 
+    private static string DeletionLink(HttpContext c, User u) => $"{c.Request.Scheme}://{c.Request.Host}/account/delete/{u.DeletionToken}";
+
     private static string Device(HttpContext c) =>
         c.Request.Headers["X-Device-Name"].FirstOrDefault() ?? c.Request.Headers.UserAgent.FirstOrDefault() ?? "";
 
@@ -216,7 +218,21 @@ internal static class AccountEndpoints
             {
                 if (u.PasswordHash != Store.Hash(r.Password ?? "")) return Http.Error(400, "invalid_password");
                 u.DeletionRequestedAt = DateTime.UtcNow;
+                u.DeletionToken = Store.NewToken();
+                Console.WriteLine($"[stand-in mail] To: {u.Email}  Confirm account deletion: {DeletionLink(c, u)}");
                 return Results.Ok(new { requested = true });
+            }
+        });
+        // The link from the deletion mail (opened in a browser): deletes the account and ends its sessions.
+        app.MapGet("/account/delete/{token}", (string token) =>
+        {
+            lock (store.Gate)
+            {
+                var u = store.Users.FirstOrDefault(x => x.DeletionToken == token);
+                if (u is null) return Results.Content("<html><body><h1>Ссылка недействительна</h1></body></html>", "text/html; charset=utf-8", statusCode: 404);
+                store.Delete(u);
+                return Results.Content("<html><body><h1>Аккаунт удалён</h1><p>Аккаунт " + System.Net.WebUtility.HtmlEncode(u.Email)
+                    + " и все его сессии удалены.</p></body></html>", "text/html; charset=utf-8");
             }
         });
         app.MapPost("/api/auth/hub-token", (HttpContext c) =>
@@ -418,9 +434,12 @@ internal static class AccountEndpoints
                 return Results.Ok(store.Current(u));
             }
         });
-        app.MapGet("/test/emails/{email}", (string email) =>
+        app.MapGet("/test/emails/{email}", (string email, HttpContext c) =>
         {
-            lock (store.Gate) return store.FindUser(email)?.Code is { } code ? Results.Ok(new { email, code }) : Http.Error(404, "not_found");
+            lock (store.Gate)
+                return store.FindUser(email) is { Code: { } code } u
+                    ? Results.Ok(new { email, code, deletionLink = u.DeletionToken is null ? null : DeletionLink(c, u) })
+                    : Http.Error(404, "not_found");
         });
     }
 

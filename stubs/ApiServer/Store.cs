@@ -44,6 +44,7 @@ public sealed class User
     public DateTime? PrivacyAcceptedAt { get; set; }
     public string? PrivacyVersion { get; set; }
     public DateTime? DeletionRequestedAt { get; set; }
+    public string? DeletionToken { get; set; }
     public bool CampaignShown { get; set; }
     public MentorProfileDto Mentor { get; set; } = new();
     public bool Active => PlanId != "free" && PeriodEnd > DateTime.UtcNow;
@@ -222,6 +223,16 @@ public sealed class Store
         var hour = user.CodeSends.Where(t => now - t < TimeSpan.FromHours(1)).ToList();
         if (hour.Count >= 5) return ("RESEND_HOURLY_LIMIT", (int)(hour[0].AddHours(1) - now).TotalSeconds + 1);
         return null;
+    }
+
+    /// <summary>Deletes the account (the deletion link was followed): the user, its sessions, works history and mentor threads.</summary>
+    public void Delete(User user)
+    {
+        Users.Remove(user);
+        Sessions.RemoveAll(s => s.User == user);
+        foreach (var token in HubTokens.Where(t => t.Value.User == user).Select(t => t.Key).ToList()) HubTokens.Remove(token);
+        History.RemoveAll(h => h.UserId == user.Id);
+        Threads.RemoveAll(t => t.UserId == user.Id);
     }
 
     public void Credit(User user, int amount, string reason)

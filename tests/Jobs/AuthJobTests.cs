@@ -243,6 +243,27 @@ public class AuthJobTests(StandInFixture server)
     }
 
     [Fact]
+    public async Task DeletionLinkFromTheMailDeletesAccountAndSignInIsRefused()
+    {
+        var (host, email) = await server.SignedInAsync();
+        using var _ = host;
+        var vm = host.Get<AccountViewModel>();
+        vm.BindPasswordBoxes(new Secret(), new Secret(), new Secret(Password));
+        host.Fake.Answers["ShowConfirmationAsync"] = _ => true;
+        await Run(vm.DeleteRequestCommand);
+        Assert.Equal("Запрос на удаление принят. Подтвердите его по ссылке из письма.", vm.StatusMessage);
+
+        // Ссылка из письма (заместитель печатает её в консоль, как код подтверждения), открытая в браузере.
+        var mail = await server.Server.GetFromJsonAsync<Dictionary<string, string?>>($"/test/emails/{Uri.EscapeDataString(email)}");
+        (await server.Server.GetAsync(mail!["deletionLink"])).EnsureSuccessStatusCode();
+
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await host.Get<HttpClient>().GetAsync("api/auth/me")).StatusCode);
+        using var other = new DesktopHost(server.BaseUrl);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => other.Get<IAuthenticationService>().LoginAsync(email, Password));
+        Assert.Equal("invalid_credentials", refused.Message);
+    }
+
+    [Fact]
     public async Task LogoutEndsSessionAndSignInPageWorksAgain()
     {
         var email = await RegisteredAsync();
