@@ -103,6 +103,8 @@ public class SupportDictionaryJobTests(StandInFixture server)
         {
             var vm = host.Get<DictionariesManagementViewModel>();
             var store = host.Get<ILocalDictionaryStore>();
+            var session = host.Get<ClientSessionNotifications>();
+            await session.StartAsync();
             await vm.RefreshAsync();
             Assert.Contains(vm.Teachers, t => t.Id > 0);
             Assert.Contains(vm.WorkTypes, w => w.Id > 0);
@@ -139,16 +141,16 @@ public class SupportDictionaryJobTests(StandInFixture server)
             var feedback = await host.Get<ISuggestionSubmitClient>().GetUserFeedbackAsync(host.Get<IClientFingerprintService>().GetFingerprint());
             var suggestions = feedback.Suggestions.Where(s => s.Title == $"Смирнова Ольга {tag}").OrderBy(s => s.Id).ToList();
             Assert.Equal(2, suggestions.Count);
-            await ModerateAsync(host, $"/api/moderation/teachers/{suggestions[^1].Id}/approve", new { reviewerComment = "Добавлено" });
-            // Синхронизация узнаёт, что запись на сервере, и убирает локальную копию: преподаватель в списке один раз.
-            var sync = host.Get<ISuggestionSyncService>();
-            await Until(() => { sync.SyncPendingAsync().Wait(); return store.GetLocalTeachersAsync().Result.All(t => t.LocalId != teacher.Id); });
+            await ModerateAsync(host, $"/api/moderation/teachers/{suggestions[^1].Id}/approve", new { reviewerComment = "Добавлено" });   // moderationUpdated
+            // Синхронизация по сигналу хаба узнаёт, что запись на сервере, и убирает локальную копию: преподаватель в списке один раз.
+            await Until(() => store.GetLocalTeachersAsync().Result.All(t => t.LocalId != teacher.Id));
             await vm.RefreshAsync();
             Assert.True(Assert.Single(vm.Teachers, t => t.FullName == $"Смирнова Ольга {tag}") is { Id: > 0, Position: "Профессор" });
             var support = host.Get<ModerationContactViewModel>();
             await Until(() => !support.IsLoadingHistory);
             await Run(support.RefreshHistoryCommand);
             Assert.Contains(support.HistoryItems, h => h.Title == $"Преподаватель: Смирнова Ольга {tag}" && h.StatusLabel == "Одобрено" && h.Reply == "Добавлено");
+            await session.StopAsync();
         }
     }
 

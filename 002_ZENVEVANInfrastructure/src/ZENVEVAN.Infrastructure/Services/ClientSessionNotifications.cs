@@ -6,7 +6,8 @@ namespace ZENVEVAN.Infrastructure.Services;
 /// <summary>
 /// Уведомления на время сессии пользователя: запускает фоновые проверки модераторских начислений
 /// и ответов, подключает SignalR-хаб и переводит его события в немедленную проверку
-/// (ballotGranted — баланс и тост, moderationUpdated — непрочитанные ответы).
+/// (ballotGranted — баланс и тост, moderationUpdated — непрочитанные ответы и синхронизация предложений,
+/// которая убирает локальные копии принятых записей).
 /// StartAsync — после входа, StopAsync — при завершении сессии.
 /// </summary>
 public sealed class ClientSessionNotifications : IDisposable
@@ -15,6 +16,7 @@ public sealed class ClientSessionNotifications : IDisposable
     private readonly ModeratorGrantNotificationWorker _grantWorker;
     private readonly ModeratorReplyNotificationWorker _replyWorker;
     private readonly IBallotBalanceRefreshSignal _balanceRefresh;
+    private readonly ISuggestionSyncService _suggestionSync;
     private readonly ILogger<ClientSessionNotifications> _logger;
     private bool _subscribed;
 
@@ -23,12 +25,14 @@ public sealed class ClientSessionNotifications : IDisposable
         ModeratorGrantNotificationWorker grantWorker,
         ModeratorReplyNotificationWorker replyWorker,
         IBallotBalanceRefreshSignal balanceRefresh,
+        ISuggestionSyncService suggestionSync,
         ILogger<ClientSessionNotifications> logger)
     {
         _hub = hub;
         _grantWorker = grantWorker;
         _replyWorker = replyWorker;
         _balanceRefresh = balanceRefresh;
+        _suggestionSync = suggestionSync;
         _logger = logger;
     }
 
@@ -84,5 +88,9 @@ public sealed class ClientSessionNotifications : IDisposable
         _grantWorker.TriggerCheck(notifyPending: true);
     }
 
-    private void OnModerationUpdated(object? sender, EventArgs e) => _replyWorker.TriggerCheck(notifyPending: true);
+    private void OnModerationUpdated(object? sender, EventArgs e)
+    {
+        _replyWorker.TriggerCheck(notifyPending: true);
+        _ = _suggestionSync.SyncPendingAsync();
+    }
 }
