@@ -71,8 +71,12 @@ public sealed class SubscriptionUiService : ISubscriptionUiService
         var paid = string.IsNullOrWhiteSpace(purchase.PaymentUrl)
             ? await IsActive(cancellationToken) == true
             : await PaymentWait.RunAsync(_context, purchase.PaymentUrl, async token =>
-                (await _payments.FindPaymentByInternalIdAsync(purchase.InternalPaymentId!, token)).Status == PaymentStatus.Succeeded ? await IsActive(token) : null,
-                cancellationToken);
+                (await _payments.FindPaymentByInternalIdAsync(purchase.InternalPaymentId!, token)).Status switch
+                {
+                    PaymentStatus.Succeeded => await IsActive(token),
+                    PaymentStatus.Canceled or PaymentStatus.Failed or PaymentStatus.Expired or PaymentStatus.Refunded => false,
+                    _ => null
+                }, cancellationToken);
         if (!paid) return false;
         _context.Notify($"Подписка «{plan.DisplayName}» активна.", InfoBarSeverity.Success);
         await _ballots.RefreshAsync(cancellationToken); // ежемесячный бонус баллами
