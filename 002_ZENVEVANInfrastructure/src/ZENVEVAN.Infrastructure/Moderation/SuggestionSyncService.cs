@@ -131,11 +131,15 @@ public sealed class SuggestionSyncService : ISuggestionSyncService
     /// </summary>
     private async Task RemoveHeldByServerAsync(CancellationToken cancellationToken)
     {
+        var teachers = await _store.GetLocalTeachersAsync(cancellationToken);
+        var workTypes = await _store.GetLocalWorkTypesAsync(cancellationToken);
+        if (!teachers.Any(e => e.ServerSuggestionId is not null) && !workTypes.Any(e => e.ServerSuggestionId is not null))
+            return; // нечего сверять — без лишнего запроса на каждом цикле синхронизации
         var feedback = await _submitClient.GetUserFeedbackAsync(_fingerprintService.GetFingerprint(), cancellationToken);
         var held = feedback.Suggestions.Where(s => s.Status is "Approved" or "Merged").Select(s => (s.Kind, (long?)s.Id)).ToHashSet();
-        foreach (var entry in (await _store.GetLocalTeachersAsync(cancellationToken)).Where(e => held.Contains(("Teacher", e.ServerSuggestionId))))
+        foreach (var entry in teachers.Where(e => held.Contains(("Teacher", e.ServerSuggestionId))))
             await _store.RemoveLocalTeacherAsync(entry.LocalId, cancellationToken);
-        foreach (var entry in (await _store.GetLocalWorkTypesAsync(cancellationToken)).Where(e => held.Contains(("WorkType", e.ServerSuggestionId))))
+        foreach (var entry in workTypes.Where(e => held.Contains(("WorkType", e.ServerSuggestionId))))
             await _store.RemoveLocalWorkTypeAsync(entry.LocalId, cancellationToken);
     }
 
