@@ -148,6 +148,20 @@ public class SolvePreSubmissionJobTests(StandInFixture server)
     }
 
     [Fact]
+    public async Task ProblemEditedAfterRefusalIsTheOneSolved()
+    {
+        var (host, email, vm) = await SolveScreenAsync(0);
+        using var _h = host;
+        vm.Problem = Problem;
+        await Run(vm.SolveCommand);
+
+        vm.Problem = "Найдите значение выражения 2+3";
+        await server.CreditAsync(email, 10);
+        await Run(vm.SolveCommand);
+        Assert.Equal("5", vm.Answer);
+    }
+
+    [Fact]
     public async Task DocumentWithoutTextIsNotAttached()
     {
         var (host, _, vm) = await SolveScreenAsync(0);

@@ -18,7 +18,6 @@ public sealed partial class SolveViewModel : ViewModelBase, IDisposable
     private readonly IDialogService _dialogs;
     private CancellationTokenSource? _source;
     private string? _docx;
-    private GenerationRequest? _pendingRequest;
     private string _problem = string.Empty;
     private string _discipline = "Другое";
     private string _detail = "normal";
@@ -91,8 +90,7 @@ public sealed partial class SolveViewModel : ViewModelBase, IDisposable
         IsBusy = true;
         Status = "Генерирую решение…";
         _source = new CancellationTokenSource();
-        var request = _pendingRequest ?? new GenerationRequest(Problem, Discipline, DetailLevel, SelectedTier.Code);
-        _pendingRequest = null;
+        var request = new GenerationRequest(Problem, Discipline, DetailLevel, SelectedTier.Code);
         try
         {
             var result = await _workflow.SolveWithBilingAsync(request, _source.Token)
@@ -102,8 +100,6 @@ public sealed partial class SolveViewModel : ViewModelBase, IDisposable
                 var (_, main) = ApiErrorMessages.FromResult(result);
                 Status = main;
                 ClearOutput();
-                if (result.NeedsUpgrade)
-                    _pendingRequest = request;
                 await _notifications.ShowGenerationResultAsync(result).ConfigureAwait(true);
                 return;
             }
