@@ -40,6 +40,7 @@ public class BillingJobTests(StandInFixture server)
             Assert.Equal(0, ballots.BallotBalance);
 
             var session = host.Get<ClientSessionNotifications>();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => session.StartAsync(new CancellationToken(true))); // вход прерван
             await session.StartAsync();
             await server.CreditAsync(email, 30); // /test/* шлёт ballotGranted через хаб
             await Until(() => ballots.BallotBalance == 30, "hub ballotGranted -> IBallotBalanceRefreshSignal -> balance");

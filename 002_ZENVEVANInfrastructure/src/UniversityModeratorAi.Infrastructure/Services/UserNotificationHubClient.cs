@@ -55,7 +55,17 @@ public sealed class UserNotificationHubClient : IUserNotificationHubClient, IAsy
             if (progress is not null) ScientificProcessingUpdated?.Invoke(this, progress);
         });
 
-        await _connection.StartAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await _connection.StartAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            var failed = _connection;
+            _connection = null;
+            await failed.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         _logger.LogInformation("User notifications hub connected");
     }
 
