@@ -44,8 +44,8 @@ public class PromptTemplateService : ITemplateService
                 return;
             }
 
-            _basePrompt = config.BasePrompt ?? GetDefaultBasePrompt();
-            _fallbackTemplate = config.FallbackTemplate ?? "Стандартный";
+            _basePrompt = string.IsNullOrEmpty(config.BasePrompt) ? GetDefaultBasePrompt() : config.BasePrompt;
+            _fallbackTemplate = string.IsNullOrEmpty(config.FallbackTemplate) ? "Стандартный" : config.FallbackTemplate;
             _templateHints = new Dictionary<string, string>();
             foreach (var t in config.Templates)
             {
