@@ -176,8 +176,9 @@ internal static class AcademicDocumentStyles
 
         if (firstLineIndent)
         {
-            paragraphProperties.Append(
-                new Indentation { FirstLine = FirstLineIndentTwips });
+            paragraphProperties.InsertBefore(
+                new Indentation { FirstLine = FirstLineIndentTwips },
+                paragraphProperties.GetFirstChild<Justification>());
         }
 
         return new Paragraph(
@@ -226,8 +227,9 @@ internal static class AcademicDocumentStyles
 
         if (firstLineIndent)
         {
-            paragraph.ParagraphProperties?.Append(
-                new Indentation { FirstLine = FirstLineIndentTwips });
+            paragraph.ParagraphProperties?.InsertBefore(
+                new Indentation { FirstLine = FirstLineIndentTwips },
+                paragraph.ParagraphProperties.GetFirstChild<Justification>());
         }
 
         paragraph.Append(CreateRun(text, bold));
