@@ -78,6 +78,15 @@ public class HistoryAndUploadRulesTests
     }
 
     [Fact]
+    public async Task AttachedRtfGivesItsTextNotItsMarkup()
+    {
+        var path = Path.Combine(TestEnvironment.NewDirectory(), "условие.rtf");
+        File.WriteAllText(path, @"{\rtf1\ansi\ansicpg1251\deff0{\fonttbl{\f0\fcharset204 Times New Roman;}}{\*\generator Msftedit;}\pard\f0\fs28 \'cb\'ee\'e3\'e8\'f1\'f2\'e8\'ea\'e0\par \u1057\'d1\u1082\'ea\u1083\'eb\u1072\'e0\u1076\'e4\par}");
+        using var provider = InfraHost.Build();
+        Assert.Equal("Логистика\nСклад", await provider.GetRequiredService<IFileParser>().ParseFileAsync(path));
+    }
+
+    [Fact]
     public void NullableSettingReadsBackInTheSessionThatSetIt()
     {
         using var provider = InfraHost.Build();

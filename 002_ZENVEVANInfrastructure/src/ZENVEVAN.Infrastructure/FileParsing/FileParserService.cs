@@ -16,7 +16,7 @@ namespace ZENVEVAN.Infrastructure.FileParsing
             return extension switch
             {
                 ".txt" or ".md" => ReadTextFileWithLimit(filePath),
-                ".rtf" => ReadTextFileWithLimit(filePath),
+                ".rtf" => TruncateIfNeeded(StripRtf(System.IO.File.ReadAllText(filePath))),
                 ".docx" => ParseDocx(filePath),
                 ".pdf" => ParsePdf(filePath),
                 ".doc" => throw new NotSupportedException("Формат DOC не поддерживается. Откройте файл в Word и сохраните как DOCX."),
@@ -32,7 +32,7 @@ namespace ZENVEVAN.Infrastructure.FileParsing
             return extension switch
             {
                 ".txt" or ".md" => await ReadTextFileWithLimitAsync(filePath, cancellationToken).ConfigureAwait(false),
-                ".rtf" => await ReadTextFileWithLimitAsync(filePath, cancellationToken).ConfigureAwait(false),
+                ".rtf" => TruncateIfNeeded(StripRtf(await System.IO.File.ReadAllTextAsync(filePath, cancellationToken).ConfigureAwait(false))),
                 ".docx" => await Task.Run(() => ParseDocx(filePath), cancellationToken).ConfigureAwait(false),
                 ".pdf" => await Task.Run(() => ParsePdf(filePath), cancellationToken).ConfigureAwait(false),
                 ".doc" => throw new NotSupportedException("Формат DOC не поддерживается. Откройте файл в Word и сохраните как DOCX."),
@@ -114,6 +114,65 @@ namespace ZENVEVAN.Infrastructure.FileParsing
                 throw new InvalidOperationException("PDF не содержит извлекаемого текста. Возможно, это скан без текстового слоя или защищённый файл.");
 
             return TruncateIfNeeded(result);
+        }
+
+        private static string StripRtf(string rtf)
+        {
+            var sb = new System.Text.StringBuilder(rtf.Length);
+            var groups = new System.Collections.Generic.Stack<bool>();
+            var skip = false;
+            var ucSkip = 1;
+            var pending = 0;
+            var codePage = 1252;
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            for (var i = 0; i < rtf.Length; i++)
+            {
+                var c = rtf[i];
+                if (c == '{') { groups.Push(skip); continue; }
+                if (c == '}') { skip = groups.Count > 0 && groups.Pop(); pending = 0; continue; }
+                if (c == '\r' || c == '\n') continue;
+                if (c != '\\' || i + 1 >= rtf.Length)
+                {
+                    if (pending > 0) pending--; else if (!skip) sb.Append(c);
+                    continue;
+                }
+                c = rtf[++i];
+                if (c == '\'' && i + 2 < rtf.Length)
+                {
+                    int.TryParse(rtf.AsSpan(i + 1, 2), System.Globalization.NumberStyles.HexNumber, null, out var code);
+                    i += 2;
+                    if (pending > 0) pending--; else if (!skip) sb.Append(System.Text.Encoding.GetEncoding(codePage).GetChars([(byte)code]));
+                    continue;
+                }
+                if (char.IsAsciiLetter(c))
+                {
+                    var start = i;
+                    while (i < rtf.Length && char.IsAsciiLetter(rtf[i])) i++;
+                    var word = rtf[start..i];
+                    var numStart = i;
+                    if (i < rtf.Length && rtf[i] == '-') i++;
+                    while (i < rtf.Length && char.IsAsciiDigit(rtf[i])) i++;
+                    int.TryParse(rtf.AsSpan(numStart, i - numStart), out var param);
+                    if (i >= rtf.Length || rtf[i] != ' ') i--;
+                    switch (word)
+                    {
+                        case "par": case "line": if (!skip) sb.Append('\n'); break;
+                        case "tab": if (!skip) sb.Append('\t'); break;
+                        case "uc": ucSkip = param; break;
+                        case "ansicpg": codePage = param; break;
+                        case "u": if (!skip) sb.Append((char)(param < 0 ? param + 65536 : param)); pending = ucSkip; break;
+                        case "fonttbl": case "colortbl": case "stylesheet": case "info": case "pict":
+                        case "listtable": case "listoverridetable": case "rsidtbl": skip = true; break;
+                    }
+                    continue;
+                }
+                if (c == '*') skip = true;
+                else if (c == '~') { if (!skip) sb.Append(' '); }
+                else if (c == '\n' || c == '\r') { if (!skip) sb.Append('\n'); }
+                else if (c is '\\' or '{' or '}') { if (pending > 0) pending--; else if (!skip) sb.Append(c); }
+            }
+
+            return sb.ToString().Trim();
         }
 
         private static string TruncateIfNeeded(string text)
