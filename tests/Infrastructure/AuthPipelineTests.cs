@@ -102,9 +102,15 @@ public class AuthPipelineTests
     [Fact]
     public async Task ServerErrorBodiesBecomeTypedFailures()
     {
+        var lostSpends = 0;
         using var provider = InfraHost.Build(async request =>
         {
             var body = await request.Content!.ReadAsStringAsync();
+            if (body.Contains("\"amount\":3"))
+            {
+                lostSpends++;
+                throw new HttpRequestException("connection reset"); // ответ потерян после списания
+            }
             return (request.RequestUri!.AbsolutePath, body) switch
             {
                 ("/api/auth/login", var b) when b.Contains("new@") => Json(HttpStatusCode.Forbidden,
@@ -130,5 +136,8 @@ public class AuthPipelineTests
         Assert.False(await ballots.SpendBallotsAsync("u1", 5, "generation"));
         var refused = await Assert.ThrowsAsync<HttpRequestException>(() => ballots.SpendBallotsAsync("u1", 6, "generation"));
         Assert.Equal((HttpStatusCode.PaymentRequired, "HTTP 402: subscription_required"), (refused.StatusCode, refused.Message));
+        // POST не повторяется после сетевой ошибки: сервер мог уже списать баллы.
+        await Assert.ThrowsAsync<HttpRequestException>(() => ballots.SpendBallotsAsync("u1", 3, "generation"));
+        Assert.Equal(1, lostSpends);
     }
 }

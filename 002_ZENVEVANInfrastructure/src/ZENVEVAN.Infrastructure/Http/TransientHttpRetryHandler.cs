@@ -48,14 +48,14 @@ public sealed class TransientHttpRetryHandler : DelegatingHandler
                     "HTTP {Method} {Uri} returned {StatusCode}; retry {Attempt}/{Max}",
                     request.Method, request.RequestUri, (int)response.StatusCode, attempt, _maxAttempts);
             }
-            catch (HttpRequestException ex) when (attempt < _maxAttempts)
+            catch (HttpRequestException ex) when (attempt < _maxAttempts && IsIdempotentMethod(request.Method))
             {
                 _logger.LogWarning(
                     ex,
                     "HTTP {Method} {Uri} failed; retry {Attempt}/{Max}",
                     request.Method, request.RequestUri, attempt, _maxAttempts);
             }
-            catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested && attempt < _maxAttempts)
+            catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested && attempt < _maxAttempts && IsIdempotentMethod(request.Method))
             {
                 _logger.LogWarning(
                     ex,
