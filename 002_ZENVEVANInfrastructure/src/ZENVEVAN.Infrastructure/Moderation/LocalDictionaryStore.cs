@@ -259,6 +259,11 @@ public sealed class LocalDictionaryStore : ILocalDictionaryStore
         {
             return await LoadUnsafeAsync(cancellationToken);
         }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to load local dictionary store, using empty snapshot");
+            return new LocalDictionarySnapshot();
+        }
         finally
         {
             _lock.Release();
@@ -278,7 +283,7 @@ public sealed class LocalDictionaryStore : ILocalDictionaryStore
             var snapshot = await JsonSerializer.DeserializeAsync<LocalDictionarySnapshot>(stream, JsonOptions, cancellationToken);
             return snapshot ?? new LocalDictionarySnapshot();
         }
-        catch (Exception ex)
+        catch (JsonException ex)
         {
             _logger.LogError(ex, "Failed to load local dictionary store, using empty snapshot");
             return new LocalDictionarySnapshot();
