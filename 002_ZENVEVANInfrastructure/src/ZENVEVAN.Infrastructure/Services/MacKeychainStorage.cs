@@ -16,7 +16,7 @@ internal static class MacKeychainStorage
         try
         {
             File.WriteAllBytes(tempPath, data);
-            RunSecurity($"add-generic-password -s {Quote(service)} -a {Quote(account)} -w {Quote(Convert.ToBase64String(data))} -U");
+            RunSecurityWithInput($"add-generic-password -s {Quote(service)} -a {Quote(account)} -w {Quote(Convert.ToBase64String(data))} -U");
         }
         finally
         {
@@ -77,6 +77,35 @@ internal static class MacKeychainStorage
         if (process.ExitCode != 0)
             throw new InvalidOperationException($"security exited {process.ExitCode}: {stderr}");
         return stdout;
+    }
+
+    private static void RunSecurityWithInput(string command)
+    {
+        if (!OperatingSystem.IsMacOS())
+            throw new PlatformNotSupportedException("Keychain is only available on macOS.");
+
+        using var process = new Process
+        {
+            StartInfo = new ProcessStartInfo
+            {
+                FileName = "/usr/bin/security",
+                Arguments = "-i",
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                CreateNoWindow = true,
+            }
+        };
+
+        process.Start();
+        process.StandardInput.WriteLine(command);
+        process.StandardInput.Close();
+        process.StandardOutput.ReadToEnd();
+        var stderr = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+            throw new InvalidOperationException($"security exited {process.ExitCode}: {stderr}");
     }
 
     private static string Quote(string value) => "\"" + value.Replace("\"", "\\\"", StringComparison.Ordinal) + "\"";
