@@ -74,32 +74,29 @@ public sealed class OfflineActionQueue : IOfflineActionQueue
 
     private async Task LoadAsync()
     {
-        if (!File.Exists(_queuePath))
-        {
-            return;
-        }
-
+        await _lock.WaitAsync().ConfigureAwait(false);
         try
         {
+            if (!File.Exists(_queuePath))
+            {
+                return;
+            }
+
             await using var stream = File.OpenRead(_queuePath);
             var items = await JsonSerializer.DeserializeAsync<List<OfflineActionEntry>>(stream).ConfigureAwait(false);
             if (items is not null)
             {
-                await _lock.WaitAsync().ConfigureAwait(false);
-                try
-                {
-                    _pending.Clear();
-                    _pending.AddRange(items);
-                }
-                finally
-                {
-                    _lock.Release();
-                }
+                _pending.Clear();
+                _pending.AddRange(items);
             }
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to load offline queue");
+        }
+        finally
+        {
+            _lock.Release();
         }
     }
 
