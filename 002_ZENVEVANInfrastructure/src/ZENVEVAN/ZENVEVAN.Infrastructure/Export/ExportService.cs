@@ -1,4 +1,7 @@
 using System.IO.Compression;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Core.Models;
 using ZENVEVAN.Core.Security;
@@ -39,7 +42,12 @@ public class ExportService : IExportService
     public async Task ExportToDocxAsync(string content, string outputPath, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        await File.WriteAllTextAsync(outputPath, content, cancellationToken).ConfigureAwait(false);
+        await Task.Run(() =>
+        {
+            using var document = WordprocessingDocument.Create(outputPath, WordprocessingDocumentType.Document);
+            document.AddMainDocumentPart().Document = new Document(new Body(
+                content.Replace("\r\n", "\n").Split('\n').Select(line => AcademicDocumentStyles.CreateBodyParagraph(line))));
+        }, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<string> ExportToZipAsync(
