@@ -93,15 +93,18 @@ internal static partial class MarkdownTableParser
 
     private static IReadOnlyList<string> ParseCells(string line)
     {
-        string[] rawCells = line.Split('|');
+        string content = line.Trim();
+        if (content.StartsWith('|'))
+            content = content[1..];
+        if (content.EndsWith('|'))
+            content = content[..^1];
+
+        string[] rawCells = content.Split('|');
         var cells = new List<string>(rawCells.Length);
 
         foreach (string raw in rawCells)
         {
             string cell = raw.Trim();
-            if (cell.Length == 0)
-                continue;
-
             cells.Add(cell);
         }
 
