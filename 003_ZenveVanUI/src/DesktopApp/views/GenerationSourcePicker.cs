@@ -53,7 +53,7 @@ public sealed class GenerationSourcePicker : UserControl, IDisposable
             _refresh.IsEnabled = false;
             try { var docs = await api.Documents(_lifetime.Token); if (_lifetime.IsCancellationRequested) return; _syncing = true; try { _documents.ItemsSource = docs; foreach (var d in docs.Where(d => _model.SourceDocumentIds.Contains(d.Id))) _documents.SelectedItems.Add(d); } finally { _syncing = false; } _status.Text = docs.Count == 0 ? "Библиотека пуста. Добавьте книги во вкладке «Источники»." : "Выберите до 10 документов. Неполностью распознанные файлы требуют проверки во вкладке «Источники»."; }
             catch (Exception) { if (!_lifetime.IsCancellationRequested) _status.Text = "Не удалось загрузить библиотеку. Проверьте подключение и наличие локального обновления сервера."; }
-            finally { if (!_lifetime.IsCancellationRequested) _refresh.IsEnabled = !_model.IsGenerating && !_model.ReviewBusy; }
+            finally { if (!_lifetime.IsCancellationRequested) _refresh.IsEnabled = true; }
         }
         _refresh.Click += async (_, _) => await Documents();
         Loaded += async (_, _) => { if (_documents.ItemsSource is null) await Documents(); };
