@@ -79,6 +79,10 @@ public static class UserFacingErrorMapper
             raw.Contains("502", StringComparison.Ordinal) ||
             raw.Contains("504", StringComparison.Ordinal))
         {
+            var mappedTimeout = MapApiCode(code, context);
+            if (!string.IsNullOrWhiteSpace(code) && !IsUnknownApiCodeFallback(mappedTimeout, code))
+                return mappedTimeout;
+
             return "Сервер временно недоступен. Проверьте интернет и повторите через минуту.";
         }
 
