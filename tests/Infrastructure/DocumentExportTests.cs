@@ -108,6 +108,16 @@ public class DocumentExportTests
     }
 
     [Fact]
+    public async Task DocxKeepsSubsectionNumberAndEmptyTableCellInPlace()
+    {
+        const string work = "1. Теоретические основы\n1.1 Понятие выручки\nТекст.\n| Год | План | Факт |\n|---|---|---|\n| 2023 | | 100 |";
+        using var doc = WordprocessingDocument.Open(await ExportAsync(ExportFormat.Docx, Request(UniversityCatalog.Other), work), false);
+
+        Assert.Contains(BodyParagraphs(doc), p => p.InnerText == "1.1 Понятие выручки");
+        Assert.Equal(["Год", "План", "Факт", "2023", "", "100"], doc.MainDocumentPart!.Document.Body!.Descendants<TableCell>().Select(c => c.InnerText));
+    }
+
+    [Fact]
     public async Task DocxForOtherUniversityUsesCustomTitleAndGost732Headings()
     {
         using var doc = WordprocessingDocument.Open(await ExportAsync(ExportFormat.Docx, Request(UniversityCatalog.Other), Work), false);

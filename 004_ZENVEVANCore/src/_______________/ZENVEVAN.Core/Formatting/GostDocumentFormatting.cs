@@ -354,6 +354,6 @@ public static partial class GostDocumentFormatting
     [GeneratedRegex(@"^Рисунок\s+(?:\d+(?:\.\d+)?|[А-ЯA-Z]\.\d+)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex FigureCaptionRegex();
 
-    [GeneratedRegex(@"^(\d+\.(?:\d+\.)?)\s*(.+)$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^(\d+\.(?:\d+\.?)?)\s*(.+)$", RegexOptions.CultureInvariant)]
     private static partial Regex NumberedHeadingPrefixRegex();
 }
