@@ -18,7 +18,7 @@ public class DesktopViewModelTests
     private static void RoutesResolve([System.Runtime.CompilerServices.CallerFilePath] string source = "")
     {
         var root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
-        var registry = File.ReadAllText(Path.Combine(root, "003_ZenveVanUI/src/ZENVEVAN.UI_NET/Views/PageRegistry.cs"));
+        var registry = File.ReadAllText(Path.Combine(root, "003_ZenveVanUI/src/ZenveVan.WinUI/Views/PageRegistry.cs"));
         var routes = Regex.Matches(registry, @"\[AppRoute\.(\w+)\] = \(typeof\((\w+)\)").ToList();
         Assert.Equal(21, routes.Count);
 
