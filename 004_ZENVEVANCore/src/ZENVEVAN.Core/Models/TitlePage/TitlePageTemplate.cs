@@ -1,23 +1,29 @@
+using System.IO;
+using System.Text.Json;
+
 namespace ZENVEVAN.Core.Models;
 
 /// <summary>
-/// Data needed to apply a title page to a document.
+/// Typed load surface for title page institution branding (not the build logic).
 /// </summary>
-public sealed class TitlePageDocumentContext
+public class TitlePageTemplate
 {
-    public TitlePageTemplateDefinition Template
-    {
-        get;
-        init;
-    } = new();
+    public string University { get; set; } = "САНКТ-ПЕТЕРБУРГСКИЙ ГОСУДАРСТВЕННЫЙ ЭКОНОМИЧЕСКИЙ УНИВЕРСИТЕТ";
 
-    /// <summary>
-    /// Replacement map for placeholders, e.g.
-    /// <c>Placeholders["TITLE"] = "Название работы"</c>.
-    /// </summary>
-    public Dictionary<string, string> Placeholders
+    public string Ministry { get; set; } = "МИНОБРНАУКИ РОССИИ";
+
+    public string City { get; set; } = "Санкт-Петербург";
+
+    public string ReportLabel { get; set; } = "ОТЧЕТ";
+
+    public static TitlePageTemplate LoadFromJson(string filePath)
     {
-        get;
-        init;
-    } = [];
+        if (!File.Exists(filePath))
+        {
+            return new TitlePageTemplate();
+        }
+
+        var json = File.ReadAllText(filePath);
+        return JsonSerializer.Deserialize<TitlePageTemplate>(json) ?? new TitlePageTemplate();
+    }
 }
