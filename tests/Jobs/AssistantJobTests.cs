@@ -14,7 +14,7 @@ using static ZenveVan.Tests.Jobs.Commands;
 
 namespace ZenveVan.Tests.Jobs;
 
-/// <summary>Инструменты ассистента (JOBS §8) через view models программы, Infrastructure и заместителя сервера.</summary>
+/// <summary>Инструменты ассистента через view models программы, Infrastructure и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class AssistantJobTests(StandInFixture server)
 {

@@ -14,7 +14,7 @@ using static ZenveVan.Tests.Jobs.Commands;
 
 namespace ZenveVan.Tests.Jobs;
 
-/// <summary>Вход и аккаунт (JOBS.md §3): страница входа, сессия, страница аккаунта, выход, юридическое согласие.</summary>
+/// <summary>Вход и аккаунт: страница входа, сессия, страница аккаунта, выход, юридическое согласие.</summary>
 [Collection(StandInCollection.Name)]
 public class AuthJobTests(StandInFixture server)
 {

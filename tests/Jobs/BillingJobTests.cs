@@ -16,7 +16,7 @@ using static ZenveVan.Tests.Jobs.Commands;
 
 namespace ZenveVan.Tests.Jobs;
 
-/// <summary>Баллы, подписка, оплата и paywall (JOBS §4) через view models программы, Infrastructure и заместителя сервера.</summary>
+/// <summary>Баллы, подписка, оплата и paywall через view models программы, Infrastructure и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class BillingJobTests(StandInFixture server)
 {

@@ -13,7 +13,7 @@ using static ZenveVan.Tests.Jobs.Commands;
 
 namespace ZenveVan.Tests.Jobs;
 
-/// <summary>История работ, учебные инструменты в истории и главная (JOBS §6) через view models программы и заместителя сервера.</summary>
+/// <summary>История работ, учебные инструменты в истории и главная через view models программы и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class HistoryHomeJobTests(StandInFixture server)
 {

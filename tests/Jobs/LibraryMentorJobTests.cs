@@ -13,7 +13,7 @@ using static ZenveVan.Tests.Jobs.Commands;
 
 namespace ZenveVan.Tests.Jobs;
 
-/// <summary>База знаний, библиотека источников, научные источники и наставник (JOBS.md §9) через view model и заместителя сервера.</summary>
+/// <summary>База знаний, библиотека источников, научные источники и наставник через view model и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class LibraryMentorJobTests(StandInFixture server)
 {

@@ -12,7 +12,7 @@ using static ZenveVan.Tests.Jobs.Commands;
 
 namespace ZenveVan.Tests.Jobs;
 
-/// <summary>Решение задач и проверка перед сдачей (JOBS §7) через view models программы, Infrastructure и заместителя сервера.</summary>
+/// <summary>Решение задач и проверка перед сдачей через view models программы, Infrastructure и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class SolvePreSubmissionJobTests(StandInFixture server)
 {

@@ -15,7 +15,7 @@ using static ZenveVan.Tests.Jobs.Commands;
 
 namespace ZenveVan.Tests.Jobs;
 
-/// <summary>Поддержка, справочники и уведомления (JOBS.md §10) через view model, фоновые службы и заместителя сервера.</summary>
+/// <summary>Поддержка, справочники и уведомления через view model, фоновые службы и заместителя сервера.</summary>
 [Collection(StandInCollection.Name)]
 public class SupportDictionaryJobTests(StandInFixture server)
 {

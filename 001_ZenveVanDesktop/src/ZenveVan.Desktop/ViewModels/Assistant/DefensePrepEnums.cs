@@ -5,7 +5,7 @@ public enum DefensePrepSourceMode
     File,
     FromAnalysis,
     FromHistory,
-    // Имена, под которыми режим показывает DefensePage (003 Tools.cs)
+    // Имена, под которыми режим показывает DefensePage (Tools.cs)
     GenerationAnalysis = FromAnalysis,
     History = FromHistory,
 }
