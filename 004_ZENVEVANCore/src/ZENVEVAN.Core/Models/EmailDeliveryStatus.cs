@@ -1,17 +1,9 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace ZENVEVAN.Core.Models;
 
-public enum EmailDeliveryState
+public enum EmailDeliveryStatus
 {
-    Requested,
-    Accepted,
-    Sent,
-    Delivered,
-    Delayed,
-    Bounced,
-    Failed,
-    Suppressed,
-    Complained
+    Pending = 0,
+    Sent = 1,
+    Failed = 2,
+    Bounced = 3,
 }
