@@ -93,7 +93,7 @@ public sealed partial class SolveViewModel : ViewModelBase, IDisposable
         var request = new GenerationRequest(Problem, Discipline, DetailLevel, SelectedTier.Code);
         try
         {
-            var result = await _workflow.SolveWithBilingAsync(request, _source.Token)
+            var result = await _workflow.SolveWithBillingAsync(request, _source.Token)
                 .ConfigureAwait(true);
             if (!result.Succeeded)
             {

@@ -49,7 +49,7 @@ public class WorkflowOrchestrator : IWorkflowOrchestrator, IGenerationOperationR
     /// Решение задачи: POST /api/generation/solve. Оплату (баллы/подписку) проверяет и списывает сервер;
     /// при нехватке баллов/подписки результат помечается NeedsUpgrade. Готовое решение сохраняется во временный DOCX.
     /// </summary>
-    public async Task<SolveGenerationResult> SolveWithBilingAsync(GenerationRequest request, CancellationToken cancellationToken = default)
+    public async Task<SolveGenerationResult> SolveWithBillingAsync(GenerationRequest request, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
         _currentUserAccessor.GetRequiredUserId();

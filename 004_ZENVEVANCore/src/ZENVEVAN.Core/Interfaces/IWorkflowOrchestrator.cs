@@ -16,7 +16,7 @@ public interface IWorkflowOrchestrator
         CancellationToken cancellationToken = default);
     void CancelGeneration();
     /// <summary>Решение задачи с оплатой по тарифу (баллы/подписка проверяет сервер).</summary>
-    Task<SolveGenerationResult> SolveWithBilingAsync(GenerationRequest request,
+    Task<SolveGenerationResult> SolveWithBillingAsync(GenerationRequest request,
         CancellationToken cancellationToken = default);
     #endregion
 }
