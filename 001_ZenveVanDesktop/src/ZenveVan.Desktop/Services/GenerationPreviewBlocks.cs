@@ -24,12 +24,12 @@ public static class GenerationPreviewBlocks
             var line = lines[i].TrimEnd('\r'); var t = line.Trim().TrimStart('#').Trim().Trim('*','_').Trim();
             if (string.IsNullOrWhiteSpace(line)) { Flush(); continue; }
             var contents = Name(section) is "СОДЕРЖАНИЕ" or "ОГЛАВЛЕНИЕ";
-            var meta = contents && ContentsEntry(t);
-            var kind = meta? AcademicLineKind.TocEntry : GostDocumentFormatting.IsNumberedProseLine(lines, i)? AcademicLineKind.Paragraph : GostDocumentFormatting.Classify(t, context);
+            var isContentsEntry = contents && ContentsEntry(t);
+            var kind = isContentsEntry? AcademicLineKind.TocEntry : GostDocumentFormatting.IsNumberedProseLine(lines, i)? AcademicLineKind.Paragraph : GostDocumentFormatting.Classify(t, context);
             if (Name(t)=="ОГЛАВЛЕНИЕ") kind = AcademicLineKind.Heading;
             if (kind is AcademicLineKind.Heading or AcademicLineKind.ChapterHeading or AcademicLineKind.Subheading or AcademicLineKind.FormattingSample or AcademicLineKind.FormattingSampleHeading){Flush();if(kind==AcademicLineKind.Subheading){parent=main;section=t;}else{section=main=t;parent="";}blocks.Add(new(offsets[i],line,kind,section,parent,AlwaysVisible(section),[],false));}
             else if ((line.Count(c=>c=='|')>=2)) { Flush(); var start1=offsets[i]; var end1=start1+line.Length; while(i+1<lines.Length && lines[i+1].Contains('|')) {i++;end1=offsets[i]+lines[i].TrimEnd('\r').Length;} blocks.Add(new(start1,text[start1..end1],AcademicLineKind.Paragraph,section,parent,AlwaysVisible(section),[],true));}
-            else if(kind is not AcademicLineKind.Paragraph) { Flush(); blocks.Add(new(offsets[i],line,kind,section,parent,AlwaysVisible(section)&&(!contents|meta),[],false));}
+            else if(kind is not AcademicLineKind.Paragraph) { Flush(); blocks.Add(new(offsets[i],line,kind,section,parent,AlwaysVisible(section)&&(!contents|isContentsEntry),[],false));}
             else {if(start<0){start=offsets[i];paragraphKind=kind;}end=offsets[i]+line.Length;}
         }
         Flush();

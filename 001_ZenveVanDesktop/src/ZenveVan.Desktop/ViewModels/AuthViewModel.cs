@@ -471,7 +471,7 @@ public class AuthViewModel : ValidatableViewModelBase, IDisposable
         int resendCooldownSeconds = 60)
     {
         MaskedEmail = string.IsNullOrWhiteSpace(maskedEmail)
-            ? EmailVerificationRequiredExceptionMask(Email)
+            ? MaskEmail(Email)
             : maskedEmail;
         VerificationCode = string.Empty;
         VerificationCodeError = string.Empty;
@@ -485,7 +485,7 @@ public class AuthViewModel : ValidatableViewModelBase, IDisposable
         StartResendCooldown(resendCooldownSeconds);
     }
 
-    private static string EmailVerificationRequiredExceptionMask(string email)
+    private static string MaskEmail(string email)
     {
         try
         {

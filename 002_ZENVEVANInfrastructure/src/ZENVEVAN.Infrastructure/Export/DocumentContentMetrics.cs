@@ -78,11 +78,11 @@ public static class DocumentContentMetrics
             if(text.Length>0)all.Append(text).Append('\n');
             if(block is Paragraph marker&&marker.ParagraphProperties?.SectionProperties is not null){sectionBoundary=true;continue;}
             if(!sectionBoundary)continue;
-            bool isNamedReference=block is Paragraph pp
+            bool isOutlineHeading=block is Paragraph pp
                 && pp.ParagraphProperties?.OutlineLevel?.Val?.Value is { } level && level<=2;
             if(text.Equals("СОДЕРЖАНИЕ",StringComparison.OrdinalIgnoreCase))toc=true;
             else{
-                if(isNamedReference)toc=false;
+                if(isOutlineHeading)toc=false;
                 if(Regex.IsMatch(text,@"^(?:список (?:использованных )?(?:источников|литературы)|литература|приложени[ея](?:\s+[\p{L}\d]+)?)$",
                     RegexOptions.IgnoreCase|RegexOptions.CultureInvariant|RegexOptions.NonBacktracking))references=true;
                 if(!toc&&!references&&text.Length>0){content.Append(text).Append('\n');sentences.Add(text);}
@@ -103,10 +103,10 @@ public static class DocumentContentMetrics
         var fonts=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach(var run in roots.SelectMany(r=>r.Descendants<Run>()).Where(r=>r.Descendants<Text>().Any())){
             var layers=new List<RunFonts?>{run.RunProperties?.RunFonts};Inherit(run.RunProperties?.RunStyle?.Val?.Value,byId,layers);Inherit(run.Ancestors<Paragraph>().FirstOrDefault()?.ParagraphProperties?.ParagraphStyleId?.Val?.Value??sid,byId,layers);layers.Add(defaults);
-            foreach(var flags in run.InnerText.EnumerateRunes().Select(r=>r.Value<128?0:(r.Value is >=0x2E80 and <=0x9FFF)?2:1).Distinct()){
+            foreach(var fontSlot in run.InnerText.EnumerateRunes().Select(r=>r.Value<128?0:(r.Value is >=0x2E80 and <=0x9FFF)?2:1).Distinct()){
                 string? value=null;
-                foreach(var l in layers.Where(l=>l is not null)){value=flags switch{0=>l!.Ascii?.Value,2=>l!.EastAsia?.Value,_=>l!.HighAnsi?.Value};if(!string.IsNullOrWhiteSpace(value))break;
-                    var theme=flags==0?l!.AsciiTheme?.Value.ToString():flags==2?l!.EastAsiaTheme?.Value.ToString():l!.HighAnsiTheme?.Value.ToString();if(theme is not null){value="UnresolvedThemeFont";break;}}
+                foreach(var l in layers.Where(l=>l is not null)){value=fontSlot switch{0=>l!.Ascii?.Value,2=>l!.EastAsia?.Value,_=>l!.HighAnsi?.Value};if(!string.IsNullOrWhiteSpace(value))break;
+                    var theme=fontSlot==0?l!.AsciiTheme?.Value.ToString():fontSlot==2?l!.EastAsiaTheme?.Value.ToString():l!.HighAnsiTheme?.Value.ToString();if(theme is not null){value="UnresolvedThemeFont";break;}}
                 fonts.Add(string.IsNullOrWhiteSpace(value)?"UnresolvedInheritedFont":value);
             }
         }

@@ -34,13 +34,13 @@ public static class SourceDocumentReader
                         throw new InvalidDataException("source_too_complex");
                     var sections = new List<SourceSection>();
                     int unreadable = 0;
-                    long expandedChars = 0;
+                    long expandedBytes = 0;
                     foreach (var page in document.GetPages())
                     {
                         token.ThrowIfCancellationRequested();
                         var text = ContentOrderTextExtractor.GetText(page).Replace("\0", "");
-                        expandedChars += Encoding.UTF8.GetByteCount(text);
-                        if (expandedChars > MaxExpandedBytes)
+                        expandedBytes += Encoding.UTF8.GetByteCount(text);
+                        if (expandedBytes > MaxExpandedBytes)
                             throw new InvalidDataException("source_too_complex");
                         if (string.IsNullOrWhiteSpace(text)) unreadable++;
                         sections.Add(new(page.Number, $"Страница {page.Number}", text));

@@ -25,12 +25,12 @@ public sealed class PresentationComposer : INotifyPropertyChanged, IDisposable
     private readonly IUserNotificationService _notifications;
     private readonly IBallotBalanceRefreshSignal _balance;
     private readonly List<Command> _commands = new();
-    private CancellationTokenSource? _request;
+    private CancellationTokenSource? _cancellation;
     private bool _disposed, _plus, _intentConfirmed, _historyMore = true;
     private int _busy, _slideIndex, _historyPage;
     private string _text = "", _source = "", _preview = "", _theme = "", _key = Guid.NewGuid().ToString("N");
     private string _status = "Выберите работу из истории или загрузите документ. Цена появится до запуска.";
-    private int _slides = 10, _minutes = 5;
+    private int _slideCount = 10, _minutes = 5;
     private GenerationHistorySummaryDto? _selectedHistory;
     private AssistantEstimateResponse? _quote;
     private Guid? _sessionId;
@@ -49,7 +49,7 @@ public sealed class PresentationComposer : INotifyPropertyChanged, IDisposable
         NewVersionCommand = Add(() => { Invalidate(); return Task.CompletedTask; }, () => !IsBusy && HasSource);
         ExportPptxCommand = Add(() => ExportAsync(false), () => !IsBusy && _sessionId.HasValue);
         ExportSpeechCommand = Add(() => ExportAsync(true), () => !IsBusy && _sessionId.HasValue && HasSpeech);
-        CancelCommand = Add(() => { _request?.Cancel(); return Task.CompletedTask; }, () => IsBusy);
+        CancelCommand = Add(() => { _cancellation?.Cancel(); return Task.CompletedTask; }, () => IsBusy);
         PreviousSlideCommand = Add(() => { _slideIndex--; Notify(); return Task.CompletedTask; }, () => !IsBusy && _slideIndex > 0);
         NextSlideCommand = Add(() => { _slideIndex++; Notify(); return Task.CompletedTask; }, () => !IsBusy && _slideIndex + 1 < Slides.Count);
     }
@@ -65,7 +65,7 @@ public sealed class PresentationComposer : INotifyPropertyChanged, IDisposable
     public ICommand PreviousSlideCommand { get; }
     public ICommand NextSlideCommand { get; }
     public bool IsBusy => _busy != 0; public bool CanEdit => !IsBusy && !_disposed; public bool HasSource => _selectedHistory is not null || (_text.Length >= 20 && _text.Length <= 100000);
-    public bool CanGenerate => CanEdit && !_sessionId.HasValue && HasSource && _theme.Length <= 500 && _slides is >= 3 and <= 30;
+    public bool CanGenerate => CanEdit && !_sessionId.HasValue && HasSource && _theme.Length <= 500 && _slideCount is >= 3 and <= 30;
     public string SourceLabel => _source; public string PreviewText => _preview; public Guid? ResultSessionId => _sessionId;
     public bool HasSlides => Slides.Count > 0; public bool HasSpeech => !string.IsNullOrWhiteSpace(_result?.Speech); public string SpeechText => _result?.Speech ?? "";
     public PresentationSlide? CurrentSlide => _slideIndex >= 0 && _slideIndex < Slides.Count ? Slides[_slideIndex] : null; public string SlidePositionLabel => Slides.Count == 0 ? "—" : $"{_slideIndex + 1} / {Slides.Count}";
@@ -75,7 +75,7 @@ public sealed class PresentationComposer : INotifyPropertyChanged, IDisposable
     public string Description => IsPlus ? "Student+: слайды и согласованная речь на 5, 7 или 10 минут. Без подписки можно посмотреть возможности и выбрать исходную работу." : "Работа из истории или внешний документ → слайды → PowerPoint. Подписка не обязательна; сервер покажет цену в баллах.";
     public bool IsPlus { get => _plus; set { if (CanEdit && _plus != value) { _plus = value; Invalidate(); } } }
     public string Theme { get => _theme; set { if (CanEdit && _theme != value) { _theme = value ?? ""; Invalidate(); } } }
-    public int SlideCount { get => _slides; set { if (CanEdit && _slides != value) { _slides = value; Invalidate(); } } }
+    public int SlideCount { get => _slideCount; set { if (CanEdit && _slideCount != value) { _slideCount = value; Invalidate(); } } }
     public int DefenceMinutes { get => _minutes; set { if (CanEdit && value is 5 or 7 or 10 && _minutes != value) { _minutes = value; Invalidate(); } } }
     public GenerationHistorySummaryDto? SelectedHistory
     {
@@ -125,7 +125,7 @@ public sealed class PresentationComposer : INotifyPropertyChanged, IDisposable
     public Task EstimateAsync() => GuardAsync(async ct => { if (HasSource) await QuoteAsync(BuildRequest(), ct).ConfigureAwait(true); });
     public Task GenerateAsync() => GuardAsync(async ct =>
     {
-        if (!HasSource || _slides is < 3 or > 30 || _theme.Length > 500 || _sessionId.HasValue) return;
+        if (!HasSource || _slideCount is < 3 or > 30 || _theme.Length > 500 || _sessionId.HasValue) return;
         var request = BuildRequest();
         if (!_intentConfirmed)
         {
@@ -152,7 +152,7 @@ public sealed class PresentationComposer : INotifyPropertyChanged, IDisposable
         { _quote = null; _status = IsPlus ? "Для презентации с речью нужна активная Student+ и доступный лимит." : "Цена недоступна. Проверьте исходный документ и доступность сервиса."; return false; }
         _quote = quote; _status = PriceLabel; Notify(); return true;
     }
-    private PresentationRequest BuildRequest() => new() { HistoryId = _selectedHistory?.Id, PlainText = _selectedHistory is null ? _text : null, FileName = _selectedHistory is null ? _source : "history-source.txt", Theme = _theme, SlideCount = _slides, DefenceMinutes = _plus ? _minutes : 0, ClientRequestId = _key };
+    private PresentationRequest BuildRequest() => new() { HistoryId = _selectedHistory?.Id, PlainText = _selectedHistory is null ? _text : null, FileName = _selectedHistory is null ? _source : "history-source.txt", Theme = _theme, SlideCount = _slideCount, DefenceMinutes = _plus ? _minutes : 0, ClientRequestId = _key };
     public Task ExportAsync(bool speech) => GuardAsync(async ct =>
     {
         if (_sessionId is not { } id || (speech && !HasSpeech)) return;
@@ -187,16 +187,16 @@ public sealed class PresentationComposer : INotifyPropertyChanged, IDisposable
     private async Task GuardAsync(Func<CancellationToken, Task> action)
     {
         if (_disposed || Interlocked.CompareExchange(ref _busy, 1, 0) != 0) return;
-        using var cancel = new CancellationTokenSource(); _request = cancel; Notify();
+        using var cancel = new CancellationTokenSource(); _cancellation = cancel; Notify();
         try { await action(cancel.Token).ConfigureAwait(true); }
         catch (OperationCanceledException) { _status = "Ожидание прервано. Повтор использует тот же ключ."; FileStatus?.Finish(FileGenerationOutcome.Interrupted, _status); }
         catch (Exception) { _status = "Не удалось выполнить операцию. Проверьте подключение или доступность файла."; FileStatus?.Finish(FileGenerationOutcome.Failed, _status); _notifications.ShowError(_status); }
-        finally { _request = null; Interlocked.Exchange(ref _busy, 0); Notify(); }
+        finally { _cancellation = null; Interlocked.Exchange(ref _busy, 0); Notify(); }
     }
     private void Invalidate() { _key = Guid.NewGuid().ToString("N"); _intentConfirmed = false; _quote = null; _sessionId = null; _result = null; _slideIndex = 0; Slides.Clear(); _status = "Параметры изменены. Перед запуском будет рассчитана новая цена."; Notify(); }
     private Command Add(Func<Task> execute, Func<bool> enabled) { var c = new Command(execute, () => !_disposed && enabled()); _commands.Add(c); return c; }
     private void Notify() { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty)); foreach (var c in _commands) c.Refresh(); }
-    public void Dispose() { if (_disposed) return; _disposed = true; _request?.Cancel(); Notify(); }
+    public void Dispose() { if (_disposed) return; _disposed = true; _cancellation?.Cancel(); Notify(); }
     private sealed class Command : ICommand
     {
         private readonly Func<Task> execute; private readonly Func<bool> enabled;

@@ -109,12 +109,12 @@ public sealed class AuthenticationPage : UserControl, IDisposable
             _captcha,
             status);
         ((StackPanel)canvas.Content).MaxWidth = 1240;
-        void EnforceNeutralFocusBorder(FrameworkElement sender, object args)
+        void ClearCanvasBackground(FrameworkElement sender, object args)
         {
             canvas.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
         }
-        canvas.ActualThemeChanged += EnforceNeutralFocusBorder;
-        EnforceNeutralFocusBorder(canvas, new());
+        canvas.ActualThemeChanged += ClearCanvasBackground;
+        ClearCanvasBackground(canvas, new());
         var artwork = ZalsaliaDesign.ThemedImage("Authentication", stretch: Stretch.UniformToFill);
         artwork.IsHitTestVisible = false;
         var root = new Grid();

@@ -23,7 +23,7 @@ public sealed class GenerationReviewPreview : UserControl, IDisposable
     private bool _dialogOpen;
     private bool _disposed;
     private ContentDialog? _shownDialog;
-    private int _visibleLines = 500;
+    private int _visibleBlocks = 500;
     private bool _historyExpanded;
 
     public GenerationReviewPreview(GenerationViewModel vm)
@@ -106,7 +106,7 @@ public sealed class GenerationReviewPreview : UserControl, IDisposable
         }
         _body.Children.Add(ZalsaliaDesign.Text("Открыты содержание, введение, литература и блоки с конкретными замечаниями. Остальные блоки скрыты. Выделение и копирование отключены; для перегенерации открытого абзаца нажмите правую кнопку мыши. Полный файл доступен по кнопке «Сохранить работу».", 14, true));
         IReadOnlyList<GenerationPreviewBlock> blocks = GenerationPreviewBlocks.Create(text, _vm.Review);
-        foreach (GenerationPreviewBlock paragraph in blocks.Take(_visibleLines))
+        foreach (GenerationPreviewBlock paragraph in blocks.Take(_visibleBlocks))
             if (!paragraph.IsVisible)
                 _body.Children.Add(MaskedBlock());
             else
@@ -140,7 +140,7 @@ public sealed class GenerationReviewPreview : UserControl, IDisposable
                 else content = Text(paragraph.Text, paragraph.Start, paragraph.IsHeading, paragraph.Kind == AcademicLineKind.Body);
                 _body.Children.Add(ParagraphBlock(content, paragraph));
             }
-        if (blocks.Count > _visibleLines) _body.Children.Add(Button("Показать следующие блоки", () => { _visibleLines += 500; Render(); }));
+        if (blocks.Count > _visibleBlocks) _body.Children.Add(Button("Показать следующие блоки", () => { _visibleBlocks += 500; Render(); }));
     }
 
     private FrameworkElement MaskedBlock()

@@ -20,8 +20,8 @@ public sealed class PageRegistry
         _endSession = endSession ?? (() => Task.CompletedTask);
     }
 
-    public static readonly IReadOnlyDictionary<AppRoute, (Type View, string Title, string Icon)> Routes =
-        new Dictionary<AppRoute, (Type View, string Title, string Icon)>
+    public static readonly IReadOnlyDictionary<AppRoute, (Type ViewModel, string Title, string Icon)> Routes =
+        new Dictionary<AppRoute, (Type ViewModel, string Title, string Icon)>
         {
             [AppRoute.Home] = (typeof(HomeViewModel), "Главная", "\uE80F"),
             [AppRoute.Generation] = (typeof(GenerationViewModel), "Новая работа", "\uE8A5"),
@@ -46,7 +46,7 @@ public sealed class PageRegistry
             [AppRoute.Moderation] = (typeof(DictionariesManagementViewModel), "Справочники", "\uE8F1")
         };
 
-    public object Model(AppRoute route) => _services.GetRequiredService(Routes[route].View);
+    public object Model(AppRoute route) => _services.GetRequiredService(Routes[route].ViewModel);
 
     public FrameworkElement Create(AppRoute route)
     {

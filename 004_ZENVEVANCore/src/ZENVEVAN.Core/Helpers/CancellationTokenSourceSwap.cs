@@ -40,18 +40,18 @@ public static class CancellationTokenSourceSwap
 
     private static void CancelAndDisposeCore(ref CancellationTokenSource? field)
     {
-        var m = field;
-        if (m is null) return;
+        var cts = field;
+        if (cts is null) return;
         field = null;
         try
         {
-            m.Cancel();
+            cts.Cancel();
         }
         catch (ObjectDisposedException)
         {
             /* параллельный Dispose */
         }
 
-        m.Dispose();
+        cts.Dispose();
     }
 }

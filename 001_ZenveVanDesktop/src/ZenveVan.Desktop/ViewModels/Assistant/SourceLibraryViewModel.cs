@@ -122,10 +122,10 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
         var signature = normalized + "|" + FileCategory;
         Filter();
         var found = signature == _lastCatalogQuery ? WorkspaceBooks.ToList() : [];
-        var savedIds = ScientificSelections.Where(x => MatchesSource(x.Source, query)).Select(x => x.Source).ToArray();
-        var savedIdSet = savedIds.Select(x => x.SourceId).ToHashSet();
-        foreach (var source in savedIds) if (!found.Any(x => SameCatalogSource(x, source))) found.Add(source);
-        if (savedIds.Length > 0) UpdateBooks(found);
+        var savedSources = ScientificSelections.Where(x => MatchesSource(x.Source, query)).Select(x => x.Source).ToArray();
+        var savedIdSet = savedSources.Select(x => x.SourceId).ToHashSet();
+        foreach (var source in savedSources) if (!found.Any(x => SameCatalogSource(x, source))) found.Add(source);
+        if (savedSources.Length > 0) UpdateBooks(found);
         var selectedType = FileCategory == "Книги" ? "book" : FileCategory is "Статьи" or "Научные статьи" ? "article" : null;
         string[] providers = FileCategory is "Статьи" or "Научные статьи" ? ["OpenAlex", "Crossref"] : ["OpenAlex", "Crossref", "OpenLibrary"];
         await Task.WhenAll(providers.Select(async provider =>
@@ -252,13 +252,13 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
         FavoriteCommand = new AsyncRelayCommand(FavoriteAsync, () => !IsBusy && SelectedDocument is not null);
         IndexCommand = new AsyncRelayCommand(IndexAsync, () => !IsBusy && SelectedDocument is not null);
     }
-    public bool IsBusy { get => _busy; private set { SetProperty(ref _busy, value); Commands(); } }
+    public bool IsBusy { get => _busy; private set { SetProperty(ref _busy, value); RaiseCommandStates(); } }
     public string Status { get => _status; private set => SetProperty(ref _status, value); }
-    public string Query { get => _query; set { SetProperty(ref _query, value); Commands(); } }
-    public string NewCollectionName { get => _collectionName; set { SetProperty(ref _collectionName, value); Commands(); } }
+    public string Query { get => _query; set { SetProperty(ref _query, value); RaiseCommandStates(); } }
+    public string NewCollectionName { get => _collectionName; set { SetProperty(ref _collectionName, value); RaiseCommandStates(); } }
     public string DocumentTitle { get => _title; set => SetProperty(ref _title, value); }
     public string DocumentFilter { get => _documentFilter; set { SetProperty(ref _documentFilter, value); Filter(); } }
-    public KnowledgeCollectionDto? SelectedCollection { get => _collection; set { SetProperty(ref _collection, value); Commands(); } }
+    public KnowledgeCollectionDto? SelectedCollection { get => _collection; set { SetProperty(ref _collection, value); RaiseCommandStates(); } }
     public SourceDocumentDto? SelectedDocument
     {
         get => _selected;
@@ -267,7 +267,7 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
             if (SetProperty(ref _selected, value))
             {
                 DocumentTitle = value?.Title ?? "";
-                Commands();
+                RaiseCommandStates();
                 _ = LoadSelectionAsync();
             }
         }
@@ -524,7 +524,7 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
         Fragments.Add(hit.Fragment);
         return Task.CompletedTask;
     }
-    private void Commands() { foreach (ICommand command in new ICommand[] { RefreshCommand, UploadCommand, CreateCollectionCommand, SearchCommand, MoreCommand, SaveCommand, DeleteCommand, FavoriteCommand, IndexCommand }) if (command is AsyncRelayCommand async) async.RaiseCanExecuteChanged(); }
+    private void RaiseCommandStates() { foreach (ICommand command in new ICommand[] { RefreshCommand, UploadCommand, CreateCollectionCommand, SearchCommand, MoreCommand, SaveCommand, DeleteCommand, FavoriteCommand, IndexCommand }) if (command is AsyncRelayCommand async) async.RaiseCanExecuteChanged(); }
 
     public void Dispose()
     {
@@ -768,8 +768,8 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
     {
         _workspaceCancellation?.Cancel();
         _workspaceCancellation?.Dispose();
-        var request = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
-        _workspaceCancellation = request;
+        var searchCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        _workspaceCancellation = searchCancellation;
         var version = ++_searchVersion;
         SearchError = "";
         IsSearching = !string.IsNullOrWhiteSpace(query);
@@ -791,20 +791,20 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
         Filter();
         try
         {
-            await Task.Delay(400, request.Token);
-            request.CancelAfter(TimeSpan.FromSeconds(20));
+            await Task.Delay(400, searchCancellation.Token);
+            searchCancellation.CancelAfter(TimeSpan.FromSeconds(20));
             Filter();
-            var externalTask = SearchWorkspaceBooks(query, version, request.Token);
+            var externalTask = SearchWorkspaceBooks(query, version, searchCancellation.Token);
             try
             {
-                var local = await _api.Search(query.Trim(), Array.Empty<Guid>(), request.Token);
-                if (version != _searchVersion || request.IsCancellationRequested) return;
+                var local = await _api.Search(query.Trim(), Array.Empty<Guid>(), searchCancellation.Token);
+                if (version != _searchVersion || searchCancellation.IsCancellationRequested) return;
                 _contentMatches = local.Select(h => h.Fragment.DocumentId).ToHashSet();
                 SearchResults.Clear();
                 foreach (var item in local) SearchResults.Add(item);
                 Filter();
             }
-            catch (OperationCanceledException) when (request.IsCancellationRequested) { throw; }
+            catch (OperationCanceledException) when (searchCancellation.IsCancellationRequested) { throw; }
             catch (Exception)
             {
                 if (version == _searchVersion)
