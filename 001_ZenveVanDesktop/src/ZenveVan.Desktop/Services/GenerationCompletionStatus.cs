@@ -48,8 +48,7 @@ namespace ZenveVan.Desktop.Services
                 warnings.Add("Списание ограничено согласованным резервом.");
             }
 
-            var authoritativeText = result.GeneratedText;
-            var charCount = authoritativeText.Length;
+            var charCount = result.GeneratedText.Length;
             var pages = charCount == 0
                 ? 0m
                 : Math.Max(0.1m, Math.Round(charCount / 1800m, 1, MidpointRounding.AwayFromZero));

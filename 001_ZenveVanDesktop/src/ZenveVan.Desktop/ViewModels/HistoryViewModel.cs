@@ -232,7 +232,7 @@ public class HistoryViewModel : ViewModelBase
             {
                 StatusMessage = "История пуста. Записи появятся после успешной генерации работ.";
             }
-            else if (!_filteredView.Cast<object>().Any())
+            else if (!_filteredView.Any())
             {
                 StatusMessage = "Ничего не найдено по текущему фильтру.";
             }

@@ -139,11 +139,10 @@ public class PromptTemplateService : ITemplateService
     public string BuildPrompt(string theme, string workType, string attachedFilesContent)
     {
         // Фоллбэк-реализация без шаблонов
-        var prompt = $@"Ты — академический ассистент. Напиши {workType} на русском языке по теме ""{theme}"".
+        return $@"Ты — академический ассистент. Напиши {workType} на русском языке по теме ""{theme}"".
 Учитывай материалы: {attachedFilesContent}.
 Структура: Введение, Основная часть, Заключение, Список использованных источников.
 Стиль — научный, без лишних комментариев, только готовый текст работы. ОГРАНИЧЕНЯ!!! Ты НЕ должен писать титульный лист, Ты НЕ должен писать ничего, что идёт до содержания. Ты ОБЯЗАН начинать с содержания или введения (см. по типу работы)";
-        return prompt;
     }
 
     private class PromptTemplateConfig

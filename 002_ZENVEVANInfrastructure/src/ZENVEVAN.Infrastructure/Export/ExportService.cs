@@ -73,6 +73,6 @@ public class ExportService : IExportService
         }
 
         _tempFileManager.RegisterTempFile(zipPath);
-        return await Task.FromResult(zipPath);
+        return zipPath;
     }
 }

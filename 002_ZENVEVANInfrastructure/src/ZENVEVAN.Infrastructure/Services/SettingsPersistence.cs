@@ -140,7 +140,7 @@ public class SettingsPersistence : ISettingsPersistence
         {
             await LoadAsync();
             
-            var settings = new Core.Models.ApplicationSettings
+            return new Core.Models.ApplicationSettings
             {
                 AutoSaveSettings = Get<bool>("AutoSaveSettings", defaultValue: true),
                 ShowNotifications = Get<bool>("ShowNotifications", defaultValue: true),
@@ -149,8 +149,6 @@ public class SettingsPersistence : ISettingsPersistence
                 AutoSaveInterval = Get<int>("AutoSaveInterval", defaultValue: 5),
                 LegalConsent = Get<Core.Models.LegalConsentState>("LegalConsent")
             };
-            
-            return settings;
         }
         catch (Exception ex)
         {

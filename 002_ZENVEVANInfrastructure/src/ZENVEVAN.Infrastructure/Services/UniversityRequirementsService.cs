@@ -19,10 +19,9 @@ public class UniversityRequirementsService : IUniversityRequirementsService
         if (workTypeDefinition is null || string.IsNullOrWhiteSpace(workTypeDefinition.Structure))
             return new List<string>();
 
-        var lines = workTypeDefinition.Structure
+        return workTypeDefinition.Structure
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .ToList();
-        return lines;
     }
 
     public async Task<List<string>> GetAvailableTypesAsync(CancellationToken cancellationToken = default)

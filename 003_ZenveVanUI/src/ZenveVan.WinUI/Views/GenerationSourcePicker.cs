@@ -3,7 +3,6 @@ using ZENVEVAN.Core.DTO.Knowledge;
 using ZENVEVAN.Infrastructure.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace ZenveVan.WinUI.Views;
@@ -35,9 +34,9 @@ public sealed class GenerationSourcePicker : UserControl, IDisposable
         foreach (var button in new[] { _refresh, _clear, _scienceRefresh })
             ZalsaliaDesign.Surface(button, _ =>
             {
-                button.Background = (Brush)ZalsaliaDesign.Token(button, "ZalsaliaElevatedBrush");
-                button.Foreground = (Brush)ZalsaliaDesign.Token(button, "ZalsaliaTextBrush");
-                button.BorderBrush = (Brush)ZalsaliaDesign.Token(button, "ZalsaliaBorderBrush");
+                button.Background = ZalsaliaDesign.Token(button, "ZalsaliaElevatedBrush");
+                button.Foreground = ZalsaliaDesign.Token(button, "ZalsaliaTextBrush");
+                button.BorderBrush = ZalsaliaDesign.Token(button, "ZalsaliaBorderBrush");
             });
         _documents.SelectionChanged += (_, _) =>
         {

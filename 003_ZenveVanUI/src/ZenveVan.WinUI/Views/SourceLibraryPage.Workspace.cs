@@ -35,7 +35,7 @@ public sealed partial class SourceLibraryPage
         var root = new Grid { Padding = new(22, 16, 22, 18), RowSpacing = 12 };
         foreach (var height in new[] { GridLength.Auto, GridLength.Auto, GridLength.Auto, GridLength.Auto, new GridLength(1, GridUnitType.Star), GridLength.Auto })
         { root.RowDefinitions.Add(new RowDefinition { Height = height }); }
-        ZalsaliaDesign.Surface(root, _ => root.Background = (Brush)ZalsaliaDesign.Token(root, "ZalsaliaBackgroundBrush"));
+        ZalsaliaDesign.Surface(root, _ => root.Background = ZalsaliaDesign.Token(root, "ZalsaliaBackgroundBrush"));
         var header = new Grid { ColumnSpacing = 14 };
         header.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         header.ColumnDefinitions.Add(new());
@@ -114,7 +114,7 @@ public sealed partial class SourceLibraryPage
         }
         files.ItemTemplate = FragmentTemplate("<Grid ColumnSpacing='12'><Grid.ColumnDefinitions><ColumnDefinition Width='34'/><ColumnDefinition Width='*'/></Grid.ColumnDefinitions><FontIcon Glyph='&#xE8A5;' FontSize='24' Foreground='{ThemeResource ZalsaliaAccentBrush}'/><StackPanel Grid.Column='1' Spacing='4'><TextBlock Text='{Binding Title}' FontWeight='SemiBold' TextTrimming='CharacterEllipsis'/><TextBlock Text='{Binding FileName}' FontSize='12' Foreground='{ThemeResource ZalsaliaMutedBrush}' TextTrimming='CharacterEllipsis'/><StackPanel Orientation='Horizontal' Spacing='10'><TextBlock Text='{Binding SizeLabel}' FontSize='12'/><TextBlock Text='{Binding StatusLabel}' FontSize='12'/></StackPanel></StackPanel></Grid>");
         var menu = new MenuFlyout();
-        foreach (var item in new[] { ("Избранное", (System.Windows.Input.ICommand)model.FavoriteCommand),
+        foreach (var item in new[] { ("Избранное", model.FavoriteCommand),
                                      ("Переместить / переименовать", model.SaveCommand) })
         {
             var flyoutItem = new MenuFlyoutItem { Text = item.Item1 };

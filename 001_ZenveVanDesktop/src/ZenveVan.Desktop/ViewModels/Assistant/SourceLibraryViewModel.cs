@@ -361,8 +361,7 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
         foreach (var file in files)
         {
             Status = "Обрабатываем: " + Path.GetFileName(file);
-            var document = await _api.Upload(destination.Id, file, token);
-            uploaded = document;
+            uploaded = await _api.Upload(destination.Id, file, token);
         }
         WorkspaceQuery = "";
         FileCategory = "Все";
@@ -595,8 +594,7 @@ public sealed class SourceLibraryViewModel : ViewModelBase, IDisposable
 
     public Task NewScientificWorkspaceAsync() => Run(async token =>
     {
-        var created = await _api.CreateScientificWorkspace(token);
-        ScientificWorkId = created;
+        ScientificWorkId = await _api.CreateScientificWorkspace(token);
         ScientificSelections.Clear();
         ScientificResults.Clear();
         ScientificPage = 1;
