@@ -18,7 +18,7 @@ public sealed class LocalDocumentAttachService : ILocalDocumentAttachService
 
     public async Task<LocalDocumentAttachResult> AttachFromPathAsync(
         string filePath,
-        int previewCharacterLimit = 2000,
+        int previewCharacterLimit = DocumentAttachConstants.DefaultPreviewCharacterLimit,
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))

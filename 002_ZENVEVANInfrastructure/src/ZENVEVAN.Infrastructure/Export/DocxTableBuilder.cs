@@ -32,7 +32,7 @@ internal static class DocxTableBuilder
     {
         return new Paragraph(new ParagraphProperties(new SpacingBetweenLines
         {
-            Line = "360",
+            Line = AcademicDocumentStyles.LineSpacing,
             LineRule = LineSpacingRuleValues.Auto,
             After = "120"
         }));

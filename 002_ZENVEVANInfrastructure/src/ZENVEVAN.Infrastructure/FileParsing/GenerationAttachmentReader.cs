@@ -22,7 +22,7 @@ public sealed class GenerationAttachmentReader
             foreach (var old in _cache.Keys.Where(x => !paths.Contains(x)).ToArray())
                 _cache.Remove(old);
             if (paths.Sum(path => Stamp(path).Size)
-                > 10L * 1024 * 1024)
+                > GenerationMaterialLimits.MaxBytes)
                 throw new InvalidOperationException("Общий размер материалов и требований превышает 10 МБ. Уменьшите размер вложений.");
             var result = new List<string>(paths.Count);
             foreach (var path in paths)
@@ -60,7 +60,7 @@ public sealed class GenerationAttachmentReader
                 }
                 result.Add(cached.Text);
                 if (result.Sum(GenerationMaterialLimits.Utf8Bytes)
-                    > 10L * 1024 * 1024)
+                    > GenerationMaterialLimits.MaxBytes)
                     throw new InvalidOperationException("Общий размер материалов и требований превышает 10 МБ. Уменьшите размер вложений.");
             }
             return result;

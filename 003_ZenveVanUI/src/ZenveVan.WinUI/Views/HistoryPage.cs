@@ -18,7 +18,7 @@ public sealed class HistoryPage : UserControl, IDisposable
     // must never outlive the screen that requested them.
     private readonly CancellationTokenSource _lifetime = new();
 
-    public HistoryPage(HistoryHubViewModel model, Func<ZENVEVAN.Core.Models.GenerationHistoryEntry, Task>? reuse = null, IHistoryReadRepository? repository = null, int retentionDays = 7)
+    public HistoryPage(HistoryHubViewModel model, Func<ZENVEVAN.Core.Models.GenerationHistoryEntry, Task>? reuse = null, IHistoryReadRepository? repository = null, int retentionDays = ZENVEVAN.Core.Options.GenerationHistoryOptions.DefaultRetentionDays)
     {
         DataContext = model;
         var list = FluentControls.List("FilteredEntries", "SelectedEntry");

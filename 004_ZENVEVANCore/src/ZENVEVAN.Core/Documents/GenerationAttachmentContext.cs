@@ -7,7 +7,7 @@ public sealed record GenerationAttachmentContext(string Text, bool UsesExcerpts,
 
     public static GenerationAttachmentContext Compose(IReadOnlyList<string> texts)
     {
-        if (texts.Count > 10)
+        if (texts.Count > Security.GenerationRequestLimits.MaxSourceFiles)
         {
             throw new InvalidOperationException("Не более 10 вложений.");
         }

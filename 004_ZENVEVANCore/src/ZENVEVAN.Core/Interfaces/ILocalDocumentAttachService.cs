@@ -15,6 +15,6 @@ public interface ILocalDocumentAttachService
 
     Task<LocalDocumentAttachResult> AttachFromPathAsync(
         string filePath,
-        int previewCharacterLimit = 2000,
+        int previewCharacterLimit = DocumentAttachConstants.DefaultPreviewCharacterLimit,
         CancellationToken cancellationToken = default);
 }

@@ -34,22 +34,22 @@ public static partial class InputSanitizer
     }
 
     public static string SanitizeTeacherName(string? input)
-        => SanitizePlainText(input, 200);
+        => SanitizePlainText(input, ValidationLimits.TeacherFullNameMax);
 
     public static string SanitizeTeacherField(string? input)
-        => SanitizePlainText(input, 200);
+        => SanitizePlainText(input, ValidationLimits.TeacherFieldMax);
 
     public static string SanitizeWorkTypeName(string? input)
-        => SanitizePlainText(input, 100);
+        => SanitizePlainText(input, ValidationLimits.WorkTypeNameMax);
 
     public static string SanitizeWorkTypeStructure(string? input)
-        => SanitizePlainText(input, 500);
+        => SanitizePlainText(input, ValidationLimits.WorkTypeStructureMax);
 
     public static string SanitizeModerationComment(string? input)
-        => SanitizePlainText(input, 1000);
+        => SanitizePlainText(input, ValidationLimits.ModerationCommentMax);
 
     public static string SanitizeModerationMessage(string? input)
-        => SanitizePlainText(input, 4000);
+        => SanitizePlainText(input, ValidationLimits.ModerationMessageMax);
 
     public static bool ContainsDangerousPatterns(string? input)
     {

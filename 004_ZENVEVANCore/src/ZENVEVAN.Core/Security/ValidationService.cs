@@ -108,7 +108,7 @@ public static partial class ValidationService
 
     public static ValidationResult ValidateFingerprint(string? input)
     {
-        var sanitized = InputSanitizer.SanitizePlainText(input, maxLength: 128);
+        var sanitized = InputSanitizer.SanitizePlainText(input, maxLength: ValidationLimits.FingerprintMax);
         if (string.IsNullOrWhiteSpace(sanitized))
             return ValidationResult.Fail("Fingerprint обязателен.");
 

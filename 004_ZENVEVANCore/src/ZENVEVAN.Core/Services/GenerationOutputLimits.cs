@@ -30,7 +30,7 @@ public static class GenerationOutputLimits
     public static int EstimateMaxOutputChars(GenerationRequest request, TokenPricingOptions basePricing)
     {
         var chars = WorkTypeOutputEstimator.EstimateOutputChars(request.WorkType, basePricing.AverageOutputChars);
-        return Math.Min(chars, 500_000);
+        return Math.Min(chars, Security.GenerationRequestLimits.MaxGeneratedTextChars);
     }
 
     /// <summary>
@@ -46,7 +46,7 @@ public static class GenerationOutputLimits
             ? modelCatalog.DefaultModelId
             : request.AiModelId;
         var pricing = modelCatalog.GetPricingForModel(modelId);
-        var ratio = pricing.RussianCharsPerToken > 0 ? pricing.RussianCharsPerToken : 2;
+        var ratio = pricing.RussianCharsPerToken > 0 ? pricing.RussianCharsPerToken : TokenCostCalculatorHelper.DefaultRussianCharsPerToken;
         var predictedChars = EstimateMaxOutputChars(request, basePricing);
         var tokens = TokenCostCalculatorHelper.EstimateTokensFromChars(predictedChars, ratio);
         var multiplier = 1m + (Math.Clamp(outputTokenSafetyMarginPercent, 0, 50) / 100m);

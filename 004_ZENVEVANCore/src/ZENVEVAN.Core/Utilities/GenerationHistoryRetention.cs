@@ -5,7 +5,7 @@ namespace ZENVEVAN.Core.Utilities;
 public static class GenerationHistoryRetention
 {
     public static int NormalizeDays(int retentionDays) =>
-        retentionDays >= 1 ? retentionDays : 7;
+        retentionDays >= 1 ? retentionDays : ZENVEVAN.Core.Options.GenerationHistoryOptions.DefaultRetentionDays;
 
     public static DateTime GetExpiresAtUtc(DateTime timestampUtc, int retentionDays) =>
         timestampUtc.AddDays(NormalizeDays(retentionDays));

@@ -23,7 +23,7 @@ public sealed class DefensePrepViewModel : ViewModelBase, IDisposable
     private readonly AssistantNavigationState _navigationState;
     private readonly IDialogService _dialogs;
 
-    const int PreviewLimit = 2000;
+    const int PreviewLimit = DocumentAttachConstants.DefaultPreviewCharacterLimit;
     public FileGenerationStatus? FileStatus { get; private set; }
 
     private DefensePrepSourceMode _sourceMode;

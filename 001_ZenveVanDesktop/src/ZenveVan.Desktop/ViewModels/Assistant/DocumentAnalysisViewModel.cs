@@ -14,7 +14,7 @@ namespace ZenveVan.Desktop.ViewModels.Assistant;
 
 public sealed class DocumentAnalysisViewModel : AssistantTaskViewModelBase
 {
-    private const int PreviewLimit = 2000;
+    private const int PreviewLimit = ZENVEVAN.Core.Documents.DocumentAttachConstants.DefaultPreviewCharacterLimit;
     private readonly IDialogService _dialogs;
     private readonly IAssistantWorkflowOrchestrator _assistant;
     private readonly ILocalDocumentAttachService _documentAttach;
