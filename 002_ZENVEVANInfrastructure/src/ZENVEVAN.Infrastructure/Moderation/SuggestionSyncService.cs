@@ -127,7 +127,7 @@ public sealed class SuggestionSyncService : ISuggestionSyncService
 
     /// <summary>
     /// Модератор принял предложение: запись есть на сервере, и серверная запись главнее локальной
-    /// (страт-план, NEXT-003, Sync model) — локальная копия удаляется.
+    /// — локальная копия удаляется.
     /// </summary>
     private async Task RemoveHeldByServerAsync(CancellationToken cancellationToken)
     {

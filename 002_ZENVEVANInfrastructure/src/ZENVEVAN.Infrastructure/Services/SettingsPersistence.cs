@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace ZENVEVAN.Infrastructure.Services;
 
 /// <summary>
-/// Концепция 2.1.3: сохранение настроек системы
+/// Сохранение настроек системы
 /// Использует JSON файл для сохранения настроек в локальном хранилище
 /// </summary>
 public class SettingsPersistence : ISettingsPersistence
@@ -108,7 +108,7 @@ public class SettingsPersistence : ISettingsPersistence
     }
 
     /// <summary>
-    /// Концепция 2.4.1: Сохранить настройки приложения
+    /// Сохранить настройки приложения
     /// </summary>
     public async Task SaveSettings(Core.Models.ApplicationSettings settings)
     {
@@ -132,7 +132,7 @@ public class SettingsPersistence : ISettingsPersistence
     }
 
     /// <summary>
-    /// Концепция 2.4.1: Загрузить настройки приложения
+    /// Загрузить настройки приложения
     /// </summary>
     public async Task<Core.Models.ApplicationSettings> LoadSettings()
     {
@@ -158,7 +158,7 @@ public class SettingsPersistence : ISettingsPersistence
     }
 
     /// <summary>
-    /// Концепция 2.4.4: Сбросить настройки к значениям по умолчанию
+    /// Сбросить настройки к значениям по умолчанию
     /// </summary>
     public async Task ResetToDefaults()
     {

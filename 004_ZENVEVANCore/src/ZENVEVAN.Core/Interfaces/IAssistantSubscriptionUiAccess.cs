@@ -9,7 +9,7 @@ public enum AssistantSubscriptionUiMode
     NoSubscription,
     LimitExhausted,
     LegacyBallotBilling,
-    // Имена, под которыми режим читают вызывающие (001)
+    // Имена, под которыми режим читают вызывающие
     SubscriptionIncluded = IncludedInPlan,
     LegacyBilling = LegacyBallotBilling
 }

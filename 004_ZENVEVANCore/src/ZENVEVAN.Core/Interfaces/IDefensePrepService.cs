@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Assistant;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// ASSIST-005 phase 3: подготовка к защите. Та же двухшаговая модель, что у Exam Generator
+/// Подготовка к защите. Та же двухшаговая модель, что у Exam Generator
 /// (Estimate -> Prepare). Материалы — только из KnowledgeCollection.
 /// </summary>
 public interface IDefensePrepService

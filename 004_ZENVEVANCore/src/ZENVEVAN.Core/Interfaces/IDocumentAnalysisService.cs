@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Assistant;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// ASSIST-005 фаза 4: полноценный анализатор документа (неофициальный — документ локальный,
+/// Полноценный анализатор документа (неофициальный — документ локальный,
 /// draft_file_key не задан). Та же двухшаговая модель (Estimate + получение результата по
 /// task_id), что у ExamService/PresentationService.
 /// </summary>

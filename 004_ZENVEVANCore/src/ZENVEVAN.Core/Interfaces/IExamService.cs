@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Assistant;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// ASSIST-005 фаза 1: генератор экзаменационных билетов. Метод Estimate обязателен до
+/// Генератор экзаменационных билетов. Метод Estimate обязателен до
 /// Generate — возвращает provider-независимую оценку стоимости (валюта задачи — Ballots).
 /// </summary>
 public interface IExamService

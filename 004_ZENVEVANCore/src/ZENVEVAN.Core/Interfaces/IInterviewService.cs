@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Assistant;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// ASSIST-005 phase 2: проверка готовности ВКР. Та же двухшаговая модель (Estimate →
+/// Проверка готовности ВКР. Та же двухшаговая модель (Estimate →
 /// Start/Next), что у Exam Generator-а и Presentation Builder-а.
 /// </summary>
 public interface IInterviewService

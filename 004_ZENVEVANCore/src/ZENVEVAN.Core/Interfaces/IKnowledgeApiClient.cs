@@ -4,8 +4,8 @@ using ZENVEVAN.Core.DTO.Knowledge;
 namespace ZENVEVAN.Core.Interfaces
 {
     /// <summary>
-    /// ASSIST-005 фаза 0: контракт клиента к on-prem Knowledge API (KnowledgeCollection).
-    /// Review-001: типизированные DTO вместо object.
+    /// Контракт клиента к on-prem Knowledge API (KnowledgeCollection).
+    /// Типизированные DTO вместо object.
     /// </summary>
     public interface IKnowledgeApiClient
     {

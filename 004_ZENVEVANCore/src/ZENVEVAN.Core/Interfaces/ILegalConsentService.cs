@@ -4,8 +4,7 @@ using System.Threading.Tasks;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// Версионированное юридическое согласие (Legal-derived compliance update:
-/// страт-план, этап 4, риск 4).
+/// Версионированное юридическое согласие (Legal-derived compliance update).
 ///
 /// Состояние согласия — версия оферты и версия политики ПД, принятые текущим
 /// Windows-пользователем. При изменении любой из версий относительно принятой

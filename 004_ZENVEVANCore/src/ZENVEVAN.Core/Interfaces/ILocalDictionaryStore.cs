@@ -6,8 +6,8 @@ using ZENVEVAN.Core.Models.Moderation;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// Локальное хранилище записей "до синхронизации" для Moderation Workflow
-/// (страт-план, NEXT-003): преподаватели и виды работ, добавленные
+/// Локальное хранилище записей "до синхронизации" для Moderation Workflow:
+/// преподаватели и виды работ, добавленные
 /// пользователем через модерацию до появления записи на сервере.
 /// </summary>
 public interface ILocalDictionaryStore
@@ -22,22 +22,20 @@ public interface ILocalDictionaryStore
 
     /// <summary>
     /// Удаляет локальную запись преподавателя по локальному id. Вызывается
-    /// после успешной синхронизации записи (приоритет серверной записи —
-    /// страт-план, NEXT-003, Sync model).
+    /// после успешной синхронизации записи (приоритет серверной записи).
     /// </summary>
     Task RemoveLocalTeacherAsync(int localId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Удаляет локальную запись вида работы по локальному id. Вызывается
-    /// после успешной синхронизации записи (приоритет серверной записи —
-    /// страт-план, NEXT-003, Sync model).
+    /// после успешной синхронизации записи (приоритет серверной записи).
     /// </summary>
     Task RemoveLocalWorkTypeAsync(long localId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Все записи преподавателей/видов работ, не подтверждённые сервером
     /// (ServerId не задан) — кандидаты на отправку через
-    /// POST /api/moderation/upload (страт-план, NEXT-003, Sync model).
+    /// POST /api/moderation/upload.
     /// </summary>
     Task<IReadOnlyList<LocalTeacherEntry>> GetPendingTeacherUploadsAsync(CancellationToken cancellationToken = default);
     Task<IReadOnlyList<LocalWorkTypeEntry>> GetPendingWorkTypeUploadsAsync(CancellationToken cancellationToken = default);
@@ -45,22 +43,20 @@ public interface ILocalDictionaryStore
     /// <summary>
     /// Выдаёт следующий уникальный локальный id для новой записи преподавателя
     /// (считывает текущие id из хранилища, берёт max + 1). Используется как id
-    /// для <see cref="TeacherSuggestion"/>, отправляемого в upload (страт-план,
-    /// NEXT-003, Sync model).
+    /// для <see cref="TeacherSuggestion"/>, отправляемого в upload.
     /// </summary>
     Task<int> AllocateTeacherLocalIdAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Выдаёт следующий уникальный локальный id для новой записи вида работы
     /// (считывает текущие id из хранилища, берёт max + 1). Используется как id
-    /// для <see cref="WorkTypeSuggestion"/>, отправляемого в upload (страт-план,
-    /// NEXT-003, Sync model).
+    /// для <see cref="WorkTypeSuggestion"/>, отправляемого в upload.
     /// </summary>
     Task<long> AllocateWorkTypeLocalIdAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// ProfilePage — кнопка "Написать куратору" (exit-preflight SD
-    /// MOD-WRITE-BUTTON-001 P1-2): локальное обращение к куратору полного
+    /// ProfilePage — кнопка "Написать куратору":
+    /// локальное обращение к куратору полного
     /// рекомендательного справочника, отдельное от справочника записей
     /// преподавателей/видов работ. Кандидат на отправку через
     /// POST /api/moderation/messages — <see cref="GetPendingMessageUploadsAsync"/>.

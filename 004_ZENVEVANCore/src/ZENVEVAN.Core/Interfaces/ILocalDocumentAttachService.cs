@@ -5,7 +5,7 @@ using ZENVEVAN.Core.Documents;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// Local document attach (phase 1 of LOCAL-DOCS-001). Разбирает файл источника
+/// Local document attach. Разбирает файл источника
 /// локально — без draft_file_key, без загрузки на сервер — и возвращает
 /// локальный идентификатор, превью и короткоживущий local_attachment_id.
 /// </summary>

@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Mentor;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// MENTOR-001: контракт клиента к серверному AI-Ментору
+/// Контракт клиента к серверному AI-Ментору
 /// (<c>/api/mentor/*</c>). Запросы автоматически подписываются
 /// Bearer-токеном сессии — сервер сам заполняет user_id.
 /// </summary>

@@ -4,7 +4,7 @@ using ZENVEVAN.Core.Models.Moderation;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// Серверная модерация (страт-план, этап 2 NEXT-003). Все куратор-эндпоинты
+/// Серверная модерация. Все куратор-эндпоинты
 /// авторизуются тем же Bearer-токеном, что и остальные запросы клиента:
 /// запрос выполняется от имени куратора.
 /// </summary>
@@ -16,8 +16,7 @@ public interface IModerationApiClient
     Task<ModerationStatisticsDto> GetStatisticsAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Похожие записи того же автора — кандидаты на объединение дублей
-    /// (страт-план, NEXT-003, Merge/deduplication).
+    /// Похожие записи того же автора — кандидаты на объединение дублей.
     /// </summary>
     Task<IReadOnlyList<SimilarTeacherDto>> FindSimilarTeachersAsync(long suggestionId, CancellationToken cancellationToken = default);
 

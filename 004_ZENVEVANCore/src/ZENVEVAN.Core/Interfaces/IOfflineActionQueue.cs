@@ -7,7 +7,7 @@ namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
 /// Persistent локальная очередь коротких действий вместо немедленного сетевого вызова
-/// (RES-2 фаза 4). Не храним целое UI-состояние — только маленький kind +
+/// Не храним целое UI-состояние — только маленький kind +
 /// payload-JSON (параметры отложенного действия).
 /// </summary>
 public interface IOfflineActionQueue

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// Per-user флаг "onboarding уже показан" (UX-018). Отдельный ключ от
+/// Per-user флаг "onboarding уже показан". Отдельный ключ от
 /// <c>IsFirstLaunch</c> в <c>ClientConfigurationProvider</c> — тот про
 /// "конфигурация только что загружена", этот про "пользователь уже видел обучение".
 /// </summary>

@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Assistant;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// ASSIST-005 фаза 3: генератор тренировочных вопросов. Та же двухшаговая модель
+/// Генератор тренировочных вопросов. Та же двухшаговая модель
 /// (Estimate → Generate), что у Exam Generator, только материалы — из KnowledgeCollection.
 /// </summary>
 public interface IPracticePackService

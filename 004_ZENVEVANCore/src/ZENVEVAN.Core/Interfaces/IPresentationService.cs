@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Assistant;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// ASSIST-005 фаза 1: генератор презентаций. Метод Estimate обязателен до Generate.
+/// Генератор презентаций. Метод Estimate обязателен до Generate.
 /// </summary>
 public interface IPresentationService
 {

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// Product analytics events (страт-план, фаза 8, FT-ANALYTICS-001).
+/// Product analytics events.
 /// Events are sent by name with optional string properties.
 /// </summary>
 public interface IProductAnalyticsService

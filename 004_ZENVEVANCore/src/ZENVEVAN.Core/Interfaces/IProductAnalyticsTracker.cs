@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// Product analytics events (страт-план, фаза 8, FT-ANALYTICS-001), доступные
+/// Product analytics events, доступные
 /// ViewModel/View через абстракцию в Core, без зависимости от конкретной реализации.
 /// </summary>
 public interface IProductAnalyticsTracker
@@ -22,7 +22,7 @@ public interface IProductAnalyticsTracker
     Task TrackOnceAsync(string settingsKey, string eventName, IDictionary<string, string>? properties = null, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// `payment_success` (exit-preflight SD BALLOT-BILLING-001 P1): подтверждённый
+    /// `payment_success`: подтверждённый
     /// успех оплаты билетов — только технические числовые поля
     /// (число билетов, сумма в рублях), никакого account id/phone/ФИО.
     /// </summary>

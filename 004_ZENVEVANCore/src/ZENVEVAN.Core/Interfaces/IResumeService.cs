@@ -3,7 +3,7 @@ using ZENVEVAN.Core.DTO.Assistant;
 namespace ZENVEVAN.Core.Interfaces;
 
 /// <summary>
-/// ASSIST-005 phase 4: генератор резюме. Та же двухшаговая модель (Estimate → Generate).
+/// Генератор резюме. Та же двухшаговая модель (Estimate → Generate).
 /// </summary>
 public interface IResumeService
 {

@@ -34,7 +34,7 @@ public interface IAssistantApiClient
         DTO.Assistant.AssistantRunRequest request,
         CancellationToken cancellationToken = default);
 
-    /// <summary>История сессий текущего пользователя (этап 7.4).</summary>
+    /// <summary>История сессий текущего пользователя.</summary>
     Task<DTO.Assistant.AssistantSessionsPageDto?> GetSessionsAsync(
         AssistantTaskType? taskType,
         int page,
@@ -143,7 +143,7 @@ public interface IAssistantBillingService
         CancellationToken cancellationToken = default);
 }
 
-/// <summary>История сессий ассистента пользователя (этап 7.4).</summary>
+/// <summary>История сессий ассистента пользователя.</summary>
 public interface IAssistantSessionRepository
 {
     Task<AssistantSession?> GetByIdAsync(string userId, Guid sessionId, CancellationToken cancellationToken = default);
@@ -162,7 +162,7 @@ public interface IAssistantSessionRepository
     Task<bool> DeleteAsync(string userId, Guid sessionId, CancellationToken cancellationToken = default);
 }
 
-/// <summary>Загрузки ассистента с TTL (ADR-0011, этап 7.5).</summary>
+/// <summary>Загрузки ассистента с TTL (ADR-0011).</summary>
 public interface IAssistantUploadService
 {
     Task<DTO.Assistant.AssistantUploadResponse> SaveUploadAsync(

@@ -21,7 +21,7 @@ public enum AppRoute
     Account,
     Support,
     Dictionaries,
-    // Экраны, которые PageRegistry (003) знает под собственными маршрутами
+    // Экраны, которые PageRegistry знает под собственными маршрутами
     Solve,
     PreSubmission,
     Plus,

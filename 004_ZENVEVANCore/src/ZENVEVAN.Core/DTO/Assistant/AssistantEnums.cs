@@ -2,7 +2,7 @@ using System;
 
 namespace ZENVEVAN.Core.DTO.Assistant;
 
-/// <summary>Формат заданий к устному экзамену (ADR-0010, этап 9.2).</summary>
+/// <summary>Формат заданий к устному экзамену (ADR-0010).</summary>
 [Flags]
 public enum ExamFormatFlags
 {
@@ -14,7 +14,7 @@ public enum ExamFormatFlags
     All = Tickets | Tests | Flashcards | OpenQuestions
 }
 
-/// <summary>Тип учебного артефакта для сборки Комплекта работ (этап 8).</summary>
+/// <summary>Тип учебного артефакта для сборки Комплекта работ.</summary>
 [Flags]
 public enum PracticePackArtifacts
 {

@@ -1,6 +1,6 @@
 namespace ZENVEVAN.Core.DTO.Assistant;
 
-/// <summary>Результат задачи «Резюме и cover letter» (Путь Б).</summary>
+/// <summary>Результат задачи «Резюме и cover letter».</summary>
 public sealed class ResumeResult
 {
     public ResumeStructured? Structured { get; set; }

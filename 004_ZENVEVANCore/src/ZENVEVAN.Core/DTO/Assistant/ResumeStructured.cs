@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ZENVEVAN.Core.DTO.Assistant;
 
-/// <summary>Структурированное резюме (этап 2 — прогресс).</summary>
+/// <summary>Структурированное резюме.</summary>
 public sealed class ResumeStructured
 {
     public string FullName { get; set; } = string.Empty;

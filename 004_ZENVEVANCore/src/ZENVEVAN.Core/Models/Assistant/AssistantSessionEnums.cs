@@ -20,7 +20,7 @@ public enum AssistantTaskType
     Presentation = 7,
     KnowledgeBase = 8,
     Mentor = 9,
-    // Имена, под которыми тип задачи читают вызывающие (001)
+    // Имена, под которыми тип задачи читают вызывающие
     None = 0,
     Practice = PracticePack,
     PlanAnalysis = DocumentAnalysis,

@@ -7,7 +7,7 @@ public enum ModerationMessageType
     Feedback = 2,
     /// <summary>Запрос на удаление или исправление ошибочной записи.</summary>
     ModerationRequest = 3,
-    // Имена, под которыми тип читает SupportPage (003)
+    // Имена, под которыми тип читает SupportPage
     Complaint = Bug,
     SystemFeedback = Suggestion,
     Conversation = Feedback,
