@@ -12,8 +12,8 @@ public static class UiThread
 
     /// <summary>
     /// Wire the dispatcher (called once from desktop startup). <paramref name="post"/> enqueues
-    /// an action onto the UI thread, e.g. <c>a => Avalonia.Threading.Dispatcher.UIThread.Post(a)</c>;
-    /// <paramref name="hasAccess"/> e.g. <c>() => Avalonia.Threading.Dispatcher.UIThread.CheckAccess()</c>.
+    /// an action onto the UI thread, e.g. <c>a => dispatcher.TryEnqueue(() => a())</c> for the window's <c>DispatcherQueue</c>;
+    /// <paramref name="hasAccess"/> e.g. <c>() => dispatcher.HasThreadAccess</c>.
     /// </summary>
     public static void Configure(Action<Action> post, Func<bool> hasAccess)
     {

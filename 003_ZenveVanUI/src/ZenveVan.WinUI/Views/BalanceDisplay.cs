@@ -13,11 +13,11 @@ public static class BalanceDisplay
     {
         var amount = FluentControls.Read(path, compact ? 22 : 32);
         amount.FontWeight = FontWeights.SemiBold;
-        var part = ZalsaliaDesign.Text("баллов", compact ? 13 : 14, secondary: true);
-        part.VerticalAlignment = VerticalAlignment.Center;
-        if (!showUnit) part.Visibility = Visibility.Collapsed;
-        var money = ZalsaliaDesign.Row(amount, part);
-        var caption = FluentControls.Stack(ZalsaliaDesign.Text("Ваш баланс", 14, secondary: true), money);
+        var unitLabel = ZalsaliaDesign.Text("баллов", compact ? 13 : 14, secondary: true);
+        unitLabel.VerticalAlignment = VerticalAlignment.Center;
+        if (!showUnit) unitLabel.Visibility = Visibility.Collapsed;
+        var amountRow = ZalsaliaDesign.Row(amount, unitLabel);
+        var caption = FluentControls.Stack(ZalsaliaDesign.Text("Ваш баланс", 14, secondary: true), amountRow);
         caption.Spacing = 4;
         var row = new Grid { ColumnSpacing = 14 };
         row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });

@@ -109,7 +109,7 @@ public sealed class GenerationPage : UserControl, IDisposable
             ZalsaliaDesign.Columns(
                 FluentControls.Choice("Уровень", nameof(GenerationViewModel.GenerationTiers), nameof(GenerationViewModel.SelectedGenerationTier), "Title"),
                 FluentControls.Choice("Условный объём", nameof(GenerationViewModel.GenerationVolumes), nameof(GenerationViewModel.SelectedVolume), "Label"), 600, 1, 1));
-        Grid students = ZalsaliaDesign.Columns(
+        Grid titlePageFields = ZalsaliaDesign.Columns(
             FluentControls.Stack(
                 FluentControls.Choice("Вуз", nameof(GenerationViewModel.UniversityOptions), nameof(GenerationViewModel.SelectedUniversity)),
                 FluentControls.Input("ФИО студента", nameof(GenerationViewModel.StudentFullName), false, false),
@@ -191,8 +191,8 @@ public sealed class GenerationPage : UserControl, IDisposable
         _newWork = FluentControls.Action("Новая работа", nameof(GenerationViewModel.NewWorkCommand));
         _newWork.HorizontalAlignment = HorizontalAlignment.Stretch;
 
-        Expander students_expander = ZalsaliaDesign.Details("Титульный лист · студент и преподаватель", students);
-        students_expander.IsExpanded = true;
+        Expander titlePageDetails = ZalsaliaDesign.Details("Титульный лист · студент и преподаватель", titlePageFields);
+        titlePageDetails.IsExpanded = true;
         StackPanel actions = FluentControls.Stack(
             FluentControls.Action("Обновить стоимость и баланс", nameof(GenerationViewModel.RefreshGenerationStateCommand)),
             ZalsaliaDesign.Columns(
@@ -220,7 +220,7 @@ public sealed class GenerationPage : UserControl, IDisposable
             task,
             specifications,
             materials,
-            students_expander,
+            titlePageDetails,
             FluentControls.Card("Стоимость и статус",
                 ZalsaliaDesign.Text("Баллы списываются до показа проекта. В нём могут остаться замечания и потребоваться дополнительные данные. Ручные изменения и сохранение бесплатны.", 14),
                 FluentControls.Read(nameof(GenerationViewModel.EstimatedCostHint)),

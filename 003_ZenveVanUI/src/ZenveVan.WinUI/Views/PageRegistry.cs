@@ -269,9 +269,9 @@ public sealed class PageRegistry
         {
             await defense.OnNavigatedToAsync();
         }
-        else if (model is PracticeWizardViewModel solveAssistant)
+        else if (model is PracticeWizardViewModel practice)
         {
-            await solveAssistant.InitializeFromSettingsAsync();
+            await practice.InitializeFromSettingsAsync();
         }
         else if (model is ResumeViewModel resume)
         {
