@@ -32,7 +32,7 @@ namespace ZENVEVAN.Infrastructure.FileParsing
             return extension switch
             {
                 ".txt" or ".md" => await ReadTextFileWithLimitAsync(filePath, cancellationToken).ConfigureAwait(false),
-                ".rtf" => TruncateIfNeeded(StripRtf(await System.IO.File.ReadAllTextAsync(filePath, cancellationToken).ConfigureAwait(false))),
+                ".rtf" => await ParseRtfAsync(filePath, cancellationToken).ConfigureAwait(false),
                 ".docx" => await Task.Run(() => ParseDocx(filePath), cancellationToken).ConfigureAwait(false),
                 ".pdf" => await Task.Run(() => ParsePdf(filePath), cancellationToken).ConfigureAwait(false),
                 ".doc" => throw new NotSupportedException("Формат DOC не поддерживается. Откройте файл в Word и сохраните как DOCX."),
@@ -114,6 +114,17 @@ namespace ZENVEVAN.Infrastructure.FileParsing
                 throw new InvalidOperationException("PDF не содержит извлекаемого текста. Возможно, это скан без текстового слоя или защищённый файл.");
 
             return TruncateIfNeeded(result);
+        }
+
+        private static async Task<string> ParseRtfAsync(string filePath, CancellationToken cancellationToken)
+        {
+            await using var stream = new System.IO.FileStream(
+                filePath,
+                System.IO.FileMode.Open,
+                System.IO.FileAccess.Read,
+                System.IO.FileShare.ReadWrite);
+            using var reader = new System.IO.StreamReader(stream);
+            return TruncateIfNeeded(StripRtf(await reader.ReadToEndAsync(cancellationToken).ConfigureAwait(false)));
         }
 
         private static string StripRtf(string rtf)
