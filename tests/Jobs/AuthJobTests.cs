@@ -199,6 +199,9 @@ public class AuthJobTests(StandInFixture server)
         await account.RefreshCommand.ExecuteAsync(null);
         Assert.Equal(email, account.UserEmail);
         Assert.Equal("Иванов Иван Иванович", account.FullName);
+        // Файл refresh-токена вне Windows не открыть другому пользователю машины.
+        var secrets = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZENVEVAN", "secrets");
+        Assert.Equal(UnixFileMode.None, File.GetUnixFileMode(secrets) & (UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute));
     }
 
     [Fact]

@@ -18,6 +18,11 @@ public sealed class SecureCredentialStore : ISecureCredentialStore
         _logger = logger;
         var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), ServiceName, "secrets");
         Directory.CreateDirectory(directory);
+        if (!OperatingSystem.IsWindows())
+        {
+            // Вне Windows ключ выводится из открытых имён машины и пользователя: папку с токеном открывает только владелец.
+            File.SetUnixFileMode(directory, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
         _legacyStorePath = Path.Combine(directory, "refresh-token.bin");
     }
 
