@@ -441,7 +441,7 @@ public sealed partial class SourceLibraryPage
                 }
                 var row = model.WorkspaceResults.FirstOrDefault(x => model.SelectedDocument is { } document
                     ? x.Document?.Id == document.Id
-                    : x.Source?.SourceId == model.SelectedWorkspaceBook?.SourceId);
+                    : model.SelectedWorkspaceBook is { } book && x.Source?.SourceId == book.SourceId);
                 if (row is not null && !object.Equals(books.SelectedItem, row)) { books.SelectedItem = row; }
                 addBook.IsEnabled = model.SelectedWorkspaceBook is { IsRetracted: false };
                 processBook.IsEnabled = model.SelectedWorkspaceBook is { IsOpenAccess: true, IsRetracted: false };
