@@ -3,6 +3,7 @@ using DocumentFormat.OpenXml.Packaging;
 using Xunit;
 using ZENVEVAN.Core.DTO;
 using ZENVEVAN.Core.Documents;
+using ZENVEVAN.Core.Formatting;
 using ZENVEVAN.Core.Interfaces;
 using ZENVEVAN.Core.Models;
 using ZENVEVAN.Core.Services;
@@ -352,6 +353,9 @@ public class GenerationJobTests(StandInFixture server)
         // GenerationReviewPreview: блоки предпросмотра с замечанием (якорь сверяется по GenerationReviewRules.Hash).
         var marked = Assert.Single(GenerationPreviewBlocks.Create(vm.GeneratedText, vm.Review), b => b.IssueIds.Count > 0);
         Assert.Equal([literature.Id], marked.IssueIds);
+        // Заголовок главы выделен в предпросмотре, и его нельзя перегенерировать как абзац.
+        var chapter = GenerationPreviewBlocks.Create("1. Теоретические основы\n\nТекст главы.", null)[0];
+        Assert.True(chapter.Kind == AcademicLineKind.ChapterHeading && chapter.IsHeading);
     }
 
     [Fact]

@@ -22,6 +22,7 @@ namespace ZenveVan.Desktop.Services
         public bool IsHeading =>
             Kind is AcademicLineKind.MainHeading
                  or AcademicLineKind.Heading
+                 or AcademicLineKind.ChapterHeading
                  or AcademicLineKind.SubHeading
                     or AcademicLineKind.SourceHeading
                     or AcademicLineKind.AppendixHeading;
